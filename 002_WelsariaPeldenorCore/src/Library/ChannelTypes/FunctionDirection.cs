@@ -1,0 +1,15 @@
+namespace Welsaria.Peldenor.Core.Library.ChannelTypes
+{
+    /// <summary>
+    ///     Flow direction of a datapoint
+    /// </summary>
+    public enum FunctionDirection
+    {
+        // I/O With a Priority flag
+        Sensor = 1,
+        // O/I With a Priority flag
+        Actuator = 2,
+        // I/O Without a Priority flag
+        Functional = 3
+    }
+}

@@ -1,0 +1,17 @@
+using Welsaria.Peldenor.Core.Model;
+
+namespace Welsaria.Peldenor.Core.Library.ChannelTypes
+{
+    /// <summary>
+    ///     Direction d'un sous-bloc fonctionnel
+    /// </summary>
+    public enum SubunitDirection
+    {
+        /// <summary>
+        /// Values start at 1, so zero stands for an unset direction.
+        /// </summary>
+        Input = 1,
+        Output = 2,
+        Neutral = 3
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Welsaria.Peldenor.Core.Model
+{
+    /// <summary>
+    ///     Type du lien détecté dans l'install
+    /// </summary>
+    public enum LinkType
+    {
+        /// <summary>
+        /// Starts at 1, so zero matches no link type.
+        /// </summary>
+        Normal = 1,
+        Functional,
+        Scene
+    }
+}

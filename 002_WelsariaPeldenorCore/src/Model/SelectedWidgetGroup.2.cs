@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Welsaria.Peldenor.Core.Library;
+using Welsaria.Peldenor.Core.Library.ChannelTypes;
+using Welsaria.Peldenor.Core.Library.Catalog;
+using Welsaria.Peldenor.Core.Library.Products;
+using Welsaria.Peldenor.Core.Library.WidgetTypes;
+using Welsaria.Peldenor.Core.Library.ValueTypes;
+using Welsaria.Peldenor.Core.Library.Commons;
+using Welsaria.Peldenor.Core.Library.Exceptions;
+
+namespace Welsaria.Peldenor.Core.Model
+{
+	public class SelectedWidgetGroup : IDatabaseObjectWithIntId, IWithModelCache
+	{
+		private IWithWidgetGroups m_item;
+		private string m_widgetGroupId;
+		private string m_widgetTypeId;
+		private IModelCache m_cache;
+
+		public int Id { get; private set; }
+		// Not only the database entity, but also the model instance
+		public string InstKey => Id + "|SWG";
+
+		public WidgetGroupItemType ItemType { get; internal set; }
+		public int ItemId { get; internal set; }
+		public IWithWidgetGroups Item
+		{
+			get
+			{
+				// Lazily creates the item of the stored type and loads it by ItemId.
+				if (m_item == null)
+				{
+					switch (ItemType)
+					{
+						case WidgetGroupItemType.BusDevice:
+							{
+								m_item = new BusDevice();
+								break;
+							}
+						case WidgetGroupItemType.BusFunction:
+							{
+								m_item = new BusFunction();
+								break;
+							}
+						case WidgetGroupItemType.PowerDevice:
+							{
+								m_item = new PowerDevice();
+								break;
+							}
+					}
+
+					m_item.LoadFromId(ItemId);
+				}
+
+				return m_item;
+			}
+			internal set
+			{
+				m_item = value;
+				ItemType = m_item.ItemType;
+				ItemId = m_item.Id;
+			}
+		}
+
+		public SupervisionType SupervisionType { get; internal set; }
+		public string WidgetGroupId
+		{
+			get => m_widgetGroupId;
+			set
+			{
+				if (m_widgetGroupId != value)
+				{
+					m_widgetGroupId = value;
+				}
+			}
+		}
+
+		public ProductWidgetGroup WidgetGroup => Item.GetProductWidgetGroup(WidgetGroupId);
+
+		public string WidgetTypeId
+		{
+			get => m_widgetTypeId;
+			set
+			{
+				if (m_widgetTypeId != value)
+				{
+					m_widgetTypeId = value;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Null when the group defines no type with the selected id.
+		/// </summary>
+		public WidgetType WidgetType => WidgetGroup.Def.Types.FirstOrDefault(wgt => wgt.Type.Id == WidgetTypeId)?.Type;
+
+		public string Name { get; set; }
+
+		public string FinalName
+		{
+			get
+			{
+				string finalName = "";
+				// An explicit name wins; otherwise a name is built from the item.
+				if (String.IsNullOrEmpty(Name))
+				{
+					switch (ItemType)
+					{
+						case WidgetGroupItemType.BusDevice:
+							BusDevice busDevice = Item as BusDevice;
+							finalName = busDevice.Name;
+
+							break;
+						case WidgetGroupItemType.BusFunction:
+							BusFunction busFunction = Item as BusFunction;
+							// A bus function name is prefixed with its device name, e.g. "Dev -
+							// Light".
+							finalName = busFunction.Device.Name + " - " + busFunction.Name;
+
+							break;
+						case WidgetGroupItemType.PowerDevice:
+							PowerDevice pow = Item as PowerDevice;
+							finalName = pow.Name;
+
+							break;
+					}
+
+					// The group label is added only when the item has more than one selected
+					// group, so names stay distinct.
+					if (WidgetGroup != null && Item.GetSelectedWidgetGroups(SupervisionType, true).Count > 1)
+					{
+						finalName += " - " + LocalizationManager.Label(WidgetGroup.Def);
+					}
+
+					return finalName;
+				}
+				else
+				{
+					return Name;
+				}
+			}
+		}
+
+		public bool IsActive { get; internal set; }
+
+		IModelCache IWithModelCache.Cache => m_cache ?? (m_cache = ModelCacheExtensions.NewInstance());
+
+		public void Load(Recordset rs)
+		{
+			Id = rs.Int("WG_ID", 0);
+			ItemType = (WidgetGroupItemType)rs.Int("WG_ITEMTYPE", 0);
+			ItemId = rs.Int("WG_ITEMID", 0);
+			SupervisionType = (SupervisionType)rs.Int("WG_SVTYPE", 0);
+			WidgetGroupId = rs.String("WG_GROUP");
+			WidgetTypeId = rs.String("WG_TYPE");
+			Name = rs.String("WG_NAME");
+			IsActive = rs.Bool("WG_ACTIVE", false);
+		}
+
+		public void LoadFromId(int id)
+		{
+			DB.Db.IterateOnce($"select * from WIDGET_GROUP where WG_ID = {id}", rs =>
+			{
+				Load(rs);
+			});
+		}
+
+		public void Save()
+		{
+			// WG_ID is auto-increment; Update fills it on insert and it is read back below.
+			using (DynaRecordset rs = DB.Db.Insert($"select * from WIDGET_GROUP where WG_ID = {Id}", "WG_ID"))
+			{
+				if (rs.EOF)
+				{
+					// Item, supervision type and group are written only on insert; later saves
+					// change only type, name and active flag.
+					rs.AddNew();
+					rs["WG_ITEMTYPE"] = ItemType;
+					rs["WG_ITEMID"] = ItemId;
+					rs["WG_SVTYPE"] = SupervisionType;
+					rs["WG_GROUP"] = WidgetGroupId;
+				}
+				rs["WG_TYPE"] = WidgetTypeId;
+				rs["WG_NAME"] = Name;
+				rs["WG_ACTIVE"] = IsActive;
+				rs.Update();
+				// Reads back the key generated by the insert so later saves update this row.
+				Id = rs.Int("WG_ID", 0);
+			}
+		}
+
+		public void Delete()
+		{
+			DB.Db.BeginTrans();
+			try
+			{
+				// Deletion runs in a transaction so a partial delete is rolled back.
+				DeleteDatabase.DeleteWidgetGroup(Id.ToString());
+				DB.Db.CommitTrans();
+			}
+			catch (Exception)
+			{
+				DB.Db.RollbackTrans();
+				throw;
+			}
+		}
+
+		public IReadOnlyCollection<WidgetGroupParameter> GetParameters()
+		{
+			// Parameters are cached per instance; later changes in the database are not seen here.
+			return ((IWithModelCache)this).Cache.Get("GetParameters", () =>
+			{
+				var result = new List<WidgetGroupParameter>();
+				using (ForwardRecordset rs = DB.Db.Forward("select * from WIDGET_PARAM where WG_TYPE = " + DB.Db.Str(WidgetTypeId) + " and WG_ID = " + Id))
+				{
+					while (!rs.EOF)
+					{
+						var param = new WidgetGroupParameter { Parent = this };
+						param.Load(rs);
+						result.Add(param);
+						rs.MoveNext();
+					}
+				}
+				return result;
+			});
+		}
+
+		internal SelectedWidgetGroup Clone()
+		{
+			// A fresh instance reloaded from the database; null when the row is gone.
+			using (ForwardRecordset rs = DB.Db.Forward($"select * from WIDGET_GROUP where WG_ID = {Id}"))
+			{
+				SelectedWidgetGroup result = null;
+				if (!rs.EOF)
+				{
+					result = new SelectedWidgetGroup();
+					result.Load(rs);
+				}
+				return result;
+			}
+		}
+
+		internal SelectedWidgetGroup Copy()
+		{
+			// Copies every field except Id, so saving the copy inserts a new row.
+			var result = new SelectedWidgetGroup();
+			result.ItemId = ItemId;
+			result.ItemType = ItemType;
+			result.SupervisionType = SupervisionType;
+			result.WidgetGroupId = WidgetGroupId;
+			result.WidgetTypeId = WidgetTypeId;
+			result.Name = Name;
+			result.IsActive = IsActive;
+			return result;
+		}
+
+		public bool Equals(SelectedWidgetGroup swg)
+		{
+			bool equals = false;
+			SelectedWidgetGroup selectedWidgetGroup = swg as SelectedWidgetGroup;
+			// Compares the key fields and name; IsActive is not compared.
+			if (selectedWidgetGroup != null && selectedWidgetGroup.Name == Name && selectedWidgetGroup.ItemId == ItemId && selectedWidgetGroup.ItemType == ItemType && selectedWidgetGroup.SupervisionType == SupervisionType && selectedWidgetGroup.WidgetGroupId == WidgetGroupId && selectedWidgetGroup.WidgetTypeId == WidgetTypeId)
+			{
+				equals = true;
+				
+				// Parameters are then compared; any difference makes the result false.
+				var swgParams = selectedWidgetGroup.GetParameters();
+				var currentParams = GetParameters();
+				foreach (WidgetGroupParameter updatedParam in swgParams)
+				{
+					foreach (WidgetGroupParameter currentParam in currentParams)
+					{
+						if (currentParam.Value != updatedParam.Value)
+						{
+							return false;
+						}
+					}
+				}
+			}
+			
+			return equals;
+		}
+	}
+}
