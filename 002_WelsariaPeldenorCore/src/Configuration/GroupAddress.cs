@@ -1,8 +1,7 @@
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.ConnectionCodes;
-using Welsaria.Peldenor.Core.Library.MemoryModel;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,7 +10,7 @@ using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 namespace Welsaria.Peldenor.Core.Configuration
 {
@@ -67,7 +67,7 @@ namespace Welsaria.Peldenor.Core.Configuration
                 Db.Exec("delete from GROUP_ADDRESS where GA_FORCED = 0");
                 ActionLog.RemoveAll();
 
-                foreach (var dev in m_inst.GetDevices(DeviceType.Bus))
+                foreach (BusDevice dev in m_inst.GetDevices(DeviceType.Bus))
                 {
                     BusDeviceDesigner.SetCommState(dev, BusDeviceCommState.Uncomputed, false);
                 }
@@ -160,7 +160,7 @@ namespace Welsaria.Peldenor.Core.Configuration
             Spec = new Specification();
             IEnumerable<Link> links;
 
-            // In changes-only mode, only links recorded in the action log with RemoveLink are
+            // In changes-only mode, only links recorded in the action log with LinkUpdated are
             // rebuilt. An empty log gives no links, an empty Spec and nothing to compose.
             if (changesOnly)
             {
@@ -168,7 +168,7 @@ namespace Welsaria.Peldenor.Core.Configuration
                 if (!ActionLog.IsEmpty)
                 {
                     var changedLinks = new List<Link>();
-                    using (ForwardRecordset rs = Db.Forward("select distinct LINK_ID from ACTION_LOG where " + $"LOG_ACTION = {(int)ActionType.RemoveLink}", false))
+                    using (ForwardRecordset rs = Db.Forward("select distinct LINK_ID from ACTION_LOG where " + $"LOG_ACTION = {(int)LogAction.LinkUpdated}", false))
                     {
                         while (!rs.EOF)
                         {
@@ -228,7 +228,7 @@ namespace Welsaria.Peldenor.Core.Configuration
                         {
                             foreach (Subunit su in sf.Type.Subunits)
                             {
-                                if (member.Direction == LinkDirection.Bidirectional || !member.MatchesSubunit(su.Direction))
+                                if (member.Direction == LinkMemberDirection.None || !member.MatchesSubunit(su.Direction))
                                 {
                                     var lf = new SpecLinkedFunction
                                     {
@@ -673,7 +673,7 @@ namespace Welsaria.Peldenor.Core.Configuration
                 BusFunction f = pow.GetWidgetFunction();
                 if (f != null)
                 {
-                    ComputeSupervision1(f.Device, f, pow, ref startLink, ref currentGa);
+                    ComputeSupervision1((BusDevice)f.Device, f, pow, ref startLink, ref currentGa);
                 }
             }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;

@@ -3,7 +3,7 @@ using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.Products.AuxiliaryPowerSupply;
 using Welsaria.Peldenor.Core.Library.Products.Tp1PowerSupply;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -174,7 +174,7 @@ namespace Welsaria.Peldenor.Core.Design
             List<BusDevice> list = new List<BusDevice>();
             // Only AuxiliaryPowerSupply devices are checked, so TP1 supplies are never reported as
             // unused.
-            ICollection<BusDevice> devices = inst.GetBusDevices(BusType.AuxiliaryPowerSupply);
+            IReadOnlyCollection<BusDevice> devices = inst.GetBusDevices(BusType.AuxiliaryPowerSupply);
             foreach (BusDevice device in devices)
             {
                 if (GetConsumedPower(device) == 0)
@@ -193,7 +193,7 @@ namespace Welsaria.Peldenor.Core.Design
         public static IReadOnlyCollection<BusDevice> CheckMissingPowerSupplies(Installation inst)
         {
             List<BusDevice> list = new List<BusDevice>();
-            ICollection<BusDevice> devices = inst.GetDevices(DeviceType.Bus);
+            IEnumerable<BusDevice> devices = inst.GetDevices(DeviceType.Bus).Cast<BusDevice>();
             foreach (BusDevice device in devices)
             {
                 // A device with zero or no consumption-aux value is never reported, even without a
@@ -223,7 +223,7 @@ namespace Welsaria.Peldenor.Core.Design
                 }
             }
 
-            ICollection<BusDevice> auxPsus = inst.GetBusDevices(BusType.AuxiliaryPowerSupply);
+            IReadOnlyCollection<BusDevice> auxPsus = inst.GetBusDevices(BusType.AuxiliaryPowerSupply);
             foreach (BusDevice auxiliaryPowerSupply in auxPsus)
             {
                 double consumedPower = GetConsumedPower(auxiliaryPowerSupply);
@@ -270,7 +270,7 @@ namespace Welsaria.Peldenor.Core.Design
             }
 
             // TP1 supplies are only checked for overload and never get a smaller-size suggestion.
-            ICollection<BusDevice> tp1Psu = inst.GetBusDevices(BusType.Tp1PowerSupply);
+            IReadOnlyCollection<BusDevice> tp1Psu = inst.GetBusDevices(BusType.Tp1PowerSupply);
             foreach (BusDevice tp1 in tp1Psu)
             {
                 double consumedPower = GetConsumedPower(tp1);

@@ -8,7 +8,7 @@ using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.Products.AuxiliaryPowerSupply;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 namespace Welsaria.Peldenor.Core.Design
 {

@@ -8,7 +8,7 @@ using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using Attribute = Welsaria.Peldenor.Core.Library.Commons.Attribute;
 using Parameter = Welsaria.Peldenor.Core.Library.Commons.Parameter;
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Welsaria.Peldenor.Core.Model;
 using Welsaria.Peldenor.Core.Library.Products;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 namespace Welsaria.Peldenor.Core.Design
 {

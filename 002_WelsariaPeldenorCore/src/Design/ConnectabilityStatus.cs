@@ -12,6 +12,11 @@ namespace Welsaria.Peldenor.Core.Design
         Connectable = 0,
         IncompatibleDirections,
         IncompatiblePowerDeviceType,
-        IncompatibleDatapoints
+        IncompatibleDatapoints,
+        /// <summary>
+        /// The two devices can be connected once the function is adapted to the power device
+        /// (an Optimus master channel changes its function, see PowerDesigner.AdaptFunctionToPowerDevice).
+        /// </summary>
+        ConnectableWithAdaptation
     }
 }

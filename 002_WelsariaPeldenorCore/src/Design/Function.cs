@@ -75,9 +75,9 @@ namespace Welsaria.Peldenor.Core.Design
             IEnumerable<BusAttribute> atts;
             // Functions that are neither PowerDevice nor AbstractFunction yield null.
             if (func is PowerDevice pd)
-                atts = pd.GetAttributes(simplified: true);
+                atts = pd.GetAttributes(true);
             else
-                atts = (func as AbstractFunction)?.GetAttributes(simplified: true);
+                atts = (func as AbstractFunction)?.GetAttributes(true);
             if (atts == null)
                 return null;
             else

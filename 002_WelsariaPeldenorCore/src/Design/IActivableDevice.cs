@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Welsaria.Peldenor.Core.Exceptions;
 using Welsaria.Peldenor.Core.Library;
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.Extensions;
 
 namespace Welsaria.Peldenor.Core.Design
 {

@@ -5,7 +5,7 @@ namespace Welsaria.Peldenor.Core.Design
    using Library.Products.Tp1PowerSupply;
    using Library.WidgetTypes;
    using Model;
-   using Model.DB;
+   using static Model.DB;
    using System;
    using System.Collections.Generic;
    using System.Linq;

@@ -1,6 +1,5 @@
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.Library;
 
 namespace Welsaria.Peldenor.Core.Design
 {

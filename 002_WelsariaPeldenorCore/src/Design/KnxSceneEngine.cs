@@ -191,7 +191,7 @@ namespace Welsaria.Peldenor.Core.Design
         /// <returns>The first sensor with an scene number that is different from the one of the scene. Null, if all sensors have the correct scene number.</returns>
         public IFunction CheckValidSceneNumber(int sn)
         {
-            return Scene.Link.GetFunctions(FunctionType.Busch).FirstOrDefault(func => !IsValidFunctionSceneNumber(func, sn));
+            return Scene.Link.GetFunctions(FunctionType.Bus).FirstOrDefault(func => !IsValidFunctionSceneNumber(func, sn));
         }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace Welsaria.Peldenor.Core.Design
 
             List<AbstractDevice> devs = new List<AbstractDevice>();
 
-            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
             {
                 // Sensor power devices get their scene number set directly, in addition to the
                 // handling through their bus function below.
@@ -728,7 +728,7 @@ namespace Welsaria.Peldenor.Core.Design
 
         private void ApplySceneValues(Scene sc)
         {
-            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
             {
                 BusFunction bus = SceneDesigner.GetSceneBusFunction(func);
                 if (bus != null)
@@ -748,7 +748,7 @@ namespace Welsaria.Peldenor.Core.Design
         private IReadOnlyCollection<AbstractDevice> DeactivateSceneSlots(Scene sc)
         {
             List<AbstractDevice> devs = new List<AbstractDevice>();
-            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
             {
                 BusFunction bus = SceneDesigner.GetSceneBusFunction(func);
                 if (bus != null)
@@ -1092,7 +1092,7 @@ namespace Welsaria.Peldenor.Core.Design
 
         internal override bool CheckHasValidSensor(Scene sc)
         {
-            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+            foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
                 if (GetSensorSceneParameter(func) != null)
                     return true;
 
@@ -1109,7 +1109,7 @@ namespace Welsaria.Peldenor.Core.Design
             Dictionary<Scene, IReadOnlyCollection<IFunction>> errorsByScene = new Dictionary<Scene, IReadOnlyCollection<IFunction>>();
             foreach (Scene sc in inst.GetScenes())
             {
-                foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+                foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
                 {
                     if (!IsValidFunctionSceneNumber(func, sc.Number))
                     {
@@ -1137,7 +1137,7 @@ namespace Welsaria.Peldenor.Core.Design
         public static IReadOnlyCollection<IFunction> CheckUsedSceneSlots(Installation inst)
         {
             // Each function is checked once, even when it belongs to several scenes.
-            return inst.GetScenes().SelectMany(sc => sc.Link.GetFunctions(FunctionType.Busch)).Distinct().Where(func => HasTooFewSceneSlots(func, false)).ToList();
+            return inst.GetScenes().SelectMany(sc => sc.Link.GetFunctions(FunctionType.Bus)).Distinct().Where(func => HasTooFewSceneSlots(func, false)).ToList();
         }
 
         public static bool HasTooFewSceneSlots(IFunction actuator, bool beforeAdding = true)
@@ -1236,7 +1236,7 @@ namespace Welsaria.Peldenor.Core.Design
                     data[sc.Number] = funcsInScene;
                 }
 
-                foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+                foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
                 {
                     BusFunction bus = SceneDesigner.GetSceneBusFunction(func);
                     if (bus != null)
@@ -1266,7 +1266,7 @@ namespace Welsaria.Peldenor.Core.Design
 
             foreach (Scene sc in inst.GetScenes())
             {
-                foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+                foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
                 {
                     // Each sensor is reported at most once, even if it appears in several scenes.
                     if (!handled.Contains(func))
@@ -1291,7 +1291,7 @@ namespace Welsaria.Peldenor.Core.Design
                 {
                     if (sc.Number != sn)
                     {
-                        foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Busch))
+                        foreach (IFunction func in sc.Link.GetFunctions(FunctionType.Bus))
                         {
                             if (func.Equals(sensor))
                             {

@@ -57,7 +57,7 @@ namespace Welsaria.Peldenor.Core.Design
                         SModeDevice d = bd.PhysicalDevice as SModeDevice;
                         if (d.LineId == l.Id)
                         {
-                            BusDeviceDesigner.SetBusState(bd, BusDeviceBusState.Unconfigured, setChildren: true);
+                            BusDeviceDesigner.SetBusState(bd, BusDeviceBusState.Unconfigured, true);
                         }
                     }
                     Model.DB.Db.CommitTrans();

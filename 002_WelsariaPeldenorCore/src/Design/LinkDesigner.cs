@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Welsaria.Peldenor.Core.Configuration.Ets;
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
-using Welsaria.Peldenor.Core.Model.Util;
-using Welsaria.Peldenor.Core.Util;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 namespace Welsaria.Peldenor.Core.Design
 {

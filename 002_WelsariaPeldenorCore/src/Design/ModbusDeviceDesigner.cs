@@ -5,7 +5,7 @@ using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.Products.Modbus;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 namespace Welsaria.Peldenor.Core.Design
 {

@@ -1,4 +1,3 @@
-using Welsaria.Peldenor.Core.Exceptions;
 using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Model;

@@ -8,7 +8,7 @@ using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.Products;
 
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 namespace Welsaria.Peldenor.Core.Design
 {
@@ -291,7 +291,7 @@ namespace Welsaria.Peldenor.Core.Design
             string chanFunc = GetChannelFunction(powerDeviceType);
             if (chanFunc != null)
             {
-                if (func.Device.IsOptimusMaster())
+                if (((BusDevice)func.Device).IsOptimusMaster())
                 {
                     OptimusChannelId optimusChannelId = GetOptimusChannelId(func);
                     // A switching load can use a channel currently set as blind or shutter.
@@ -314,7 +314,7 @@ namespace Welsaria.Peldenor.Core.Design
                     {
                         // The first channel of a couple can adapt to Blind/Shutter if its peer is not connected
                         optimusChannelId.ChannelNumber++;
-                        BusFunction peerFunc = func.Device.GetFunction(optimusChannelId.ToString());
+                        BusFunction peerFunc = ((BusDevice)func.Device).GetFunction(optimusChannelId.ToString());
                         if (!peerFunc.IsConnected)
                         {
                             return ConnectabilityStatus.ConnectableWithAdaptation;
@@ -332,7 +332,7 @@ namespace Welsaria.Peldenor.Core.Design
             // A master channel has no extension position, so it becomes 0, which
             // SetChannelFunction treats as the master. No processor is passed, so the change is
             // committed immediately.
-            return func.Device.SetChannelFunction(optimusChannelId.ExtensionPosition.GetValueOrDefault(), optimusChannelId.ChannelNumber, chanFunc);
+            return ((BusDevice)func.Device).SetChannelFunction(optimusChannelId.ExtensionPosition.GetValueOrDefault(), optimusChannelId.ChannelNumber, chanFunc);
         }
 
         private static string GetChannelFunction(string powerDeviceType)

@@ -8,7 +8,7 @@ using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Model;
 using PowerDevice = Welsaria.Peldenor.Core.Model.PowerDevice;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 
 namespace Welsaria.Peldenor.Core.Design
@@ -373,7 +373,7 @@ namespace Welsaria.Peldenor.Core.Design
                     {
                         // Created lazily, so nothing is computed when neither the preset nor any
                         // parameter produced a change.
-                        processor = processor ?? new ActivationProcessor(func.Device);
+                        processor = processor ?? new ActivationProcessor((BusDevice)func.Device);
                         BusFunctionDesigner.ApplyPreset(func, preset, processor);
                     }
                 }
@@ -401,7 +401,7 @@ namespace Welsaria.Peldenor.Core.Design
                     script.RunAsync(globals).Wait();
                     foreach (var output in globals.Outputs)
                     {
-                        processor = processor ?? new ActivationProcessor(func.Device);
+                        processor = processor ?? new ActivationProcessor((BusDevice)func.Device);
                         var param = processor.GetProcessingParameter(func.Channel.Id, output.Key);
                         if (param != null)
                         {
@@ -419,7 +419,7 @@ namespace Welsaria.Peldenor.Core.Design
                     {
                         if (paramDict.TryGetValue(powParam.DefinitionId, out BusParameter funcParam))
                         {
-                            processor = processor ?? new ActivationProcessor(func.Device);
+                            processor = processor ?? new ActivationProcessor((BusDevice)func.Device);
                             var param = processor.GetProcessingParameter((BusParameter)funcParam);
                             param.Value = powParam.Value;
                             processor.AddUpdatedParameter(param);

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using Welsaria.Peldenor.Core.Library.Products;
 
 namespace Welsaria.Peldenor.Core.Design
@@ -23,12 +23,21 @@ namespace Welsaria.Peldenor.Core.Design
 			
 		internal static int GetFreeAddress(int lineId)
 		{
+			return GetFreeAddress(lineId, 254);
+		}
+
+		/// <summary>
+		/// The lowest individual address from 1 to maxAddress that no S-Mode device of the line
+		/// uses, or 0 when they are all used.
+		/// </summary>
+		internal static int GetFreeAddress(int lineId, int maxAddress)
+		{
 			int result = 0;
-			// Same gap search as the Modbus version over 1..254 per line; 0 means the line is
-			// full.
+			// Same gap search as the Modbus version over 1..maxAddress per line; 0 means the line
+			// is full.
 			using (var rs = Db.Forward("select distinct SDEV_IA from SMODE_DEVICE where LINE_ID = " + lineId + " and SDEV_IA > 0 order by SDEV_IA", false))
 			{
-				for (int ia = 1; ia <= 254; ia++)
+				for (int ia = 1; ia <= maxAddress; ia++)
 				{
 					if (!rs.EOF)
 					{
@@ -42,7 +51,7 @@ namespace Welsaria.Peldenor.Core.Design
 					}
 					else
 					{
-						result = (ia > 254) ? 0 : ia;
+						result = (ia > maxAddress) ? 0 : ia;
 						break;
 					}
 				}

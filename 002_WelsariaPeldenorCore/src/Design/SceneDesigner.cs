@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
-using Welsaria.Peldenor.Core.Library.FunctionFamilies;
 using Welsaria.Peldenor.Core.Library.Products;
-using Welsaria.Peldenor.Core.Library.Products.ControllerStatic;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 
 namespace Welsaria.Peldenor.Core.Design
 {

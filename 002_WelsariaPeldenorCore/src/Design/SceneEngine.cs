@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
-using Welsaria.Peldenor.Core.Library.FunctionFamilies;
 using Welsaria.Peldenor.Core.Model;
 
 namespace Welsaria.Peldenor.Core.Design

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using Welsaria.Peldenor.Core.Library.Catalog;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.Products.Tp1PowerSupply;

@@ -3,7 +3,7 @@ using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +30,7 @@ namespace Welsaria.Peldenor.Core.Design
             swg.Save();
         }
 
-        internal static SelectedWidgetGroup CreateWidgetGroup(this IWithWidgetGroups item, WidgetGroup wg)
+        internal static SelectedWidgetGroup CreateWidgetGroup(this Model.IWithWidgetGroups item, WidgetGroup wg)
         {
             var swg = new SelectedWidgetGroup()
             {
@@ -117,7 +117,7 @@ namespace Welsaria.Peldenor.Core.Design
         /// from newSwgs. Matching is by WidgetGroupId, so duplicate ids in newSwgs all map to the
         /// first match.
         /// </summary>
-        public static bool HaveGroupsChanged(IWithWidgetGroups withWidgets, SupervisionType svType, IReadOnlyCollection<SelectedWidgetGroup> newSwgs)
+        public static bool HaveGroupsChanged(Model.IWithWidgetGroups withWidgets, SupervisionType svType, IReadOnlyCollection<SelectedWidgetGroup> newSwgs)
         {
             var oldSwgs = withWidgets.GetSelectedWidgetGroups(svType, true);
 
@@ -234,7 +234,7 @@ namespace Welsaria.Peldenor.Core.Design
             
         }
 
-        private static void CollectValidWidgets(IWithWidgetGroups withWidgets, ICollection<SelectedWidgetGroup> col, SupervisionType svType)
+        private static void CollectValidWidgets(Model.IWithWidgetGroups withWidgets, ICollection<SelectedWidgetGroup> col, SupervisionType svType)
         {
             // With NONE every group is returned; otherwise only groups of that type that have a
             // selected widget type.
@@ -256,7 +256,7 @@ namespace Welsaria.Peldenor.Core.Design
          *  - Create missing widget parameters
          *  - After that, look for new widget definitions that are not present on swgs and call creation
         */
-        internal static bool UpdateWidgetGroups(IWithWidgetGroups withWidgets, IEnumerable<WidgetGroup> refWgs)
+        internal static bool UpdateWidgetGroups(Model.IWithWidgetGroups withWidgets, IEnumerable<WidgetGroup> refWgs)
         {
             // Inactive groups are included too, so every stored group is brought in line with its
             // definition.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Welsaria.Peldenor.Core.Data.Mapping;
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.Products;
 

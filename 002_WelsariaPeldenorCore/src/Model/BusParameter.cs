@@ -104,6 +104,25 @@ namespace Welsaria.Peldenor.Core.Model
 
     internal string DefinitionId { get; set; }
 
+    /// <summary>
+    /// Suffix of the function parameters whose value a controller routes to a Modbus device
+    /// (the "&lt;datapoint&gt;-value-send-delta" of ControllerConfigurator.GetModbusDevices).
+    /// </summary>
+    internal const string ROUTED_PARAMETER_SUFFIX = "-value-send-delta";
+
+    /// <summary>
+    /// True when the value is part of what a controller routes for the device: a function
+    /// parameter named after a datapoint with the "-value-send-delta" suffix, which becomes the
+    /// ValueDelta of a Modbus mapping. Changing it makes the device's communication
+    /// configuration out of date.
+    /// </summary>
+    internal bool IsRoutable()
+    {
+      return ParentType == typeof(BusFunction)
+        && DefinitionId != null
+        && DefinitionId.EndsWith(ROUTED_PARAMETER_SUFFIX, StringComparison.Ordinal);
+    }
+
     public BusParameter(Type parentType)
     {
       ParentType = parentType;

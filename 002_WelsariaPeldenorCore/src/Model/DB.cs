@@ -102,6 +102,25 @@ namespace Welsaria.Peldenor.Core.Model
             }
         }
 
+        /// <summary>
+        /// Ends a BeginTrans. Nested calls only count down; the outermost one commits the
+        /// transaction and closes its connection.
+        /// </summary>
+        public void CommitTrans()
+        {
+            TerminateTrans(() => m_transaction.Value.Commit());
+        }
+
+        /// <summary>
+        /// Ends a BeginTrans. Nested calls only count down; the outermost one rolls the
+        /// transaction back and closes its connection. Callers rethrow after it, so each enclosing
+        /// level rolls back in turn.
+        /// </summary>
+        public void RollbackTrans()
+        {
+            TerminateTrans(() => m_transaction.Value.Rollback());
+        }
+
         #region DataAccess
         private void TerminateTrans(Action action)
         {

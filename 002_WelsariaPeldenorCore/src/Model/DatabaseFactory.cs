@@ -1,5 +1,4 @@
 using NLog;
-using Welsaria.Peldenor.Core.Domain;
 using System;
 using System.Collections.Generic;
 using System.Linq;

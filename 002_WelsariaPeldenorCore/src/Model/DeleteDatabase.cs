@@ -206,7 +206,7 @@ namespace Welsaria.Peldenor.Core.Model
             string sWidgetList;
             // WG_ITEMID is shared between item kinds, so the item type filter keeps widgets of
             // functions or power devices that have the same numeric ID.
-            using (ForwardRecordset rs = DB.Db.Forward("select WG_ID from WIDGET_GROUP where WG_ITEMTYPE = " + (int)WidgetItemType.Device + " and WG_ITEMID in ( " + deviceIds + " )"))
+            using (ForwardRecordset rs = DB.Db.Forward("select WG_ID from WIDGET_GROUP where WG_ITEMTYPE = " + (int)WidgetGroupItemType.BusDevice + " and WG_ITEMID in ( " + deviceIds + " )"))
                 sWidgetList = GetIdsFromRS(rs, "WG_ID");
 
             if (sWidgetList != "")
@@ -280,7 +280,7 @@ namespace Welsaria.Peldenor.Core.Model
             string sWidgetIds;
             // Only widget groups of the BusFunction item type match, since other item kinds reuse
             // the same IDs.
-            using (ForwardRecordset rs = DB.Db.Forward("select WG_ID from WIDGET_GROUP where WG_ITEMTYPE = " + (int)WidgetItemType.BusFunction + " and WG_ITEMID in ( " + sList + " )"))
+            using (ForwardRecordset rs = DB.Db.Forward("select WG_ID from WIDGET_GROUP where WG_ITEMTYPE = " + (int)WidgetGroupItemType.BusFunction + " and WG_ITEMID in ( " + sList + " )"))
                 sWidgetIds = GetIdsFromRS(rs, "WG_ID");
 
             if (sWidgetIds != "")
@@ -309,7 +309,7 @@ namespace Welsaria.Peldenor.Core.Model
             DB.Db.Exec("delete from BUS_FUNCTION_INSTRUCTION where FN_ID in (" + sList + " )");
 
             // Supression des valeurs des scéne
-            DB.Db.Exec("delete from SCENE_VALUE where FN_TYPE = " + (int)LinkType.Bus + " and FN_ID in (" + sList + " )");
+            DB.Db.Exec("delete from SCENE_VALUE where FN_TYPE = " + (int)FunctionType.Bus + " and FN_ID in (" + sList + " )");
 
             // Supression de la fonction
             DB.Db.Exec("delete from BUS_FUNCTION where FN_ID in (" + sList + " )");
@@ -324,7 +324,7 @@ namespace Welsaria.Peldenor.Core.Model
             // Récupératoin des ID de widgets à supprimer
             string sWidgetIds;
             // Power device widgets use the EleDevice item type.
-            using (ForwardRecordset rs = DB.Db.Forward("select WG_ID from WIDGET_GROUP where WG_ITEMTYPE = " + (int)WidgetItemType.EleDevice + " and WG_ITEMID in ( " + sList + " )"))
+            using (ForwardRecordset rs = DB.Db.Forward("select WG_ID from WIDGET_GROUP where WG_ITEMTYPE = " + (int)WidgetGroupItemType.PowerDevice + " and WG_ITEMID in ( " + sList + " )"))
                 sWidgetIds = GetIdsFromRS(rs, "WG_ID");
 
             if (sWidgetIds != "")
@@ -346,7 +346,7 @@ namespace Welsaria.Peldenor.Core.Model
             DB.Db.Exec("delete from POWER_DEVICE_PARAM where FN_ID in (" + sList + ")");
 
             // Suppression des valeur dans les scénes
-            DB.Db.Exec("delete from SCENE_VALUE where FN_TYPE = " + (int)LinkType.Power + " and FN_ID in (" + sList + " )");
+            DB.Db.Exec("delete from SCENE_VALUE where FN_TYPE = " + (int)FunctionType.Power + " and FN_ID in (" + sList + " )");
 
             // Suppression du périf
             DB.Db.Exec("delete from POWER_DEVICE where DEV_ID in (" + sList + ")");

@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.Linq;
-using Welsaria.Peldenor.Core.Model.ServiceLayer;
-using Welsaria.Peldenor.Core.Model.ServiceLayer.Domains;
-using Welsaria.Peldenor.Core.Model.ServiceLayer.Functions;
-using Welsaria.Peldenor.Core.Model.Simulation;
 using Welsaria.Peldenor.Core.Library.Products;
-using Welsaria.Peldenor.Core.Utils;
 
 namespace Welsaria.Peldenor.Core.Model
 {

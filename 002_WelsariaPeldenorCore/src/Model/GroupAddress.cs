@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using Welsaria.Peldenor.Core.Model.ServiceLayer;
-using Welsaria.Peldenor.Core.Model.ServiceLayer.Domains;
 
 namespace Welsaria.Peldenor.Core.Model
 {

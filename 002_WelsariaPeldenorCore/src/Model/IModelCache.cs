@@ -1,5 +1,4 @@
 using System;
-using Welsaria.Peldenor.Core.Model.Cache;
 
 namespace Welsaria.Peldenor.Core.Model
 {

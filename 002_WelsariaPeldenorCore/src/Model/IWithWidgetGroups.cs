@@ -4,7 +4,6 @@ using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.ParameterTypes;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;
-using Welsaria.Peldenor.Core.Model.Cache;
 
 namespace Welsaria.Peldenor.Core.Model
 {

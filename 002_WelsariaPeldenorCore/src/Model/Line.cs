@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Welsaria.Peldenor.Core.Library.Miscellaneous;
 using Welsaria.Peldenor.Core.Library.Products;
 
 namespace Welsaria.Peldenor.Core.Model
@@ -120,8 +119,8 @@ namespace Welsaria.Peldenor.Core.Model
 
 		public IReadOnlyCollection<BusDevice> GetDevices(int segment = 0, BusType busType = BusType.All)
 		{
-			// The key combines segment and bus type, e.g. segment 2 with BusType.All gives
-			// "GetDevices2All".
+			// The key combines segment and bus type, e.g. segment 2 with BusType.SMode gives
+			// "GetDevices2SMode".
 			return ((IWithModelCache)this).Cache.Get(nameof(GetDevices) + segment + busType, () =>
 			{
 				List<BusDevice> devices = new List<BusDevice>(200);

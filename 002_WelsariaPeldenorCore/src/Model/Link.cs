@@ -446,14 +446,14 @@ namespace Welsaria.Peldenor.Core.Model
                         string sql = "Select PD.*, PD.DEV_ID as FN_ID";
                         sql += " from LINK_MEMBER_POWER_DEVICE LM, POWER_DEVICE PD";
                         sql += " where LM.LINK_ID = " + Id;
-                        sql += " and PD.FN_INVARIANCE <> " + (short)Invariance.None;
+                        sql += " and PD.FN_INVARIANCE <> " + (short)FunctionInvariance.None;
                         sql += " and LM.FN_ID = PD.DEV_ID ";
                         res.AddRange(GetFunctionsList<PowerDevice>(sql));
                         sql = "Select F.*";
                         sql += " from BUS_FUNCTION F, LINK_MEMBER_FUNCTION M";
                         sql += " where M.LINK_ID = " + Id;
                         sql += " And F.FN_ID = M.FN_ID";
-                        sql += " and F.FN_INVARIANCE <> " + (short)Invariance.None;
+                        sql += " and F.FN_INVARIANCE <> " + (short)FunctionInvariance.None;
                         res.AddRange(GetFunctionsList<BusFunction>(sql));
                         return res;
                     });
@@ -541,9 +541,27 @@ namespace Welsaria.Peldenor.Core.Model
         /// </summary>
         internal ForwardRecordset GetConfigurableBusMembers()
         {
-            string sql = "select F.FN_ID, F.DEV_ID, F.FN_DIRECTION, F.FN_DEVID as DEVID, D.DEV_ID, LINKM_DIRECTION, M.LINKM_SUBUNIT as SUBUNIT from BUS_FUNCTION F, LINK_MEMBER_FUNCTION M, BUS_DEVICE D where F.FN_ID = M.FN_ID and F.DEV_ID = D.DEV_ID and FN_ACTIVE <> " + (int)FunctionActive.None + " and M.LINK_ID = " + Id;
-            sql += " union select F.FN_ID, F.DEV_ID, F.FN_DIRECTION, F.FN_DEVID as DEVID, D.DEV_ID, LINKM_DIRECTION, M.LINKM_SUBUNIT as SUBUNIT from LINK_MEMBER_POWER_DEVICE M, POWER_DEVICE P, POWER_CONNECTION PC, BUS_FUNCTION_CONNECTION FC, BUS_FUNCTION F, BUS_DEVICE D where M.FN_ID = P.DEV_ID and P.DEV_ID = PC.DEV_ID and PC.PC_ID = FC.PC_ID and FC.FN_ID = F.FN_ID and F.DEV_ID = D.DEV_ID and FN_ACTIVE <> " + (int)FunctionActive.None + " and M.LINK_ID = " + Id;
+            string sql = "select F.FN_ID, F.DEV_ID, F.FN_DIRECTION, F.FN_DEVID as DEVID, D.DEV_ID, LINKM_DIRECTION, M.LINKM_SUBUNIT as SUBUNIT from BUS_FUNCTION F, LINK_MEMBER_FUNCTION M, BUS_DEVICE D where F.FN_ID = M.FN_ID and F.DEV_ID = D.DEV_ID and FN_ACTIVE <> 0 and M.LINK_ID = " + Id;
+            sql += " union select F.FN_ID, F.DEV_ID, F.FN_DIRECTION, F.FN_DEVID as DEVID, D.DEV_ID, LINKM_DIRECTION, M.LINKM_SUBUNIT as SUBUNIT from LINK_MEMBER_POWER_DEVICE M, POWER_DEVICE P, POWER_CONNECTION PC, BUS_FUNCTION_CONNECTION FC, BUS_FUNCTION F, BUS_DEVICE D where M.FN_ID = P.DEV_ID and P.DEV_ID = PC.DEV_ID and PC.PC_ID = FC.PC_ID and FC.FN_ID = F.FN_ID and F.DEV_ID = D.DEV_ID and FN_ACTIVE <> 0 and M.LINK_ID = " + Id;
             return DB.Db.Forward(sql, false);
+        }
+
+        /// <summary>
+        /// Direction filter of GetConnections: Input keeps the members whose FN_DIRECTION is not
+        /// In, All applies no filter, any other value keeps FN_DIRECTION = In only.
+        /// </summary>
+        private enum DirectionFilter : short
+        {
+            Input = 0,
+            All = 5
+        }
+
+        /// <summary>
+        /// FN_DIRECTION value that the filter of GetConnections tests (FunctionDirection.Sensor).
+        /// </summary>
+        private enum DirectionFlags
+        {
+            In = 1
         }
 
         /// <summary>

@@ -135,7 +135,7 @@ namespace Welsaria.Peldenor.Core.Model
                             string sql = "select F.*";
                             sql += " from BUS_FUNCTION F, LINK_ELEC_MEMBER_FUNCTION M";
                             sql += " where M.LE_ID = " + Id;
-                            sql += " and F.FN_ID = M.FN_ID and FN_ACTIVE <> " + (int)FunctionActive.None;
+                            sql += " and F.FN_ID = M.FN_ID and FN_ACTIVE <> 0";
                             sql += " order by FN_ORDER";
                             res.AddRange(GetFunctionsList<BusFunction>(sql));
                         }

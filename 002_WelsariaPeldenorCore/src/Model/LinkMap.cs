@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using Welsaria.Peldenor.Core;
-using Welsaria.Peldenor.Core.IO;
 using Welsaria.Peldenor.Core.Model;
 using System;
 using System.Collections.Generic;

@@ -12,6 +12,10 @@ namespace Welsaria.Peldenor.Core.Model
         /// </summary>
         None = 0,
         Input,
-        Output
+        Output,
+        /// <summary>
+        /// Neutral member: matches a neutral subunit (same value as SubunitDirection.Neutral).
+        /// </summary>
+        Neutral
     }
 }

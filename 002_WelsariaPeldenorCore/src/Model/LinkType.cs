@@ -12,6 +12,10 @@ namespace Welsaria.Peldenor.Core.Model
         /// </summary>
         Normal = 1,
         Functional,
-        Scene
+        Scene,
+        /// <summary>
+        /// Application link. No code creates one; DeleteEmptyLink never sweeps such a link.
+        /// </summary>
+        App
     }
 }

@@ -128,7 +128,7 @@ namespace Welsaria.Peldenor.Core.Model
         /// </summary>
         public String GetValueLabel()
         {
-            if (this.Definition.Type.Type == WidgetParameterTypes.List)
+            if (this.Definition.Type.Type == Library.ParameterTypes.ParameterTypeType.List)
             {
                 Library.Commons.ListItem item = Definition.Type.ListParameter.Items.FirstOrDefault(li => li.Value == this.Value);
                 if (item != null) return Library.Catalog.LocalizationManager.Label(item);

@@ -6,7 +6,7 @@ using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.Products.Modbus;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,7 +51,7 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
                 var mappings = new List<ControllerModbusMapping>();
                 controllerDevice.Mappings = mappings;
 
-                foreach (var func in busDevice.GetFunctions())
+                foreach (var func in busDevice.GetFunctions().OfType<BusFunction>())
                 {
                     var channel = (ModbusChannel)func.Channel.Extension;
                     var parameters = func.GetParameters(true);
@@ -75,7 +75,7 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
 
                                 // The delta parameter id is the datapoint id with a suffix, for
                                 // example "temp" gives "temp-value-send-delta".
-                                var param = parameters.FirstOrDefault(a => (a.DefinitionId == dp.Id + "-value-send-delta"));
+                                var param = parameters.FirstOrDefault(a => (a.DefinitionId == dp.Id + BusParameter.ROUTED_PARAMETER_SUFFIX));
                                 if (param != null)
                                     mapping.ValueDelta = int.Parse(param.Value);
 
@@ -273,8 +273,8 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
             try
             {
                 //BusDevice
-                BusDeviceDesigner.SetBusState(m_controller, BusDeviceBusState.Configured, save: false);
-                BusDeviceDesigner.SetCommState(m_controller, BusDeviceCommState.Configured, save: true);
+                BusDeviceDesigner.SetBusState(m_controller, BusDeviceBusState.Configured, false);
+                BusDeviceDesigner.SetCommState(m_controller, BusDeviceCommState.Configured, true);
 
                 foreach (BusDevice d in m_inst.GetDevices(DeviceType.Bus))
                 {
@@ -283,12 +283,12 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
                     switch (d.BusType)
                     {
                         case BusType.Modbus:
-                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Configured, save: true);
+                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Configured, true);
                             break;
 
                         case BusType.Virtual:
-                            BusDeviceDesigner.SetBusState(d, BusDeviceBusState.Configured, save: false);
-                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Configured, save: true);
+                            BusDeviceDesigner.SetBusState(d, BusDeviceBusState.Configured, false);
+                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Configured, true);
                             break;
                     }
                 }
@@ -310,20 +310,20 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
             try
             {
                 //BusDevice
-                BusDeviceDesigner.SetBusState(m_controller, BusDeviceBusState.Unconfigured, save: false);
-                BusDeviceDesigner.SetCommState(m_controller, BusDeviceCommState.Unconfigured, save: true);
+                BusDeviceDesigner.SetBusState(m_controller, BusDeviceBusState.Unconfigured, false);
+                BusDeviceDesigner.SetCommState(m_controller, BusDeviceCommState.Unconfigured, true);
 
                 foreach (BusDevice d in m_inst.GetDevices(DeviceType.Bus))
                 {
                     switch (d.BusType)
                     {
                         case BusType.Modbus:
-                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Unconfigured, save: true);
+                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Unconfigured, true);
                             break;
 
                         case BusType.Virtual:
-                            BusDeviceDesigner.SetBusState(d, BusDeviceBusState.Unconfigured, save: false);
-                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Unconfigured, save: true);
+                            BusDeviceDesigner.SetBusState(d, BusDeviceBusState.Unconfigured, false);
+                            BusDeviceDesigner.SetCommState(d, BusDeviceCommState.Unconfigured, true);
                             break;
                     }
                 }

@@ -1,7 +1,7 @@
 using Welsaria.Peldenor.Core.Configuration.Ets;
 using Welsaria.Peldenor.Core.Design;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using System;
 using System.Linq;
 using System.Text;

@@ -1,4 +1,3 @@
-using JetBrains.Annotations;
 using System.Collections.Generic;
 // ReSharper disable CheckNamespace
 // ReSharper disable UnusedMember.Global
@@ -8,7 +7,6 @@ namespace Welsaria.Peldenor.Core.Configuration.Zigbee // ReSharper restore Check
     /// <summary>
     ///     Represents a zigbee end point for configuration
     /// </summary>
-    [PublicAPI]
     public class ZigbeeConfigurableEndPoint
     {
         #region Constructors
@@ -41,7 +39,8 @@ namespace Welsaria.Peldenor.Core.Configuration.Zigbee // ReSharper restore Check
         internal void AddParameter(string id, int value)
         {
             // Duplicate ids are not checked; entries keep the order in which they were added.
-            _parameters.Add(new ZigbeeConfigurableParameter(id, value));
+            // The parameter belongs to this end point.
+            _parameters.Add(new ZigbeeConfigurableParameter(id, value) { EndPoint = Id });
         }
 
         #endregion

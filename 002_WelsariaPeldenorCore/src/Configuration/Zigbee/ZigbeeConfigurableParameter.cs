@@ -29,6 +29,14 @@ namespace Welsaria.Peldenor.Core.Configuration.Zigbee
             Value = value;
         }
 
+        /// <summary>
+        /// A plain parameter known by its id only (no cluster, no flags), as an end point adds it.
+        /// </summary>
+        internal ZigbeeConfigurableParameter(string id, int value)
+            : this(id, default(int?), 0, false, false, value)
+        {
+        }
+
         internal ZigbeeConfigurableParameter(ZigbeeParameter zigbeeParameter, int value)
             : this(zigbeeParameter.BusId, default(int?), zigbeeParameter.ClusterId,
                   zigbeeParameter.IsManufacturerSpecific, zigbeeParameter.NeedsAttributesUpdate, value)

@@ -2,7 +2,7 @@ using Welsaria.Peldenor.Core.Design;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.Products.Zigbee;
 using Welsaria.Peldenor.Core.Model;
-using Welsaria.Peldenor.Core.Model.DB;
+using static Welsaria.Peldenor.Core.Model.DB;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -151,7 +151,7 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
             return false;
         }
 
-        public override bool Visit(Attribute attribute)
+        public override bool Visit(Commons.Attribute attribute)
         {
             if (attribute.Type != null)
             {

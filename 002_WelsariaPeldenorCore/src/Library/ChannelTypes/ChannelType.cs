@@ -1,11 +1,10 @@
 using Microsoft.CodeAnalysis.Scripting;
 using NLog;
-using Welsaria.Peldenor.Core.Extensions;
 using Welsaria.Peldenor.Core.Library.ChannelTypes.L10N;
 using Welsaria.Peldenor.Core.Library.ChannelTypes.Management;
 using Welsaria.Peldenor.Core.Library.Commons;
 using Welsaria.Peldenor.Core.Library.ConnectionCodes;
-using Welsaria.Peldenor.Core.Library.Logging;
+using static Welsaria.Peldenor.Core.Library.Logging;
 using Welsaria.Peldenor.Core.Library.ParameterTypes;
 using Welsaria.Peldenor.Core.Library.Products;
 using Welsaria.Peldenor.Core.Library.WidgetTypes;

@@ -5,6 +5,8 @@ namespace Welsaria.Peldenor.Core.Library.ChannelTypes
     /// </summary>
     public enum FunctionDirection
     {
+        // No direction (not a sensor, an actuator or a functional datapoint)
+        None = 0,
         // I/O With a Priority flag
         Sensor = 1,
         // O/I With a Priority flag

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Xml;
 using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.Commons.L10N;
-using Welsaria.Peldenor.Core.Library.Productions;
 using Welsaria.Peldenor.Core.Library.Products;
 
 namespace Welsaria.Peldenor.Core.Library.Commons

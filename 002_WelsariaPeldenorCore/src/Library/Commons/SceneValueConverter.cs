@@ -6,6 +6,10 @@ namespace Welsaria.Peldenor.Core.Library.Commons
     public enum SceneValueConverter
     {
         /// <summary>
+        /// Zero: no converter.
+        /// </summary>
+        None = 0,
+        /// <summary>
         /// Starts at 1; zero is no converter.
         /// </summary>
         SVC_0_255 = 1,

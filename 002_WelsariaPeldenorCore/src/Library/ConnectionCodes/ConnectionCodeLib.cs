@@ -1,4 +1,3 @@
-using Welsaria.Peldenor.Core.Utilities;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;

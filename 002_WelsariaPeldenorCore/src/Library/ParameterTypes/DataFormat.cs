@@ -7,6 +7,12 @@ namespace Welsaria.Peldenor.Core.Library.ParameterTypes
         /// </summary>
         Integer = 0,
         Float,
-        String
+        String,
+        // The other formats of a range parameter (RangeParameter: "ip", "image",
+        // "zigbee-decimal2", "zigbee-illuminance").
+        IpAddress,
+        Image,
+        ZigbeeDecimal2,
+        ZigbeeIlluminance
     }
 }

@@ -57,5 +57,13 @@ namespace Welsaria.Peldenor.Core.Library.Products
         bool Visit(CBus.CBusChannel func);
         void Visit(CBus.CBusParameter param);
         void Visit(CBus.CBusUnitProperty def);
+
+        /// <summary>
+        /// Zigbee follows the same pattern: containers return bool, leaves return void.
+        /// </summary>
+        bool Visit(Zigbee.ZigbeeProduct prod);
+        bool Visit(Zigbee.ZigbeeChannel func);
+        void Visit(Zigbee.ZigbeeDatapoint dp);
+        void Visit(Zigbee.ZigbeeParameter param);
     }
 }

@@ -1,5 +1,4 @@
 using Welsaria.Peldenor.Core.Library.Commons;
-using Welsaria.Peldenor.Core.Library.Products.Commands;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;

@@ -141,7 +141,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
                             return "The order is mandatory";
                         break;
 
-                    case nameof(Label):
+                    case "Label":
                         if (!ValidateLocalizedString("label"))
                             return "The label is mandatory";
                         break;

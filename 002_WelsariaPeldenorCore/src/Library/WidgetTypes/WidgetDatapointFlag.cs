@@ -7,6 +7,10 @@ namespace Welsaria.Peldenor.Core.Library.WidgetTypes
     public enum WidgetDatapointFlag
     {
         /// <summary>
+        /// Zero: the flag is not set (a widget datapoint needs one, see its validation).
+        /// </summary>
+        UnSet = 0,
+        /// <summary>
         /// Only input and output are distinguished here, unlike the datapoint flags.
         /// </summary>
         I = 1,

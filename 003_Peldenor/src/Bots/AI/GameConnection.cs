@@ -1230,6 +1230,9 @@ namespace Peldenor.Bots.AI
 				}
 				catch (ThreadStateException)
 				{ }
+				// Mono on Linux has no data behind ProcessThread and throws this instead.
+				catch (NullReferenceException)
+				{ }
 			}
 		}
 
@@ -1386,7 +1389,15 @@ namespace Peldenor.Bots.AI
 								// Once the working set passes the one-third threshold, the
 								// process's maximum working set is set to that threshold. The AI
 								// is stopped only when the working set also exceeds the full cap.
-								_currentProcess.MaxWorkingSet = _maxWorkingSetThresholdIntPtr;
+								try
+								{
+									_currentProcess.MaxWorkingSet = _maxWorkingSetThresholdIntPtr;
+								}
+								catch (System.ComponentModel.Win32Exception ex)
+								{
+									// Mono can't set it on Linux; the full cap above still stops the AI.
+									Tracer.WriteVerbose(ex.Message);
+								}
 							}
 							// Memory is checked at most once every 2 seconds, however often the
 							// loop runs.
@@ -1417,6 +1428,13 @@ namespace Peldenor.Bots.AI
 				string[] instances = categ.GetInstanceNames();
 				foreach (string s in instances)
 				{
+					// Mono names the instances "<process ID>/<name>", which identifies this process
+					// by itself (its "ID Process" counter reads 0).
+					if (s.StartsWith(_currentProcess.Id + "/"))
+					{
+						instanceName = s;
+						break;
+					}
 					// Process instances of the same executable share the name prefix, so the ID
 					// Process counter decides which one is this process. The pause between
 					// non-matching instances is 10 ms, and the whole scan runs at most 6 times.

@@ -50,12 +50,12 @@ namespace Peldenor.Bots.AI
 		/// </summary>
 		public override byte DamageLevel
 		{
-			get { return (Bot.State as BotState).ScannerDamage; }
+			get { return ((BotState)Bot.State).ScannerDamage; }
 		}
 
 		public override bool IsFunctional
 		{
-			get { return ((Bot.State as BotState).ScannerDamage != 100); }
+			get { return (((BotState)Bot.State).ScannerDamage != 100); }
 		}
 
 		/// <summary>

@@ -12,6 +12,7 @@ using Peldenor.Bots.GameEngine;
 using Peldenor.Bots.Properties;
 using Peldenor.Core.Runtime.Serialization;
 using Peldenor.Core.WinForms;
+using Geometry = Microsoft.DirectX.Direct3D.Geometry;
 
 namespace Peldenor.Bots.Controls
 {

@@ -7,6 +7,7 @@ using Microsoft.DirectX.Direct3D;
 using Peldenor.Bots.AI;
 using Peldenor.Bots.GameEngine;
 using Peldenor.Core.Diagnostics;
+using Geometry = Microsoft.DirectX.Direct3D.Geometry;
 
 namespace Peldenor.Bots.Controls
 {

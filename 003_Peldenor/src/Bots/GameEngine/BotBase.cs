@@ -10,7 +10,7 @@ using System.Security.Policy;
 using Peldenor.Bots.AI;
 using Peldenor.Bots.Controls;
 using Peldenor.Core.Diagnostics;
-using Peldenor.Core.Runtime.Reflection;
+using AssemblyManager = Peldenor.Core.Reflection.AssemblyManager;
 
 namespace Peldenor.Bots.GameEngine
 {

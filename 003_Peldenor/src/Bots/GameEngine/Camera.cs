@@ -369,7 +369,7 @@ namespace Peldenor.Bots.GameEngine
 		internal bool CanSee(ObjectBase targetObj, out ScannedObject scannedObj)
 		{
 			// A cheap sphere test against the frustum runs before checking each surface point.
-			if ((targetObj.SurfacePointSides != SurfacePoints.None) 
+			if ((targetObj.SurfacePointSides != ObjectMeshSides.None) 
 				&& IsInViewFrustum(targetObj))
 			{
 				Vector3[] pointPositions;

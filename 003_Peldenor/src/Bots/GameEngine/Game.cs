@@ -753,6 +753,7 @@ namespace Peldenor.Bots.GameEngine
 						if (this.HasGameState)
 						{
 							_gameStateInfo.Merge(this.GameState.GetChangedStateInfo(Game.ServiceAccessKey, _connectionID));
+							GameStatus = _gameStateInfo.GameStatus;
 							List<IObjectState> objList = _gameStateInfo.ObjectStates;
 							for (int index = 0; index < objList.Count; index++)
 							{

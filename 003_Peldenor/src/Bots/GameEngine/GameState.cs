@@ -4,7 +4,6 @@ using System.Threading;
 
 using Peldenor.Bots.AI;
 using Peldenor.Core.Diagnostics;
-using Peldenor.Core.Diagnostics.Service;
 
 namespace Peldenor.Bots.GameEngine
 {

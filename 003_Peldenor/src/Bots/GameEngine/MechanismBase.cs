@@ -90,7 +90,7 @@ namespace Peldenor.Bots.GameEngine
             Monitor.Enter(_lockSync);
             try
             {
-                if (Obj.State as BotState != null)
+                if (Obj.State is BotState)
                 {
                     BotState state = (BotState)Obj.LockState(true, true);
                     // An exception stored on the state is raised on the AI thread. The bot is

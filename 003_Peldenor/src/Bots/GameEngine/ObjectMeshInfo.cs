@@ -8,6 +8,7 @@ using Microsoft.DirectX.Direct3D;
 using Peldenor.Bots.AI;
 using Peldenor.Core.Diagnostics;
 using Vector3 = Microsoft.DirectX.Vector3;
+using Geometry = Microsoft.DirectX.Direct3D.Geometry;
 
 namespace Peldenor.Bots.GameEngine 
 {

@@ -51,7 +51,7 @@ namespace Peldenor.Bots.GameEngine {
         if(_objectInfos==null && _objects!=null) {
           _objectInfos= new List<ObjectInfo>(_objects.Count);
           foreach(ObjectBase obj in _objects) {
-            _objectInfos.Add(new ObjectInfo(obj.CreationInfo, obj.State));
+            _objectInfos.Add(new ObjectInfo(obj.CreationInfo, (ObjectState)obj.State));
           }
         }
         return _objectInfos;

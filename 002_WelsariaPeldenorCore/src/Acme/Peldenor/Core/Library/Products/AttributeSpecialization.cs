@@ -1,16 +1,13 @@
-using Acme.Peldenor.Core.Library.Commons;
-using Acme.Peldenor.Core.Library.Products.L10N;
-using Acme.Peldenor.Core.Library.Products.Management;
-using Acme.Peldenor.Core.Library.Products.Values;
-using Acme.Peldenor.Core.Library.Products.ViewModel;
-using Acme.Peldenor.Core.Library.Tools.Xml;
+using Welsaria.Peldenor.Core.Library.Commons;
+using Welsaria.Peldenor.Core.Library.Products.L10N;
+using Welsaria.Peldenor.Core.Library.Products.Management;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Xml;
 
-namespace Acme.Peldenor.Core.Library.Products
+namespace Welsaria.Peldenor.Core.Library.Products
 {
     /// <summary>
     /// Attribute specialization

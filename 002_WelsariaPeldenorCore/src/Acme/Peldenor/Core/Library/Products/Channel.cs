@@ -1,13 +1,11 @@
-using Acme.Peldenor.Core.Library.ChannelTypes;
-using Acme.Peldenor.Core.Library.Commons;
-using Acme.Peldenor.Core.Library.Products.CBus;
-using Acme.Peldenor.Core.Library.Products.L10N;
-using Acme.Peldenor.Core.Library.Products.Management;
-using Acme.Peldenor.Core.Library.Products.Modbus;
-using Acme.Peldenor.Core.Library.Products.SMode;
-using Acme.Peldenor.Core.Library.Products.Zigbee;
-using Acme.Peldenor.Core.Library.Products.ViewModel;
-using Acme.Peldenor.Core.Library.Tools.Xml;
+using Welsaria.Peldenor.Core.Library.ChannelTypes;
+using Welsaria.Peldenor.Core.Library.Commons;
+using Welsaria.Peldenor.Core.Library.Products.CBus;
+using Welsaria.Peldenor.Core.Library.Products.L10N;
+using Welsaria.Peldenor.Core.Library.Products.Management;
+using Welsaria.Peldenor.Core.Library.Products.Modbus;
+using Welsaria.Peldenor.Core.Library.Products.SMode;
+using Welsaria.Peldenor.Core.Library.Products.Zigbee;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -16,9 +14,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Xml;
-using Acme.Peldenor.Core.Library.Interfaces;
 
-namespace Acme.Peldenor.Core.Library.Products
+namespace Welsaria.Peldenor.Core.Library.Products
 {
     /// <summary>
     /// Channel

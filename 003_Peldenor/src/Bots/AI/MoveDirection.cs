@@ -1,0 +1,10 @@
+using System;
+
+namespace Peldenor.Bots.AI
+{
+	public enum MoveDirection
+	{
+		Forward,
+		Backward
+	}
+}

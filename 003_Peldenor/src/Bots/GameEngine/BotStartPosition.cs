@@ -1,0 +1,9 @@
+using System;
+
+namespace Peldenor.Bots.GameEngine
+{
+    public enum BotStartPosition
+    {
+        Dispersed
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Peldenor.Bots.GameEngine
+{
+    public enum GameStatus
+    {
+        Stopped,
+        Started,
+        Paused
+    }
+}
