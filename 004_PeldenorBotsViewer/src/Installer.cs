@@ -71,6 +71,7 @@ namespace Peldenor.Bots.Viewer
 
     public override void Install(IDictionary stateSaver)
     {
+      SetMissingParameters();
       base.Install(stateSaver);
 
       InstallManagedDirectX();
@@ -78,6 +79,7 @@ namespace Peldenor.Bots.Viewer
 
     public override void Commit(IDictionary savedState)
     {
+      SetMissingParameters();
       base.Commit(savedState);
 
       // This runs in Commit, so the copy happens only after every Install step succeeded and a
@@ -98,6 +100,7 @@ namespace Peldenor.Bots.Viewer
 
     public override void Uninstall(IDictionary savedState)
     {
+      SetMissingParameters();
       // Help files must be uninstalled before the help viewer is uninstalled.
       try {
         UninstallHelp2();
@@ -122,6 +125,29 @@ namespace Peldenor.Bots.Viewer
 
 
     #region Methods
+
+    /// <summary>
+    /// Mono's installutil gives the installer no context and passes it no parameters, so the
+    /// install folder this assembly runs in (its Bin folder's parent) and the user's documents
+    /// folder stand in for them.
+    /// </summary>
+    private void SetMissingParameters()
+    {
+      if (Context == null) {
+        Context = new InstallContext();
+      }
+      string installDir = Path.GetDirectoryName(Path.GetDirectoryName(GetType().Assembly.Location));
+      string[,] defaults = {
+        { "TargetDir", installDir },
+        { "SourceDir", installDir },
+        { "PersonalFolder", Environment.GetFolderPath(Environment.SpecialFolder.Personal) }
+      };
+      for (int i = 0; i < defaults.GetLength(0); i++) {
+        if (String.IsNullOrEmpty(Context.Parameters[defaults[i, 0]])) {
+          Context.Parameters[defaults[i, 0]] = defaults[i, 1];
+        }
+      }
+    }
 
     private void InstallManagedDirectX()
     {

@@ -45,7 +45,7 @@ namespace Welsaria.Peldenor.Core.Design
             }
             foreach (var f in m_device.GetAllFunctions())
             {
-                foreach (var p in f.Function.GetParameters())
+                foreach (var p in f.Function.GetParameters(false))
                 {
                     var pp = new ProcessingParameter(p);
                     m_procParams.Add(p.ProductParameter.Key, pp);
@@ -69,7 +69,9 @@ namespace Welsaria.Peldenor.Core.Design
 
         public ProcessingParameter GetProcessingParameter(string channelId, string paramId)
         {
-            return m_procParams[ProductParameter.BuildKey(paramId, channelId)];
+            // Null for a parameter the device does not have, as its callers test.
+            m_procParams.TryGetValue(ProductParameter.BuildKey(paramId, channelId), out var param);
+            return param;
         }
 
         public bool AddUpdatedParameter(ProcessingParameter param, bool computeActivation = true)
@@ -521,12 +523,12 @@ namespace Welsaria.Peldenor.Core.Design
         private void InitAttributes()
         {
             m_attributes.Clear();
-            foreach (var attr in m_device.GetAttributes())
+            foreach (var attr in m_device.GetAttributes(false))
             {
                 var attrAct = new AttributeActivation(attr);
                 m_attributes.Add(attrAct.Attribute.ProductAttribute.Key, attrAct);
             }
-            var fnAttributes = m_device.GetAllFunctions().SelectMany(f => f.GetAttributes());
+            var fnAttributes = m_device.GetAllFunctions().SelectMany(f => f.GetAttributes(false));
             foreach (var attr in fnAttributes)
             {
                 var attrAct = new AttributeActivation(attr);

@@ -1,6 +1,8 @@
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
 using System.Linq;
 
 namespace Welsaria.Peldenor.Core.Model
@@ -17,6 +19,29 @@ namespace Welsaria.Peldenor.Core.Model
       DB.Db.SetConnection(path, "DB_PASSWORD_PLACEHOLDER");
       // The upgrade runs on every open, so callers always see the latest schema.
       UpdateDatabase();
+    }
+
+    /// <summary>
+    /// Creates a new installation file holding the base schema (DatabaseSchema.sql, version 3)
+    /// and its one installation; OpenCurrentDatabase then brings it to the newest version. An
+    /// existing file at the path is replaced.
+    /// </summary>
+    public static void CreateDatabase(string path)
+    {
+      SQLiteConnection.CreateFile(path);
+      string schema;
+      using (var reader = new StreamReader(typeof(DatabaseFactory).Assembly.GetManifestResourceStream("Welsaria.Peldenor.Core.Model.DatabaseSchema.sql")))
+      {
+        schema = reader.ReadToEnd();
+      }
+      using (var conn = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = path }.ConnectionString))
+      {
+        conn.Open();
+        using (var cmd = new SQLiteCommand(schema, conn))
+        {
+          cmd.ExecuteNonQuery();
+        }
+      }
     }
 
     public static void CloseCurrentDatabase()
@@ -112,20 +137,11 @@ namespace Welsaria.Peldenor.Core.Model
         db.Exec("alter table LINK add column LINK_DESC text null");
         db.Exec("alter table LINK add column LINK_CATEGORIES text null");
         // Copies each scene's description and categories into its link, using the columns added in
-        // steps 4 and 12. Categories are split on single spaces, and a null value leaves the
-        // link's categories untouched.
-        db.Iterate("select LINK_ID, SN_DESC, SN_CATEGORIES from SCENE", (ForwardRecordset rs) =>
-        {
-          var link = new Link();
-          link.LoadFromId(rs.Int("LINK_ID", 0));
-          link.Description = rs.String("SN_DESC");
-          var cats = rs.String("SN_CATEGORIES");
-          if (cats != null)
-          {
-            link.Categories = cats.Split(' ');
-          }
-          link.Save();
-        });
+        // steps 4 and 12. Both keep the stored text (categories separated by single spaces). Plain
+        // SQL, because the Link class reads and writes LINK_METADATA, which step 15 adds.
+        db.Exec("update LINK set LINK_DESC = (select SN_DESC from SCENE where SCENE.LINK_ID = LINK.LINK_ID)," +
+                " LINK_CATEGORIES = (select SN_CATEGORIES from SCENE where SCENE.LINK_ID = LINK.LINK_ID)" +
+                " where LINK_ID in (select LINK_ID from SCENE)");
         return 12;
       }
       if (version < 13)

@@ -25,7 +25,9 @@ namespace Peldenor.Bots.Tests.Viewer
             File.WriteAllText(Path.Combine(assemblies, "Other.dll"), "other");
 
             var installer = new Peldenor.Bots.Viewer.Installer();
-            installer.Context = new InstallContext(null, new[] { "/TargetDir=" + Path.Combine(root, "Target"), "/PersonalFolder=" + Path.Combine(root, "Personal") });
+            installer.Context = new InstallContext();
+            installer.Context.Parameters["TargetDir"] = Path.Combine(root, "Target");
+            installer.Context.Parameters["PersonalFolder"] = Path.Combine(root, "Personal");
             installer.Commit(new Hashtable());
 
             string aiFolder = Path.Combine(root, "Personal", "Bots", "AI");

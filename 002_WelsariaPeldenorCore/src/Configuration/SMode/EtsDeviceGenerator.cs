@@ -151,7 +151,7 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                 var sp = dataProduct.Parameters.FirstOrDefault(p => p.Parameter.Id == param.DefinitionId && !p.IsDummy);
                 if (sp != null)
                 {
-                    var productParam = m_device.Product.ProductParameters[Library.Products.ProductParameter.BuildKey(param.Definition)];
+                    var productParam = m_device.Product.ProductParameters[Library.Products.ProductParameter.BuildKey(param.Definition, null)];
                     // IP configuration parameters are addressed by their definition id instead of
                     // the product Sid.
                     var sid = m_etsProjectManager.IsIpConfigParameter(param.DefinitionId) ? param.DefinitionId : sp.Sid;

@@ -402,12 +402,12 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
 				if (m_downloadParameters) // with parameters
 				{
 					BusDeviceDesigner.SetBusState(m_device, BusDeviceBusState.Configured, false);
-					BusDeviceDesigner.SetCommState(m_device, BusDeviceCommState.Configured, syncWithDatabase: true);
+					BusDeviceDesigner.SetCommState(m_device, BusDeviceCommState.Configured, true);
 				}
 				else // without parameters
 				{
 					BusDeviceDesigner.SetBusState(m_device, BusDeviceBusState.Localized, false);
-					BusDeviceDesigner.SetCommState(m_device, BusDeviceCommState.Unconfigured, syncWithDatabase: true);
+					BusDeviceDesigner.SetCommState(m_device, BusDeviceCommState.Unconfigured, true);
 				}
 				Db.CommitTrans();
 			}
@@ -425,7 +425,7 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
 			try
 			{
 				BusDeviceDesigner.SetBusState(m_device, BusDeviceBusState.Unconfigured, false);
-				BusDeviceDesigner.SetCommState(m_device, BusDeviceCommState.Unconfigured, syncWithDatabase: true);
+				BusDeviceDesigner.SetCommState(m_device, BusDeviceCommState.Unconfigured, true);
 
 				Db.CommitTrans();
 			}

@@ -28,6 +28,8 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
             // run would stack duplicate conditions. The flag prevents that.
             if (!prod.IsActivationProcessed)
             {
+                CollectProductContents(prod);
+
                 // first process "root" activation
                 foreach (Channel channel in prod.Channels)
                 {
@@ -229,6 +231,39 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
 
                 // activation is processed
                 prod.IsActivationProcessed = true;
+            }
+        }
+
+        /// <summary>
+        /// Fills the product's flattened contents, which the activation processing and the
+        /// designers look up by key: the parameters, attributes, sections, widget groups and
+        /// instructions of the product (without channel), and those of each channel's type with
+        /// its datapoints (keyed by the channel).
+        /// </summary>
+        private static void CollectProductContents(Product prod)
+        {
+            foreach (Parameter param in prod.Parameters)
+                prod.ProductParameters[ProductParameter.BuildKey(param, null)] = new ProductParameter { Def = param };
+            foreach (Peldenor.Core.Library.Commons.Attribute attribute in prod.Attributes)
+                prod.ProductAttributes[ProductAttribute.BuildKey(attribute, null)] = new ProductAttribute { Def = attribute };
+            foreach (Section section in prod.AllSections)
+                prod.ProductSections[ProductSection.BuildKey(section, null)] = new ProductSection { Def = section };
+            foreach (WidgetGroup widgetGroup in prod.WidgetGroups)
+                prod.ProductWidgetGroups[ProductWidgetGroup.BuildKey(widgetGroup, null)] = new ProductWidgetGroup { Def = widgetGroup };
+            foreach (Instruction instruction in prod.Instructions)
+                prod.ProductInstructions[ProductInstruction.BuildKey(instruction, null)] = new ProductInstruction { Def = instruction };
+            foreach (Channel channel in prod.Channels)
+            {
+                foreach (Parameter param in channel.Type.Parameters)
+                    prod.ProductParameters[ProductParameter.BuildKey(param, channel)] = new ProductParameter { Def = param, Channel = channel };
+                foreach (Peldenor.Core.Library.Commons.Attribute attribute in channel.Type.Attributes)
+                    prod.ProductAttributes[ProductAttribute.BuildKey(attribute, channel)] = new ProductAttribute { Def = attribute, Channel = channel };
+                foreach (Section section in channel.Type.AllSections)
+                    prod.ProductSections[ProductSection.BuildKey(section, channel)] = new ProductSection { Def = section, Channel = channel };
+                foreach (WidgetGroup widgetGroup in channel.Type.WidgetGroups)
+                    prod.ProductWidgetGroups[ProductWidgetGroup.BuildKey(widgetGroup, channel)] = new ProductWidgetGroup { Def = widgetGroup, Channel = channel };
+                foreach (Datapoint datapoint in channel.Type.Datapoints)
+                    prod.ProductDatapoints[ProductDatapoint.BuildKey(channel, datapoint)] = new ProductDatapoint { Def = datapoint, Channel = channel };
             }
         }
 

@@ -277,6 +277,9 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
                 state.Products.Add(product);
             }
             state.PowerProducts.AddRange(state.Products.Where(p => p.ProductType == ProductType.Power));
+            // The flattened contents and activations of each product, which devices are built from
+            foreach (var product in state.Products)
+                Activations.ProcessActivations(product);
 
             // Product categories: shared by the whole library
             var categories = new ProductCategoryLib();

@@ -87,6 +87,13 @@ namespace Peldenor.Core.Diagnostics
                     for (int i = 0; i < array.Length; i++)
                     {
                         string text = array[i];
+                        // Mono names the instances "<process ID>/<name>", which identifies this
+                        // process by itself (its "ID Process" counter reads 0).
+                        if (text.StartsWith(process.Id + "/"))
+                        {
+                            instanceName = text;
+                            break;
+                        }
                         // Perf-counter instance names are the process name with "#n" added for
                         // duplicates, so candidates are matched by prefix and confirmed by their
                         // ID counter.
@@ -311,7 +318,14 @@ namespace Peldenor.Core.Diagnostics
             {
                 // Example: limit 100 MB with factor 0.8 caps the working set at 80 MB, leaving
                 // headroom below the limit. The setting may need privileges the process lacks.
-                process.MaxWorkingSet = (IntPtr)(long)(_maxMemoryUsage * _memoryUsageAdjustmentFactor);
+                try
+                {
+                    process.MaxWorkingSet = (IntPtr)(long)(_maxMemoryUsage * _memoryUsageAdjustmentFactor);
+                }
+                catch (Win32Exception)
+                {
+                    // Mono can't set it on Linux.
+                }
             }
         }
 

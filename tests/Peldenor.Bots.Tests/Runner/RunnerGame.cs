@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Peldenor.Bots.AI;
+using Peldenor.Bots.Controls;
+using Peldenor.Bots.GameEngine;
+using Peldenor.Bots.Properties;
+using Peldenor.Core.Runtime.Serialization;
+using Peldenor.SampleAI;
+using Xunit;
+
+namespace Peldenor.Bots.Tests.Runner
+{
+    /// <summary>
+    /// A game hosted as the viewer hosts one, with sample AIs from the user's AI folder on two
+    /// teams, each run by its own BotRunner process. A process can host one game only (its host
+    /// channel and GameState service), so the game lives in an AppDomain of its own.
+    /// </summary>
+    public sealed class RunnerGame : IDisposable
+    {
+        private readonly AppDomain _domain;
+
+        internal RunnerHost Host { get; }
+
+        public RunnerGame()
+        {
+            _domain = AppDomain.CreateDomain("Runner tests", null, AppDomain.CurrentDomain.SetupInformation);
+            Host = (RunnerHost)_domain.CreateInstanceAndUnwrap(typeof(RunnerHost).Assembly.FullName, typeof(RunnerHost).FullName);
+        }
+
+        public void Dispose()
+        {
+            Host.Stop();
+            try
+            {
+                AppDomain.Unload(_domain);
+            }
+            catch (CannotUnloadAppDomainException)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The hosting viewer's side of the game, inside the test AppDomain.
+    /// </summary>
+    public sealed class RunnerHost : MarshalByRefObject
+    {
+        private readonly int _port;
+        private readonly Game _host;
+        private readonly ViewScreen _hostScreen;
+        private readonly System.Threading.Timer _refreshTimer;
+
+        public RunnerHost()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            // The viewer starts the runner from its own folder; here the runner is built beside
+            // the tests.
+            string testDir = AppDomain.CurrentDomain.BaseDirectory;
+            typeof(Game).GetField("BaseDir", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, testDir);
+            Settings.Default.AllowConnect = true;
+            Settings.Default.AllowAIDebugging = false;
+
+            // The sample AIs installed in the user's AI folder with the engine beside them.
+            foreach (string name in new[] { "Peldenor.SampleAI.dll", "Peldenor.Bots.dll", "Microsoft.DirectX.dll", "Welsaria.Peldenor.Core.dll" })
+            {
+                File.Copy(Path.Combine(testDir, name), Path.Combine(Game.UserAIDir, name), true);
+            }
+            Assembly sampleAI = Assembly.LoadFrom(Path.Combine(Game.UserAIDir, "Peldenor.SampleAI.dll"));
+
+            var hostConnection = new GameConnection("localhost", _port);
+            _host = hostConnection.Game;
+            _host.GameHost.StartHosting();
+            _host.Connect("Host");
+
+            new XmlFileSerializer().Serialize(new CustomWorldLayout(true), Path.Combine(Game.UserWorldsDir, "RunnerTests.world"));
+            // Face to face, 12 units apart: the roamer heads north into the spinner.
+            var bots = new List<BotBase>
+            {
+                new StandardBot("Roamer", "Red", sampleAI.GetType("Peldenor.SampleAI.Roamer"), new Vector(0, 0, -6), 0),
+                new StandardBot("Spinner", "Blue", sampleAI.GetType("Peldenor.SampleAI.Spinner"), new Vector(0, 0, 6), 180),
+            };
+            _host.Setup = new GameSetup("Runner tests", string.Empty, "RunnerTests", BotStartPosition.Dispersed, bots);
+            _host.GameHost.CreateGame();
+            _hostScreen = new ViewScreen();
+            _hostScreen.Game = _host;
+            _hostScreen.InitDevice();
+            hostConnection.Run(bots);
+            _host.GameHost.StartGame();
+            _refreshTimer = new System.Threading.Timer(delegate { _host.RefreshLocalState(); }, null, 0, 200);
+        }
+
+        public int Port
+        {
+            get { return _port; }
+        }
+
+        public BotState StateOf(string name)
+        {
+            BotCreationInfo creationInfo = _host.GameState.GetBotCreationInfo(Game.ServiceAccessKey, name);
+            return (BotState)_host.GameState.GetObjectState(Game.ServiceAccessKey, creationInfo.ObjectID);
+        }
+
+        /// <summary>
+        /// Names of the bots whose runner is connected.
+        /// </summary>
+        public string[] ConnectedBots()
+        {
+            return _host.GameState.GetConnections(Game.ServiceAccessKey).Values
+                .Where(c => c.ClientRole == GameStateClientRole.Bot).Select(c => c.Name).OrderBy(n => n).ToArray();
+        }
+
+        public string[] ActivityMessages()
+        {
+            _host.AcquireWorldLock(false);
+            try
+            {
+                return _host.GameStateInfo.BroadcastItems.OfType<ActivityItem>().Select(i => i.Message).ToArray();
+            }
+            finally
+            {
+                _host.ReleaseWorldLock(false);
+            }
+        }
+
+        /// <summary>
+        /// Connects an observer as ConnectingForm does and gives the bots it sees with their
+        /// positions.
+        /// </summary>
+        public Dictionary<string, Vector> Observe()
+        {
+            Game observer = new GameConnection("localhost", _port).Game;
+            try
+            {
+                observer.Connect("Watcher");
+                return observer.World.Objects.Values.OfType<BotBase>().ToDictionary(b => b.Name, b => b.State.Position);
+            }
+            finally
+            {
+                observer.Disconnect(false);
+            }
+        }
+
+        /// <summary>
+        /// Asks to debug an AI in a bot and gives the message of the error dialog that follows
+        /// (closing it), or null if none comes within 20 seconds.
+        /// </summary>
+        public string RunAIAndReadError(string botName)
+        {
+            GameConnection.RunAI("localhost", _port, botName, typeof(Dummy));
+            DateTime giveUp = DateTime.Now.AddSeconds(20);
+            while (DateTime.Now < giveUp)
+            {
+                Form error = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Bots - Error");
+                if (error != null)
+                {
+                    string message = (string)error.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(error);
+                    error.Invoke(new MethodInvoker(error.Close));
+                    return message;
+                }
+                Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        public void Stop()
+        {
+            _refreshTimer.Dispose();
+            _host.GameHost.StopGame();
+            // Ends any runner of this game that StopGame left.
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName(Game.BotAIProcessName))
+            {
+                string commandLine = File.ReadAllText("/proc/" + process.Id + "/cmdline");
+                if (commandLine.Contains("/port=" + _port))
+                {
+                    process.Kill();
+                }
+            }
+            _hostScreen.Dispose();
+            _host.Dispose();
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+    }
+
+    [CollectionDefinition("Runner game")]
+    public class RunnerGameCollection : ICollectionFixture<RunnerGame>
+    {
+    }
+}

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Peldenor.Bots.AI;
+using Peldenor.Bots.Controls;
+using Peldenor.Bots.GameEngine;
+using Peldenor.Bots.Properties;
+using Xunit;
+
+namespace Peldenor.Bots.Tests.Viewer
+{
+    /// <summary>
+    /// The viewer's main window hosting a game. It runs in its own application domain: hosting
+    /// registers process-wide remoting objects (the host channel and the GameState singleton)
+    /// that the engine tests' hosted game holds in the test domain.
+    /// </summary>
+    public class MainFormTests
+    {
+        [Fact]
+        public void GameOfTwoTeamsIsStartedPausedAndStoppedWithStatusAndActivityOnTheForm()
+        {
+            AppDomain domain = AppDomain.CreateDomain("MainFormTests", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var scenario = (MainFormScenario)domain.CreateInstanceAndUnwrap(typeof(MainFormScenario).Assembly.FullName, typeof(MainFormScenario).FullName);
+                string[] seen = scenario.Run();
+
+                Assert.Equal(new[]
+                {
+                    "4 damage bars; Start: True",
+                    "Game Started; Start: False, Pause: True",
+                    "Red 1 hit Blue 1.",
+                    "Game Paused; Start: True, Pause: False",
+                    "Game Stopped; Start: False, Stop: False",
+                }, seen);
+            }
+            finally
+            {
+                try
+                {
+                    AppDomain.Unload(domain);
+                }
+                catch (CannotUnloadAppDomainException)
+                {
+                }
+            }
+        }
+    }
+
+    public class MainFormScenario : MarshalByRefObject
+    {
+        private MainForm _form;
+
+        public string[] Run()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Settings.Default.HostPort = port.ToString();
+
+            var seen = new List<string>();
+            Game game = new GameConnection().Game;
+            _form = new MainForm(game);
+            try
+            {
+                _form.Show();
+                WaitFor(() => game.GameHost.Hosting && game.HasGameState);
+
+                var bots = new List<BotBase>
+                {
+                    new StandardBot("Red 1", "Red", null, new Vector(-20, 0, -20), 0),
+                    new StandardBot("Red 2", "Red", null, new Vector(-20, 0, -10), 0),
+                    new StandardBot("Blue 1", "Blue", null, new Vector(20, 0, 20), 180),
+                    new StandardBot("Blue 2", "Blue", null, new Vector(20, 0, 10), 180),
+                };
+                _form.CreateGame(new GameSetup("Two teams", string.Empty, null, BotStartPosition.Dispersed, bots));
+                WaitFor(() => Find<FlowLayoutPanel>("flowLayoutPanelDamage").Controls.OfType<DamageBar>().Count() == 4);
+                seen.Add(string.Format("{0} damage bars; Start: {1}", Find<FlowLayoutPanel>("flowLayoutPanelDamage").Controls.OfType<DamageBar>().Count(), MenuItem("startToolStripMenuItem").Enabled));
+
+                _form.StartGame();
+                WaitFor(() => Status().EndsWith("Started"));
+                seen.Add(string.Format("{0}; Start: {1}, Pause: {2}", Status(), MenuItem("startToolStripMenuItem").Enabled, MenuItem("pauseToolStripMenuItem").Enabled));
+
+                game.AddBroadcastItem(new ActivityItem("Red 1 hit Blue 1."));
+                WaitFor(() => Find<AutoScrollTextBox>("activityTextBox").Text.Contains("Red 1 hit Blue 1."));
+                seen.Add(Find<AutoScrollTextBox>("activityTextBox").Lines.LastOrDefault(line => line.Contains(" hit ")));
+
+                _form.PauseGame();
+                WaitFor(() => Status().EndsWith("Paused"));
+                seen.Add(string.Format("{0}; Start: {1}, Pause: {2}", Status(), MenuItem("startToolStripMenuItem").Enabled, MenuItem("pauseToolStripMenuItem").Enabled));
+
+                _form.StopGame();
+                WaitFor(() => Status().EndsWith("Stopped"));
+                seen.Add(string.Format("{0}; Start: {1}, Stop: {2}", Status(), MenuItem("startToolStripMenuItem").Enabled, MenuItem("stopToolStripMenuItem").Enabled));
+            }
+            finally
+            {
+                _form.Close();
+                _form.Dispose();
+            }
+            return seen.ToArray();
+        }
+
+        private string Status()
+        {
+            string text = ((StatusStrip)Find<Control>("statusStrip")).Items[0].Text;
+            return text.Substring(text.LastIndexOf(" - ") + 3);
+        }
+
+        private ToolStripItem MenuItem(string name)
+        {
+            return ((MenuStrip)Find<Control>("menuStrip")).Items.Find(name, true)[0];
+        }
+
+        private T Find<T>(string name) where T : Control
+        {
+            return (T)_form.Controls.Find(name, true)[0];
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            DateTime giveUp = DateTime.Now.AddSeconds(20);
+            while (!condition() && DateTime.Now < giveUp)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            return condition();
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System.Linq;
+using Welsaria.Peldenor.Core.Design;
+using Welsaria.Peldenor.Core.Model;
+using Welsaria.Peldenor.Core.Tests.Catalog;
+using Xunit;
+
+namespace Welsaria.Peldenor.Core.Tests.Installation
+{
+    /// <summary>
+    /// The design job: the designed installation of TestInstallation, saved and read back from the
+    /// installation file.
+    /// </summary>
+    [Collection(LibraryManagerCollection.Name)]
+    public class DesignTests
+    {
+        [Fact]
+        public void ADesignWithDevicesALinkAndASceneIsSavedAndReadBack()
+        {
+            using (var fixture = new TestInstallation().Design())
+            {
+                var inst = InstallationDesigner.GetInstallation();
+
+                Domain building = Assert.Single(inst.GetBuildings());
+                Assert.Equal("House", building.Name);
+                Domain floor = Assert.Single(building.GetChildren());
+                Assert.Equal(new[] { "Living room", "Kitchen", "Panel" }, floor.GetChildren().Select(d => d.Name));
+                Line line = Assert.Single(inst.GetLines());
+                Assert.Equal("1.1", line.GetName());
+
+                // The catalog devices with their channels, on the line
+                var devices = inst.GetDevices(DeviceType.Bus).Cast<BusDevice>().OrderBy(d => d.Name).ToList();
+                Assert.Equal(new[] { "Actuator", "Push button" }, devices.Select(d => d.Name));
+                Assert.Equal(new[] { "out1", "out2" }, devices[0].GetFunctions().Cast<BusFunction>().Select(f => f.Channel.Id));
+                Assert.Equal(2, line.GetDevices(default).Count);
+
+                // The lamp, connected by the panel builder to the actuator's first channel, whose
+                // parameter the channel type's script set from the lamp's load
+                PowerDevice lamp = Assert.Single(inst.GetDevices(DeviceType.Power).Cast<PowerDevice>());
+                BusFunction out1 = devices[0].GetFunction("out1");
+                Assert.Equal(out1, Assert.Single(lamp.GetConnectedFunctions()));
+                Assert.Equal("60", out1.GetParameter("delay", false).Value);
+
+                // The link from the push button to the lamp
+                Link link = Assert.Single(inst.GetLinks(true));
+                Assert.Equal("Ceiling light", link.Name);
+                Assert.Equal(new[] { devices[1].GetFunction("left").Id, lamp.Id }, link.GetMembers().Select(m => m.FunctionId));
+
+                // The scene and its value
+                Scene scene = Assert.Single(inst.GetScenes());
+                Assert.Equal("Evening", scene.Name);
+                Assert.Equal("1", scene.GetValue(devices[0].GetFunction("out2"), 1).Value);
+            }
+        }
+    }
+}
