@@ -1461,7 +1461,7 @@ namespace Welsaria.Peldenor.Core.Design
 					var newDom = GetCreatedDomain(rsrc.Int("DOM_ID", 0), createdDomains);
 					if (newDom != null)
 					{
-						LinkDesigner.SetMap(destination, newDom, rsrc.Int("MAP_TOP", 0), rsrc.Int("MAP_LEFT", 0), rsrc.Bool("MAP_VISIBLE", false), null);
+						LinkDesigner.SetMap(destination, newDom, rsrc.Double("MAP_LEFT", 0), rsrc.Double("MAP_TOP", 0), rsrc.Bool("MAP_VISIBLE", false), null);
 						LinkDesigner.SetColor(destination, newDom, rsrc.Int("MAP_COLOR", 0));
 					}
 					rsrc.MoveNext();

@@ -21,7 +21,7 @@ create table SMODE_DEVICE (DEV_ID integer not null primary key, LINE_ID int not 
 create table TP1POWERSUPPLY_DEVICE (DEV_ID integer not null primary key, LINE_ID int not null, SDEV_SEGMENT int not null default 0);
 create table MODBUS_DEVICE (DEV_ID integer not null primary key, MBDEV_ADDRESS int null);
 create table CBUSPOWERSUPPLY_DEVICE (DEV_ID integer not null primary key, CNET_ID int not null);
-create table SCHEMATIC_DEVICE (DEV_ID integer primary key, INST_ID int null, DOM_ID int not null);
+create table SCHEMATIC_DEVICE (DEV_ID integer primary key, DOM_ID int not null);
 
 create table BUS_FUNCTION (FN_ID integer primary key, DEV_ID int not null, FN_DEVID text not null, FND_REV int not null default 0, FN_NAME text null, FN_STATE int not null default 0, FN_DIRECTION int not null default 0, FN_INVARIANCE int not null default 0, FN_PRESET text null, FN_CONNECTOR text null, FN_ORDER int not null default 0, FN_VISIBLE int not null default 0, FN_ACTIVE int not null default 0);
 create table BUS_FUNCTION_PARAM (PRM_ID integer primary key, FN_ID int not null, PRMD_ID text not null, PRM_VALUE text null, PRM_ACTIVE int not null default 0);

@@ -11,8 +11,8 @@ using Peldenor.Bots.AI;
 using Peldenor.Bots.Controls;
 using Peldenor.Bots.GameEngine;
 using Peldenor.Bots.Properties;
+using Peldenor.Core.Diagnostics;
 using Peldenor.Core.Runtime.Serialization;
-using Peldenor.SampleAI;
 using Xunit;
 
 namespace Peldenor.Bots.Tests.Runner
@@ -56,9 +56,13 @@ namespace Peldenor.Bots.Tests.Runner
         private readonly Game _host;
         private readonly ViewScreen _hostScreen;
         private readonly System.Threading.Timer _refreshTimer;
+        private readonly Assembly _sampleAI;
 
         public RunnerHost()
         {
+            // The game's log is already open in the test domain; this domain logs on its own.
+            Tracer.Open(Path.Combine(Path.GetTempPath(), "Peldenor.Bots.Tests.Runner.log"));
+
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             _port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -76,7 +80,6 @@ namespace Peldenor.Bots.Tests.Runner
             {
                 File.Copy(Path.Combine(testDir, name), Path.Combine(Game.UserAIDir, name), true);
             }
-            Assembly sampleAI = Assembly.LoadFrom(Path.Combine(Game.UserAIDir, "Peldenor.SampleAI.dll"));
 
             var hostConnection = new GameConnection("localhost", _port);
             _host = hostConnection.Game;
@@ -84,11 +87,14 @@ namespace Peldenor.Bots.Tests.Runner
             _host.Connect("Host");
 
             new XmlFileSerializer().Serialize(new CustomWorldLayout(true), Path.Combine(Game.UserWorldsDir, "RunnerTests.world"));
-            // Face to face, 12 units apart: the roamer heads north into the spinner.
+            // Face to face, 12 units apart: the roamer heads north into the spinner. The decoy,
+            // which does nothing, stands apart for AI debugging.
+            _sampleAI = Assembly.LoadFrom(Path.Combine(Game.UserAIDir, "Peldenor.SampleAI.dll"));
             var bots = new List<BotBase>
             {
-                new StandardBot("Roamer", "Red", sampleAI.GetType("Peldenor.SampleAI.Roamer"), new Vector(0, 0, -6), 0),
-                new StandardBot("Spinner", "Blue", sampleAI.GetType("Peldenor.SampleAI.Spinner"), new Vector(0, 0, 6), 180),
+                new StandardBot("Roamer", "Red", _sampleAI.GetType("Peldenor.SampleAI.Roamer"), new Vector(0, 0, -6), 0),
+                new StandardBot("Spinner", "Blue", _sampleAI.GetType("Peldenor.SampleAI.Spinner"), new Vector(0, 0, 6), 180),
+                new StandardBot("Decoy", "Red", _sampleAI.GetType("Peldenor.SampleAI.Dummy"), new Vector(35, 0, 35), 90),
             };
             _host.Setup = new GameSetup("Runner tests", string.Empty, "RunnerTests", BotStartPosition.Dispersed, bots);
             _host.GameHost.CreateGame();
@@ -98,11 +104,6 @@ namespace Peldenor.Bots.Tests.Runner
             hostConnection.Run(bots);
             _host.GameHost.StartGame();
             _refreshTimer = new System.Threading.Timer(delegate { _host.RefreshLocalState(); }, null, 0, 200);
-        }
-
-        public int Port
-        {
-            get { return _port; }
         }
 
         public BotState StateOf(string name)
@@ -152,12 +153,19 @@ namespace Peldenor.Bots.Tests.Runner
         }
 
         /// <summary>
-        /// Asks to debug an AI in a bot and gives the message of the error dialog that follows
-        /// (closing it), or null if none comes within 20 seconds.
+        /// Puts a sample AI into a bot of the game, as a bot writer debugging it does.
         /// </summary>
-        public string RunAIAndReadError(string botName)
+        public void RunAI(string botName, string aiName)
         {
-            GameConnection.RunAI("localhost", _port, botName, typeof(Dummy));
+            GameConnection.RunAI("localhost", _port, botName, _sampleAI.GetType("Peldenor.SampleAI." + aiName));
+        }
+
+        /// <summary>
+        /// Gives the message of the error dialog on the screen (closing it), or null if none comes
+        /// within 20 seconds.
+        /// </summary>
+        public string ReadError()
+        {
             DateTime giveUp = DateTime.Now.AddSeconds(20);
             while (DateTime.Now < giveUp)
             {
@@ -173,17 +181,30 @@ namespace Peldenor.Bots.Tests.Runner
             return null;
         }
 
+        public void AllowAIDebugging()
+        {
+            Settings.Default.AllowAIDebugging = true;
+            _host.GameHost.UpdateOptions();
+        }
+
         public void Stop()
         {
             _refreshTimer.Dispose();
             _host.GameHost.StopGame();
-            // Ends any runner of this game that StopGame left.
-            foreach (var process in System.Diagnostics.Process.GetProcessesByName(Game.BotAIProcessName))
+            // Ends any runner of this game that StopGame left. Mono names other processes
+            // "mono-sgen", so they are found by their command line.
+            foreach (string dir in Directory.GetDirectories("/proc"))
             {
-                string commandLine = File.ReadAllText("/proc/" + process.Id + "/cmdline");
-                if (commandLine.Contains("/port=" + _port))
+                try
                 {
-                    process.Kill();
+                    string commandLine = File.ReadAllText(Path.Combine(dir, "cmdline"));
+                    if (commandLine.Contains(Game.BotAIProcessName + ".exe") && commandLine.Contains("/port=" + _port))
+                    {
+                        System.Diagnostics.Process.GetProcessById(int.Parse(Path.GetFileName(dir))).Kill();
+                    }
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is FormatException || ex is InvalidOperationException)
+                {
                 }
             }
             _hostScreen.Dispose();
@@ -196,7 +217,7 @@ namespace Peldenor.Bots.Tests.Runner
         }
     }
 
-    [CollectionDefinition("Runner game")]
+    [CollectionDefinition("Runner game", DisableParallelization = true)]
     public class RunnerGameCollection : ICollectionFixture<RunnerGame>
     {
     }

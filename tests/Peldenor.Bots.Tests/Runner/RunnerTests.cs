@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using Peldenor.Bots.AI;
 using Peldenor.Bots.GameEngine;
@@ -22,8 +23,8 @@ namespace Peldenor.Bots.Tests.Runner
         [Fact]
         public void SampleAIsInRunnerProcessesMoveTheirBotsAndHitTheEnemy()
         {
-            Assert.True(WaitFor(() => _host.ConnectedBots().Length == 2, 30000), "runners connected");
-            Assert.Equal(new[] { "Roamer", "Spinner" }, _host.ConnectedBots());
+            Assert.True(WaitFor(() => _host.ConnectedBots().Length == 3, 30000), "runners connected");
+            Assert.Equal(new[] { "Decoy", "Roamer", "Spinner" }, _host.ConnectedBots());
 
             Assert.True(WaitFor(() => _host.StateOf("Roamer").Position != new Vector(0, 0, -6), 20000), "roamer moved");
             Assert.True(WaitFor(() => _host.StateOf("Spinner").Heading != 180, 20000), "spinner turned");
@@ -35,15 +36,21 @@ namespace Peldenor.Bots.Tests.Runner
         {
             var bots = _host.Observe();
 
-            Assert.Equal(new[] { "Roamer", "Spinner" }, bots.Keys);
+            Assert.Equal(new[] { "Decoy", "Roamer", "Spinner" }, bots.Keys.OrderBy(n => n));
         }
 
         [Fact]
-        public void RunAIIsRefusedWhileAIDebuggingIsOff()
+        public void RunAITakesOverABotOnlyWhileTheHostAllowsAIDebugging()
         {
-            string error = _host.RunAIAndReadError("Roamer");
+            _host.RunAI("Decoy", "Spinner");
+            Assert.Contains("HostSecurityException: AI debugging is disabled.", _host.ReadError());
 
-            Assert.Contains("HostSecurityException: AI debugging is disabled.", error);
+            _host.AllowAIDebugging();
+            _host.RunAI("Decoy", "Spinner");
+
+            // The decoy's own AI never turns it; the spinner does, once the decoy's runner has
+            // let it go.
+            Assert.True(WaitFor(() => _host.StateOf("Decoy").Heading != 90, 40000), "decoy turned");
         }
 
         private static bool WaitFor(Func<bool> condition, int timeoutMs)

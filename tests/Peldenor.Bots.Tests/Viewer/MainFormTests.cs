@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -9,14 +10,16 @@ using Peldenor.Bots.AI;
 using Peldenor.Bots.Controls;
 using Peldenor.Bots.GameEngine;
 using Peldenor.Bots.Properties;
+using Peldenor.Core.Diagnostics;
 using Xunit;
 
 namespace Peldenor.Bots.Tests.Viewer
 {
     /// <summary>
     /// The viewer's main window hosting a game. It runs in its own application domain: hosting
-    /// registers process-wide remoting objects (the host channel and the GameState singleton)
-    /// that the engine tests' hosted game holds in the test domain.
+    /// registers the domain's remoting objects (the host channel and the GameState singleton) and
+    /// sets the game's static host and port, which the other tests' hosted games hold in the test
+    /// domain.
     /// </summary>
     public class MainFormTests
     {
@@ -57,6 +60,9 @@ namespace Peldenor.Bots.Tests.Viewer
 
         public string[] Run()
         {
+            // The test domain holds the game's log file open, so this domain logs to its own.
+            Tracer.Open(Path.Combine(Path.GetTempPath(), "Peldenor.Bots.Tests.MainForm.log"));
+
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -114,7 +120,7 @@ namespace Peldenor.Bots.Tests.Viewer
 
         private ToolStripItem MenuItem(string name)
         {
-            return ((MenuStrip)Find<Control>("menuStrip")).Items.Find(name, true)[0];
+            return ((ToolStripMenuItem)((MenuStrip)Find<Control>("menuStrip")).Items["gameToolStripMenuItem"]).DropDownItems[name];
         }
 
         private T Find<T>(string name) where T : Control

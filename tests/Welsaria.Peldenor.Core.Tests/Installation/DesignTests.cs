@@ -51,5 +51,19 @@ namespace Welsaria.Peldenor.Core.Tests.Installation
                 Assert.Equal("1", scene.GetValue(devices[0].GetFunction("out2"), 1).Value);
             }
         }
+
+        [Fact]
+        public void ACopiedRoomKeepsThePlaceOfItsLinkOnTheMap()
+        {
+            using (var fixture = new TestInstallation().Design())
+            {
+                fixture.Link.SetMap(10, 20);
+
+                Domain copy = fixture.LivingRoom.CopyTo(fixture.LivingRoom.Parent);
+
+                Link link = Assert.Single(copy.GetLinks());
+                Assert.Equal((10d, 20d), (link.Map.X, link.Map.Y));
+            }
+        }
     }
 }

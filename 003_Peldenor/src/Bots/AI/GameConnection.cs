@@ -1188,11 +1188,13 @@ namespace Peldenor.Bots.AI
 						//
 						BotState state = (BotState)_bot.State;
 
-						// Body damage of 100, extinction, a status of Test (another connection
-						// took the bot) or a stopped mechanical state all end the AI.
+						// Body damage of 100, extinction, a status of Test or Deactivating
+						// (another connection takes the bot, RunBotAI) or a stopped mechanical
+						// state all end the AI.
 						if (state.BodyDamage == 100 ||
 							state.Extinct ||
 							state.BotStatus == BotStatus.Test ||
+							state.BotStatus == BotStatus.Deactivating ||
 							_bot.MechanicalState == ObjectMechanicalState.Stopped)
 						{
 							_running = false;

@@ -94,7 +94,7 @@ namespace Peldenor.Bots.GameEngine
 			}
 			else
 			{
-				HelpUserGuideFile = Path.Combine(new DirectoryInfo(BaseDir).Parent.FullName, @"Doc\Help1\BotsUserGuide.chm");
+				HelpUserGuideFile = Path.Combine(new DirectoryInfo(BaseDir).Parent.FullName, "Doc", "Help1", "BotsUserGuide.chm");
 			}
 
 			UserDataDir = string.Format("{1}{0}{2}{0}{3}", Path.DirectorySeparatorChar, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), CompanyName, AppName);

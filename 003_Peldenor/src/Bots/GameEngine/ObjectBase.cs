@@ -535,9 +535,10 @@ namespace Peldenor.Bots.GameEngine
         /// </summary>
         internal virtual void InitFromCreationInfo(ObjectCreationInfo creationInfo)
         {
-            // An empty ID in the creation info gets a fresh one.
+            // An empty ID in the creation info gets a fresh one, which the creation info keeps
+            // too, since the game state files the object's creation info and state by their IDs.
             if (creationInfo.ObjectID == Guid.Empty)
-                ObjectID = Guid.NewGuid();
+                ObjectID = creationInfo.ObjectID = Guid.NewGuid();
             else
                 ObjectID = creationInfo.ObjectID;
             State.ObjectID = ObjectID;
