@@ -986,16 +986,17 @@ namespace Peldenor.Bots.GameEngine
 		}
 
 		/// <summary>
-		/// Only the synchronous path, or a failure to queue, collects indexes here. Async handler
+		/// Only the synchronous path, or a failure to queue, collects bad handlers here. Async handler
 		/// failures are removed inside the callback.
 		/// </summary>
 		private void RaiseEvent(List<EventHandler<GameStateEventArgs>> handlers, GameStateEventArgs eventArgs, bool async)
 		{
-			List<int> badHandlerIndexes = new List<int>();
+			List<EventHandler<GameStateEventArgs>> badHandlers = new List<EventHandler<GameStateEventArgs>>();
 
-			for (int i = 0; i < handlers.Count; i++)
+			// A failed async handler removes itself from the list on a pool thread, so the loop
+			// walks a copy and no handler is skipped.
+			foreach (EventHandler<GameStateEventArgs> handler in handlers.ToArray())
 			{
-				EventHandler<GameStateEventArgs> handler = handlers[i];
 
 				try
 				{
@@ -1011,14 +1012,14 @@ namespace Peldenor.Bots.GameEngine
 				catch (Exception ex)
 				{
 					Tracer.WriteWarning("Event handler {0}.{1} failed (was called synchronously): {2}", handler.Target.GetType().Name, handler.Method.Name, ex.Message);
-					badHandlerIndexes.Add(i);
+					badHandlers.Add(handler);
 				}
 			}
 
 			// unregister bad event handlers
-			foreach (int badIndex in badHandlerIndexes)
+			foreach (EventHandler<GameStateEventArgs> badHandler in badHandlers)
 			{
-				handlers.RemoveAt(badIndex);
+				handlers.Remove(badHandler);
 			}
 		}
 
