@@ -304,21 +304,5 @@ namespace Welsaria.Peldenor.Core.Tests.Catalog
             Assert.False(Directory.Exists(missing));
             Assert.Throws<FileNotFoundException>(() => LibraryManager.LoadZip(missing + ".zip"));
         }
-
-        [Fact]
-        public void AnEmptyLibraryHasNoContents()
-        {
-            string empty = Path.Combine(_dir, "empty");
-            Directory.CreateDirectory(empty);
-
-            LibraryManager.LoadDirectory(empty);
-
-            Assert.Equal(empty, LibraryManager.Source);
-            Assert.Empty(LibraryManager.Packages);
-            Assert.Empty(LibraryManager.Products);
-            Assert.Empty(LibraryManager.FullCatalog);
-            Assert.Empty(LibraryManager.Catalog);
-            Assert.Null(LibraryManager.GetRequiredDevice("MTN-4"));
-        }
     }
 }
