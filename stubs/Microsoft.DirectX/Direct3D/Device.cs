@@ -8,15 +8,9 @@ using System.Windows.Forms;
 
 namespace Microsoft.DirectX.Direct3D
 {
-    public class Device : IDisposable
+    public class Device
     {
         private readonly Control _renderWindow;
-        private PresentParameters _presentationParameters;
-        private readonly Transforms _transform = new Transforms();
-        private readonly RenderStates _renderState = new RenderStates();
-        private readonly LightsCollection _lights = new LightsCollection();
-        private Viewport _viewport;
-        private bool _disposed;
 
         public Device(int adapter, DeviceType deviceType, Control renderWindow, CreateFlags behaviorFlags,
             params PresentParameters[] presentationParameters)
@@ -31,10 +25,10 @@ namespace Microsoft.DirectX.Direct3D
             }
 
             _renderWindow = renderWindow;
-            _presentationParameters = presentationParameters[0].Copy();
-            if (_presentationParameters.DeviceWindow == null && _presentationParameters.DeviceWindowHandle == IntPtr.Zero)
+            PresentationParameters = presentationParameters[0].Copy();
+            if (PresentationParameters.DeviceWindow == null && PresentationParameters.DeviceWindowHandle == IntPtr.Zero)
             {
-                _presentationParameters.DeviceWindow = renderWindow;
+                PresentationParameters.DeviceWindow = renderWindow;
             }
             ResetViewport();
         }
@@ -46,40 +40,25 @@ namespace Microsoft.DirectX.Direct3D
         public event EventHandler DeviceReset;
 
         /// <summary>The device's own copy of the presentation parameters (changes to it are kept).</summary>
-        public PresentParameters PresentationParameters
-        {
-            get { return _presentationParameters; }
-        }
+        public PresentParameters PresentationParameters { get; private set; }
 
         /// <summary>Initially the whole client area of the device window, with depth 0..1.</summary>
-        public Viewport Viewport
-        {
-            get { return _viewport; }
-            set { _viewport = value; }
-        }
+        public Viewport Viewport { get; set; }
 
-        public Transforms Transform
-        {
-            get { return _transform; }
-        }
+        public Transforms Transform { get; } = new Transforms();
 
-        public RenderStates RenderState
-        {
-            get { return _renderState; }
-        }
+        public RenderStates RenderState { get; } = new RenderStates();
 
-        public LightsCollection Lights
-        {
-            get { return _lights; }
-        }
+        public LightsCollection Lights { get; } = new LightsCollection();
 
         public Material Material { get; set; }
 
         public VertexFormats VertexFormat { get; set; }
 
+        /// <summary>Always false: the game never disposes its device.</summary>
         public bool Disposed
         {
-            get { return _disposed; }
+            get { return false; }
         }
 
         public void SetTexture(int stage, Texture texture)
@@ -118,7 +97,7 @@ namespace Microsoft.DirectX.Direct3D
         {
             if (presentationParameters != null && presentationParameters.Length > 0 && presentationParameters[0] != null)
             {
-                _presentationParameters = presentationParameters[0].Copy();
+                PresentationParameters = presentationParameters[0].Copy();
             }
             ResetViewport();
         }
@@ -130,21 +109,16 @@ namespace Microsoft.DirectX.Direct3D
             return true;
         }
 
-        public void Dispose()
-        {
-            _disposed = true;
-        }
-
         private void ResetViewport()
         {
-            Control window = _presentationParameters.DeviceWindow ?? _renderWindow;
+            Control window = PresentationParameters.DeviceWindow ?? _renderWindow;
             Size size = window.ClientSize;
             Viewport viewport = new Viewport();
             viewport.Width = size.Width;
             viewport.Height = size.Height;
             viewport.MinZ = 0f;
             viewport.MaxZ = 1f;
-            _viewport = viewport;
+            Viewport = viewport;
         }
     }
 
@@ -330,28 +304,8 @@ namespace Microsoft.DirectX.Direct3D
         public string TextureFilename;
     }
 
-    /// <summary>Thrown by a real device that is lost; the stand-in never throws it.</summary>
-    [Serializable]
+    /// <summary>Thrown by a real device that is lost; the stand-in never throws it (the game only catches it).</summary>
     public class DeviceLostException : DirectXException
     {
-        public DeviceLostException()
-        {
-        }
-
-        public DeviceLostException(string message)
-            : base(message)
-        {
-        }
-
-        public DeviceLostException(string message, Exception inner)
-            : base(message, inner)
-        {
-        }
-
-        protected DeviceLostException(System.Runtime.Serialization.SerializationInfo info,
-            System.Runtime.Serialization.StreamingContext context)
-            : base(info, context)
-        {
-        }
     }
 }

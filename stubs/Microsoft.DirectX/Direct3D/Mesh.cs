@@ -9,7 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
+using N = System.Numerics;
 
 namespace Microsoft.DirectX.Direct3D
 {
@@ -580,10 +580,9 @@ namespace Microsoft.DirectX.Direct3D
         /// </summary>
         public void AddTriangle(int a, int b, int c, Vector3 outward)
         {
-            Vector3 pa = _vertices[a].Position, pb = _vertices[b].Position, pc = _vertices[c].Position;
-            Vector3 e1 = pb - pa, e2 = pc - pa;
-            Vector3 cross = new Vector3(e1.Y * e2.Z - e1.Z * e2.Y, e1.Z * e2.X - e1.X * e2.Z, e1.X * e2.Y - e1.Y * e2.X);
-            float dot = cross.X * outward.X + cross.Y * outward.Y + cross.Z * outward.Z;
+            Vector3 pa = _vertices[a].Position;
+            N.Vector3 cross = N.Vector3.Cross((_vertices[b].Position - pa).ToNumerics(), (_vertices[c].Position - pa).ToNumerics());
+            float dot = N.Vector3.Dot(cross, outward.ToNumerics());
 
             _indices.Add(a);
             if (dot >= 0)

@@ -42,17 +42,12 @@ namespace Microsoft.DirectX.Direct3D
 
     public class Font : IDisposable
     {
-        private readonly Device _device;
-        private readonly System.Drawing.Font _font;
-
         public Font(Device device, System.Drawing.Font font)
         {
             if (device == null)
             {
                 throw new ArgumentNullException("device");
             }
-            _device = device;
-            _font = font;
         }
 
         /// <summary>Draws nothing; returns 0 for the text height.</summary>

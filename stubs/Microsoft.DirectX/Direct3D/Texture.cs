@@ -8,25 +8,11 @@ namespace Microsoft.DirectX.Direct3D
 {
     public class Texture : IDisposable
     {
-        private readonly Device _device;
         private Bitmap _bitmap;
 
-        internal Texture(Device device, Bitmap bitmap)
+        internal Texture(Bitmap bitmap)
         {
-            _device = device;
             _bitmap = bitmap;
-        }
-
-        /// <summary>The device the texture was made for.</summary>
-        internal Device Device
-        {
-            get { return _device; }
-        }
-
-        /// <summary>The texture's own copy of the image.</summary>
-        internal Bitmap Bitmap
-        {
-            get { return _bitmap; }
         }
 
         /// <summary>Makes a texture from a copy of <paramref name="image"/> (later changes to the bitmap do not reach it).</summary>
@@ -36,7 +22,7 @@ namespace Microsoft.DirectX.Direct3D
             {
                 throw new ArgumentNullException("image");
             }
-            return new Texture(device, new Bitmap(image));
+            return new Texture(new Bitmap(image));
         }
 
         public void Dispose()
@@ -70,7 +56,7 @@ namespace Microsoft.DirectX.Direct3D
             }
             using (FileStream stream = new FileStream(srcFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                return new Texture(device, ReadBitmap(stream, srcFile));
+                return new Texture(ReadBitmap(stream, srcFile));
             }
         }
 
@@ -82,7 +68,7 @@ namespace Microsoft.DirectX.Direct3D
             {
                 throw new ArgumentNullException("stream");
             }
-            return new Texture(device, ReadBitmap(stream, "stream"));
+            return new Texture(ReadBitmap(stream, "stream"));
         }
 
         private static Bitmap ReadBitmap(Stream stream, string source)

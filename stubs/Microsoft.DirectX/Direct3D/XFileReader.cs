@@ -9,6 +9,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using N = System.Numerics;
 
 namespace Microsoft.DirectX.Direct3D
 {
@@ -47,7 +48,7 @@ namespace Microsoft.DirectX.Direct3D
             {
                 List<XToken> tokens = Tokenize(text, HeaderLength);
                 int position = 0;
-                List<XObject> objects = ParseBody(tokens, ref position, true);
+                List<XObject> objects = ParseBody(tokens, ref position);
 
                 Dictionary<string, XObject> named = new Dictionary<string, XObject>(StringComparer.Ordinal);
                 CollectNames(objects, named);
@@ -201,12 +202,14 @@ namespace Microsoft.DirectX.Direct3D
         }
 
         /// <summary>
-        /// Reads data values, child objects and references up to the closing brace (or, at the
-        /// top level, the end); returns the objects, and fills <paramref name="owner"/>'s data.
+        /// Reads data values, child objects and references up to the closing brace of
+        /// <paramref name="owner"/> (or, at the top level, without an owner, the end); returns the
+        /// objects, and fills the owner's data.
         /// </summary>
-        private static List<XObject> ParseBody(List<XToken> tokens, ref int position, bool topLevel, XObject owner = null)
+        private static List<XObject> ParseBody(List<XToken> tokens, ref int position, XObject owner = null)
         {
-            List<XObject> objects = owner != null ? owner.Children : new List<XObject>();
+            bool topLevel = owner == null;
+            List<XObject> objects = topLevel ? new List<XObject>() : owner.Children;
             while (true)
             {
                 if (position >= tokens.Count)
@@ -306,7 +309,7 @@ namespace Microsoft.DirectX.Direct3D
                 position++;
             }
             position++; // '{'
-            ParseBody(tokens, ref position, false, obj);
+            ParseBody(tokens, ref position, obj);
             return obj;
         }
 
@@ -466,12 +469,8 @@ namespace Microsoft.DirectX.Direct3D
         private static MeshPart ReadMesh(XObject mesh, Matrix transform, Dictionary<string, XObject> named)
         {
             NumberReader numbers = new NumberReader(mesh);
-            int vertexCount = numbers.NextCount(int.MaxValue);
-            Vector3[] positions = new Vector3[vertexCount];
-            for (int i = 0; i < vertexCount; i++)
-            {
-                positions[i] = new Vector3(numbers.NextFloat(), numbers.NextFloat(), numbers.NextFloat());
-            }
+            Vector3[] positions = ReadVectors(numbers);
+            int vertexCount = positions.Length;
             int[][] faces = ReadFaces(numbers, vertexCount);
 
             // Normals: one list of normals and, per face, the normal of each corner.
@@ -481,13 +480,8 @@ namespace Microsoft.DirectX.Direct3D
             if (meshNormals != null)
             {
                 NumberReader normalNumbers = new NumberReader(meshNormals);
-                int normalCount = normalNumbers.NextCount(int.MaxValue);
-                normals = new Vector3[normalCount];
-                for (int i = 0; i < normalCount; i++)
-                {
-                    normals[i] = new Vector3(normalNumbers.NextFloat(), normalNumbers.NextFloat(), normalNumbers.NextFloat());
-                }
-                normalFaces = ReadFaces(normalNumbers, normalCount);
+                normals = ReadVectors(normalNumbers);
+                normalFaces = ReadFaces(normalNumbers, normals.Length);
                 if (normalFaces.Length != faces.Length)
                 {
                     throw new FormatException("MeshNormals has " + normalFaces.Length + " faces, the Mesh " + faces.Length);
@@ -522,7 +516,7 @@ namespace Microsoft.DirectX.Direct3D
             MeshPart part = new MeshPart();
             part.HasNormals = normals != null;
             part.HasTextureCoords = textureCoords != null;
-            bool transformed = !IsIdentity(transform);
+            bool transformed = !transform.ToNumerics().IsIdentity;
 
             for (int i = 0; i < vertexCount; i++)
             {
@@ -620,6 +614,17 @@ namespace Microsoft.DirectX.Direct3D
             return part;
         }
 
+        /// <summary>Reads a count and that many three-component vectors.</summary>
+        private static Vector3[] ReadVectors(NumberReader numbers)
+        {
+            Vector3[] vectors = new Vector3[numbers.NextCount(int.MaxValue)];
+            for (int i = 0; i < vectors.Length; i++)
+            {
+                vectors[i] = new Vector3(numbers.NextFloat(), numbers.NextFloat(), numbers.NextFloat());
+            }
+            return vectors;
+        }
+
         /// <summary>Reads a face count and, per face, its corner count and vertex indices.</summary>
         private static int[][] ReadFaces(NumberReader numbers, int vertexCount)
         {
@@ -646,11 +651,8 @@ namespace Microsoft.DirectX.Direct3D
             if (transformed)
             {
                 // Direction only: the upper 3x3 of the frame matrix, then unit length again.
-                Vector3 turned = new Vector3(
-                    normal.X * transform.M11 + normal.Y * transform.M21 + normal.Z * transform.M31,
-                    normal.X * transform.M12 + normal.Y * transform.M22 + normal.Z * transform.M32,
-                    normal.X * transform.M13 + normal.Y * transform.M23 + normal.Z * transform.M33);
-                normal = turned.Length() > 0 ? Vector3.Normalize(turned) : turned;
+                N.Vector3 turned = N.Vector3.TransformNormal(normal.ToNumerics(), transform.ToNumerics());
+                normal = Vector3.FromNumerics(turned.Length() > 0 ? N.Vector3.Normalize(turned) : turned);
             }
             MeshVertex vertex = part.Vertices[vertexIndex];
             vertex.Normal = normal;
@@ -689,21 +691,11 @@ namespace Microsoft.DirectX.Direct3D
             return (int)Math.Round(Math.Max(0f, Math.Min(1f, value)) * 255f);
         }
 
-        private static bool IsIdentity(Matrix m)
-        {
-            Matrix identity = Matrix.Identity;
-            return m.M11 == identity.M11 && m.M12 == 0 && m.M13 == 0 && m.M14 == 0
-                && m.M21 == 0 && m.M22 == identity.M22 && m.M23 == 0 && m.M24 == 0
-                && m.M31 == 0 && m.M32 == 0 && m.M33 == identity.M33 && m.M34 == 0
-                && m.M41 == 0 && m.M42 == 0 && m.M43 == 0 && m.M44 == identity.M44;
-        }
-
         /// <summary>Joins the parts; a part without materials shares one grey default material.</summary>
         private static XFileMesh Merge(List<MeshPart> parts)
         {
             XFileMesh result = new XFileMesh();
-            bool normals = false, textureCoords = false;
-            int defaultMaterial = -1;
+            bool normals = false, textureCoords = false, hasDefaultMaterial = false;
 
             foreach (MeshPart part in parts)
             {
@@ -721,12 +713,12 @@ namespace Microsoft.DirectX.Direct3D
                 {
                     result.Materials.AddRange(part.Materials);
                 }
-                else if (defaultMaterial < 0)
+                else if (!hasDefaultMaterial)
                 {
                     ExtendedMaterial grey = new ExtendedMaterial();
                     grey.Material3D.Diffuse = Color.FromArgb(255, 128, 128, 128);
                     result.Materials.Add(grey);
-                    defaultMaterial = result.Materials.Count - 1;
+                    hasDefaultMaterial = true;
                 }
             }
 

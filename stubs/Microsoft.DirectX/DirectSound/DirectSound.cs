@@ -22,22 +22,15 @@ namespace Microsoft.DirectX.DirectSound
         Looping = 1,
     }
 
-    /// <summary>The sound device; keeps its cooperative level.</summary>
+    /// <summary>The sound device.</summary>
     public class Device
     {
-        public Device()
-        {
-        }
-
-        internal CooperativeLevel CooperativeLevel { get; private set; }
-
         public void SetCooperativeLevel(Control owner, CooperativeLevel level)
         {
             if (owner == null)
             {
                 throw new ArgumentNullException("owner");
             }
-            CooperativeLevel = level;
         }
     }
 
@@ -68,7 +61,7 @@ namespace Microsoft.DirectX.DirectSound
     }
 
     /// <summary>A sound buffer (the primary buffer when made directly).</summary>
-    public class Buffer : IDisposable
+    public class Buffer
     {
         private readonly object _sync = new object();
         private readonly BufferDescription _description;
@@ -217,11 +210,6 @@ namespace Microsoft.DirectX.DirectSound
                 _playing = false;
                 _playClock.Reset();
             }
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
 
         private double CurrentPosition()
