@@ -49,21 +49,21 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
         #region Resource names
 
         /// <summary>Extension of every library resource</summary>
-        public const string ResourceExtension = ".xml";
+        private const string ResourceExtension = ".xml";
         /// <summary>Connection codes resource</summary>
-        public const string ConnectionCodesResource = "connectionCodes";
+        private const string ConnectionCodesResource = "connectionCodes";
         /// <summary>Product categories resource</summary>
-        public const string ProductCategoriesResource = "productCategories";
+        private const string ProductCategoriesResource = "productCategories";
         /// <summary>Catalog resource</summary>
-        public const string CatalogResource = "catalog";
+        private const string CatalogResource = "catalog";
         /// <summary>Prefix of the parameter type resource of each package</summary>
-        public const string ParameterTypesResource = "parameterTypes";
+        private const string ParameterTypesResource = "parameterTypes";
         /// <summary>Prefix of the widget type resource of each package</summary>
-        public const string WidgetTypesResource = "widgetTypes";
+        private const string WidgetTypesResource = "widgetTypes";
         /// <summary>Prefix of the channel type resource of each package</summary>
-        public const string ChannelTypesResource = "channelTypes";
+        private const string ChannelTypesResource = "channelTypes";
         /// <summary>Prefix of the product resource of each package</summary>
-        public const string ProductsResource = "products";
+        private const string ProductsResource = "products";
 
         /// <summary>Product and channel type attribute that lists the connectable power device types</summary>
         internal const string ATTR_CONNECTABLE_POWER_DEVICES = "connectable-power-devices";
@@ -150,7 +150,7 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
         /// </summary>
         /// <param name="persister">the library storage</param>
         /// <exception cref="XMLReaderException">if a resource is malformed</exception>
-        public static void Load(IPersister persister)
+        private static void Load(IPersister persister)
         {
             if (persister == null)
                 throw new ArgumentNullException(nameof(persister));
@@ -223,49 +223,39 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
                 Logging.LibraryActivity.Debug("Library {0}: resource {1} is not a library resource", persister.Id, string.Join(".", unknown));
             }
 
+            // A resource, then its localisations
+            void ParseWithL10N(string baseName, Action<Stream> parse, Action<Stream> parseL10N)
+            {
+                ParseResource(persister, baseName, parse);
+                foreach (var l10n in L10NOf(baseName))
+                    ParseResource(persister, l10n, parseL10N);
+            }
+
             // Connection codes: shared by the whole library
             var codes = new ConnectionCodeLib();
-            ParseResource(persister, ConnectionCodesResource, s => codes.Parse(s));
-            foreach (var l10n in L10NOf(ConnectionCodesResource))
-                ParseResource(persister, l10n, s => codes.ParseL10N(s));
+            ParseWithL10N(ConnectionCodesResource, s => codes.Parse(s), s => codes.ParseL10N(s));
             state.ConnectionCodes.AddRange(codes.Items);
 
             // Package contents, one kind at a time across all packages, so that an item may refer
             // to an item of any package. The Package setters put each item in its package library.
             foreach (var package in state.Packages)
-            {
-                var name = ParameterTypesResource + "." + package.Id;
-                ParseResource(persister, name, s => package.ParameterTypeLib.Parse(s, package));
-                foreach (var l10n in L10NOf(name))
-                    ParseResource(persister, l10n, s => package.ParameterTypeLib.ParseL10N(s));
-            }
+                ParseWithL10N(ParameterTypesResource + "." + package.Id,
+                    s => package.ParameterTypeLib.Parse(s, package), s => package.ParameterTypeLib.ParseL10N(s));
             var parameterTypes = state.Packages.SelectMany(p => p.ParameterTypeLib.Items).ToList();
 
             foreach (var package in state.Packages)
-            {
-                var name = WidgetTypesResource + "." + package.Id;
-                ParseResource(persister, name, s => package.WidgetTypeLib.Parse(s, parameterTypes, state.ConnectionCodes, package));
-                foreach (var l10n in L10NOf(name))
-                    ParseResource(persister, l10n, s => package.WidgetTypeLib.ParseL10N(s));
-            }
+                ParseWithL10N(WidgetTypesResource + "." + package.Id,
+                    s => package.WidgetTypeLib.Parse(s, parameterTypes, state.ConnectionCodes, package), s => package.WidgetTypeLib.ParseL10N(s));
             var widgetTypes = state.Packages.SelectMany(p => p.WidgetTypeLib.Items).ToList();
 
             foreach (var package in state.Packages)
-            {
-                var name = ChannelTypesResource + "." + package.Id;
-                ParseResource(persister, name, s => package.ChannelTypeLib.Parse(s, parameterTypes, state.ConnectionCodes, widgetTypes, package));
-                foreach (var l10n in L10NOf(name))
-                    ParseResource(persister, l10n, s => package.ChannelTypeLib.ParseL10N(s));
-            }
+                ParseWithL10N(ChannelTypesResource + "." + package.Id,
+                    s => package.ChannelTypeLib.Parse(s, parameterTypes, state.ConnectionCodes, widgetTypes, package), s => package.ChannelTypeLib.ParseL10N(s));
             var channelTypes = state.Packages.SelectMany(p => p.ChannelTypeLib.Items).ToList();
 
             foreach (var package in state.Packages)
-            {
-                var name = ProductsResource + "." + package.Id;
-                ParseResource(persister, name, s => package.ProductLib.Parse(s, state.Packages, channelTypes, parameterTypes, widgetTypes, package));
-                foreach (var l10n in L10NOf(name))
-                    ParseResource(persister, l10n, s => package.ProductLib.ParseL10N(s));
-            }
+                ParseWithL10N(ProductsResource + "." + package.Id,
+                    s => package.ProductLib.Parse(s, state.Packages, channelTypes, parameterTypes, widgetTypes, package), s => package.ProductLib.ParseL10N(s));
             foreach (var product in state.Packages.SelectMany(p => p.ProductLib.Items))
             {
                 if (product.Id == null || state.ProductsById.ContainsKey(product.Id))
@@ -283,9 +273,7 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
 
             // Product categories: shared by the whole library
             var categories = new ProductCategoryLib();
-            ParseResource(persister, ProductCategoriesResource, s => categories.Parse(s));
-            foreach (var l10n in L10NOf(ProductCategoriesResource))
-                ParseResource(persister, l10n, s => categories.ParseL10N(s));
+            ParseWithL10N(ProductCategoriesResource, s => categories.Parse(s), s => categories.ParseL10N(s));
             state.Categories.AddRange(categories.Items);
 
             // Catalog: from its own resource, or else from the catalog entries of the products
@@ -497,11 +485,6 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
         /// The languages that the library has localisation resources for.
         /// </summary>
         public static IReadOnlyList<string> Languages => s_state.Languages;
-
-        /// <summary>
-        /// Every product of every package.
-        /// </summary>
-        public static IEnumerable<Product> Products => s_state.Products;
 
         /// <summary>
         /// The power products (ProductType.Power) of the library.
