@@ -45,7 +45,7 @@ namespace Peldenor.Bots.Viewer
       get {
         if (_help1Folder == null) {
           // The path is computed once from TargetDir and cached.
-          _help1Folder = Path.Combine(Context.Parameters["TargetDir"], Path.Combine("Doc", "Help1"));
+          _help1Folder = Path.Combine(Context.Parameters["TargetDir"], "Doc", "Help1");
         }
         return _help1Folder;
       }
@@ -55,7 +55,7 @@ namespace Peldenor.Bots.Viewer
     {
       get {
         if (_help2Folder == null) {
-          _help2Folder = Path.Combine(Context.Parameters["TargetDir"], Path.Combine("Doc", "Help2"));
+          _help2Folder = Path.Combine(Context.Parameters["TargetDir"], "Doc", "Help2");
         }
         return _help2Folder;
       }
@@ -84,7 +84,7 @@ namespace Peldenor.Bots.Viewer
 
       // This runs in Commit, so the copy happens only after every Install step succeeded and a
       // rollback has nothing to undo.
-      CopyCommonFilesTo(Path.Combine(Context.Parameters["PersonalFolder"], Path.Combine("Bots", "AI")));
+      CopyCommonFilesTo(Path.Combine(Context.Parameters["PersonalFolder"], "Bots", "AI"));
       // Help 2 exists on Windows only; elsewhere its .bat can't run, which is only logged.
       try {
         InstallHelp2();
@@ -115,7 +115,7 @@ namespace Peldenor.Bots.Viewer
       // Errors here are logged rather than rethrown, so a missing folder or locked file does not
       // abort the uninstall.
       try {
-        DeleteCommonFilesFrom(Path.Combine(Context.Parameters["PersonalFolder"], Path.Combine("Bots", "AI")));
+        DeleteCommonFilesFrom(Path.Combine(Context.Parameters["PersonalFolder"], "Bots", "AI"));
       }
       catch (Exception ex) {
         Context.LogMessage(String.Format("Warning: Exception occurred during uninstall while deleting common files: {0}", ex));

@@ -19,11 +19,10 @@ namespace Peldenor.Bots.Controls
 
             Assembly asm = typeof(Game).Assembly;
             object[] copyright = asm.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false);
-            object[] company = asm.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
             Text = string.Format("About {0}", Game.ProductName);
             labelInfo.Text = string.Format("{0}\r\nVersion {1}\r\n{2}\r\n{3}",
                 Game.ProductName, asm.GetName().Version,
-                company.Length > 0 ? ((AssemblyCompanyAttribute)company[0]).Company : string.Empty,
+                Game.CompanyName,
                 copyright.Length > 0 ? ((AssemblyCopyrightAttribute)copyright[0]).Copyright : string.Empty);
         }
 

@@ -15,7 +15,6 @@ namespace Peldenor.Bots.Controls
     internal class ConnectingForm : GameFormBase
     {
         private string _message = string.Empty;
-        private Thread _connectThread;
 
         private Label labelMessage;
         private Button btnCancel;
@@ -36,7 +35,7 @@ namespace Peldenor.Bots.Controls
 
             Game game = Game;
             string observerName = Settings.Default.ObserverName;
-            _connectThread = Game.CreateEngineThread("Connect", delegate()
+            Thread connectThread = Game.CreateEngineThread("Connect", delegate()
             {
                 DialogResult result;
                 try
@@ -52,8 +51,8 @@ namespace Peldenor.Bots.Controls
                 }
                 BeginInvoke(new MethodInvoker(delegate() { DialogResult = result; }));
             });
-            _connectThread.IsBackground = true;
-            _connectThread.Start();
+            connectThread.IsBackground = true;
+            connectThread.Start();
         }
 
         private void btnCancel_Click(object sender, EventArgs e)
