@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -187,7 +186,10 @@ namespace Peldenor.Bots.WorldDesigner
       HasChanges = false;
     }
 
-    private void ClearSelection()
+    /// <summary>
+    /// Deselects the selected objects, if any, and leaves nothing selected.
+    /// </summary>
+    public void ClearSelection()
     {
       if (SelectedObjectGroup.Current != null)
       {
@@ -331,7 +333,6 @@ namespace Peldenor.Bots.WorldDesigner
     // Designer Generated Code
     //
 
-    private IContainer components;
     private MenuStrip menuStrip1;
     private ToolStripMenuItem fileToolStripMenuItem;
     private ToolStripMenuItem newToolStripMenuItem;
@@ -345,16 +346,6 @@ namespace Peldenor.Bots.WorldDesigner
     private WorldDesignerViewScreen viewScreen;
     private OpenFileDialog openFileDialog1;
     private SaveFileDialog saveFileDialog1;
-
-    protected override void Dispose(bool disposing)
-    {
-      if (disposing && components != null)
-      {
-        components.Dispose();
-      }
-
-      base.Dispose(disposing);
-    }
 
     private void InitializeComponent()
     {

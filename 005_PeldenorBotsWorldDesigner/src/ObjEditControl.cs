@@ -47,9 +47,10 @@ namespace Peldenor.Bots.WorldDesigner
         case DialogResult.OK:
           group.DragPoint = obj.State.Position;
           group.MoveTo(new Vector(float.Parse(textBoxX.Text), obj.State.Position.Y, float.Parse(textBoxZ.Text)));
+          float heading = float.Parse(textBoxHeading.Text);
           foreach (ObjectBase o in group.Objects)
           {
-            o.State.Heading = float.Parse(textBoxHeading.Text);
+            o.State.Heading = heading;
           }
           if (textBoxName.Enabled && textBoxName.Text != obj.Name)
           {
@@ -59,8 +60,7 @@ namespace Peldenor.Bots.WorldDesigner
           break;
         case DialogResult.Abort:
           MainForm.RemoveObjects(group);
-          group.Dispose();
-          SelectedObjectGroup.Current = null;
+          MainForm.ClearSelection();
           break;
       }
       MainForm.RefreshViewScreens();
@@ -68,14 +68,14 @@ namespace Peldenor.Bots.WorldDesigner
 
     /// <summary>
     /// The engine sets an object's name only from its creation info, so the object is made again
-    /// from the renamed info and takes the place of the old one.
+    /// from the renamed info; it keeps the object ID, so it takes the place of the old one in the
+    /// world.
     /// </summary>
     private void Rename(SelectedObjectGroup group, ObjectBase obj, string name)
     {
       obj.CreationInfo.Name = name;
       ObjectBase renamed = (ObjectBase)Activator.CreateInstance(obj.GetType(), obj.CreationInfo, obj.State);
       renamed.Init(MainForm.Game);
-      MainForm.RemoveObjects(group);
       group.RemoveObject(obj);
       group.AddObject(renamed);
       MainForm.AddObjects(group);
