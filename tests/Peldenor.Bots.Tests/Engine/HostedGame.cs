@@ -28,10 +28,7 @@ namespace Peldenor.Bots.Tests.Engine
 
         public HostedGame()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            _port = FreePort();
 
             var hostConnection = new GameConnection("localhost", _port);
             Host = hostConnection.Game;
@@ -65,6 +62,18 @@ namespace Peldenor.Bots.Tests.Engine
             hostConnection.Run(bots);
             Host.GameHost.StartGame();
             _refreshTimer = new Timer(delegate { Host.RefreshLocalState(); }, null, 0, 200);
+        }
+
+        /// <summary>
+        /// A TCP port on this machine that nothing listens on.
+        /// </summary>
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private static BotBase Bot(string name, string team, float x, float z)

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -63,10 +61,7 @@ namespace Peldenor.Bots.Tests.Runner
             // The game's log is already open in the test domain; this domain logs on its own.
             Tracer.Open(Path.Combine(Path.GetTempPath(), "Peldenor.Bots.Tests.Runner.log"));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            _port = Engine.HostedGame.FreePort();
 
             // The viewer starts the runner from its own folder; here the runner is built beside
             // the tests.

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Peldenor.Bots.AI;
@@ -63,11 +61,7 @@ namespace Peldenor.Bots.Tests.Viewer
             // The test domain holds the game's log file open, so this domain logs to its own.
             Tracer.Open(Path.Combine(Path.GetTempPath(), "Peldenor.Bots.Tests.MainForm.log"));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Settings.Default.HostPort = port.ToString();
+            Settings.Default.HostPort = Engine.HostedGame.FreePort().ToString();
 
             var seen = new List<string>();
             Game game = new GameConnection().Game;
