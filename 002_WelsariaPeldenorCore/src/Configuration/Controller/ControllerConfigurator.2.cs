@@ -188,8 +188,10 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
                         func = ((PowerDevice)swg.Item).GetWidgetFunction();
                     }
 
-                    // Relies on func having been set by one of the three item types above; any
-                    // other item type leaves it null.
+                    // Any other item type, or a channel the device does not have, leaves func
+                    // null, and the datapoint is skipped.
+                    if (func == null)
+                        continue;
                     var groupAddresses = InstallationAddresses.Where(g => g.FunctionId == func.Id && g.DatapointId == wgtdp.DpId)
                                                               .ToList();
                     // A supervision address is preferred; otherwise the first match is used, and a
@@ -303,9 +305,9 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
                     // A DPT such as "9.001" is tried first as "_9001", then by main number as
                     // "_9"; if neither is a known name, 255 is used.
                     var splitss = dpt.Split('.');
-                    // A DPT without a dot leaves only one part, so indexing the second part
-                    // throws.
-                    var dts = "_" + splitss[0] + splitss[1];
+                    // A DPT without a dot leaves only one part, so only the main number is
+                    // tried.
+                    var dts = "_" + splitss[0] + (splitss.Length > 1 ? splitss[1] : "");
                     if (!Enum.TryParse(dts, out dataType))
                     {
                         dts = "_" + splitss[0];
