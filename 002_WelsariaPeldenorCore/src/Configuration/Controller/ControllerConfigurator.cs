@@ -229,6 +229,8 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
                     {
                         func = ((PowerDevice)swg.Item).GetWidgetFunction();
                     }
+                    if (func == null)
+                        continue;
 
                     var gasForWidget = InstallationAddresses.Where(g => (g.FunctionId == func.Id && g.DatapointId == wgtdp.DpId)).ToList();
                     // The supervision address is preferred, otherwise the first matching address
@@ -355,8 +357,9 @@ namespace Welsaria.Peldenor.Core.Configuration.Controller
                     {
                         var pcs = strType.Split('.');
                         // The enum name is tried with both DPT parts and then with the main part
-                        // alone. For example, "9.001" tries "_9001" first and then "_9".
-                        var strKnxType = "_" + pcs[0] + pcs[1];
+                        // alone. For example, "9.001" tries "_9001" first and then "_9". A DPT
+                        // without a dot has only its main part.
+                        var strKnxType = "_" + pcs[0] + (pcs.Length > 1 ? pcs[1] : "");
                         if (!Enum.TryParse(strKnxType, out datatype))
                         {
                             strKnxType = "_" + pcs[0];
