@@ -66,7 +66,7 @@ namespace Welsaria.Peldenor.Core.Configuration.Modbus
                 // A device with no address is shown as 0.
                 text = text.Replace("%address%", ModbusDeviceDesigner.GetAddress(m_device).GetValueOrDefault().ToString());
             }
-            else if (m_parameterInstructions.TryGetValue(instruction.Id, out BusParameter param))
+            else if (text != null && m_parameterInstructions.TryGetValue(instruction.Id, out BusParameter param))
             {
                 ListItem listItem = param.Definition.Type?.ListParameter?.Items?.FirstOrDefault((ListItem i) => i.Value == param.Value);
                 // A list parameter shows the label of its matching item; otherwise the raw value
