@@ -301,13 +301,18 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                     catch (ParameterNotFoundException)
                     {
                         iterationWithError = true;
+                        if (nbIterations + 1 >= 20)
+                        {
+                            AddWarning("Parameter not found: " + GetParameterDescription(param));
+                        }
                     }
                 }
                 nbIterations++;
             } while (iterationWithError && nbIterations < 20);
 
             // The checked pass that turns failures into warnings runs only when a pass found every
-            // parameter; after 20 failing passes nothing is reported as a warning.
+            // parameter; after 20 failing passes the last pass has already warned about each
+            // parameter not found.
             if (!iterationWithError)
             {
                 foreach (var param in this.ActiveParameters)
