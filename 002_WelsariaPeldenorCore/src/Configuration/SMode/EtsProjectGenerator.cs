@@ -58,6 +58,7 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
             {
                 await AddDomain(d, null).ConfigureAwait(false);
             }
+            var batchGroupAddressNames = new Dictionary<int, string>();
             foreach (var d in devices)
             {
                 var deviceGenerator = new EtsDeviceGenerator(d, m_etsProjectManager);
@@ -77,8 +78,8 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                     // depends on wording matching (zigbee consolidated), then there can be differences because the
                     // default strategy is simple, but the consolidated strategy can change the order of the given name
                     // since the group address content changes all the time. Therefore, when using the batch generator
-                    // we always create an instance of the GroupAddressNamingStrategy and reuse it.
-                    deviceGenerator.GroupAddressNamingStrategy = new DefaultGroupAddressNamingStrategy(deviceGenerator.GroupAddressNamingStrategy);
+                    // we always wrap the GroupAddressNamingStrategy in one that reuses the names cached for all devices.
+                    deviceGenerator.GroupAddressNamingStrategy = new DefaultGroupAddressNamingStrategy(deviceGenerator.GroupAddressNamingStrategy, batchGroupAddressNames);
                 }
                 // The device goes under the plain domain id. For a building or floor with devices,
                 // that id belongs to the child part, while the domain itself uses "domain-{id}".
@@ -241,18 +242,19 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
         private class DefaultGroupAddressNamingStrategy : IGroupAddressNamingStrategy
         {
             private IGroupAddressNamingStrategy m_groupAddressNamingStrategy;
-            private Dictionary<int, string> m_names = new Dictionary<int, string>();
+            private Dictionary<int, string> m_names;
 
-            public DefaultGroupAddressNamingStrategy(IGroupAddressNamingStrategy groupAddressNamingStrategy)
+            public DefaultGroupAddressNamingStrategy(IGroupAddressNamingStrategy groupAddressNamingStrategy, Dictionary<int, string> names)
             {
                 m_groupAddressNamingStrategy = groupAddressNamingStrategy;
+                m_names = names;
             }
 
             public string GetName(GroupAddress address)
             {
                 string name;
                 // The cache is keyed by the numeric address. The first name computed for an
-                // address is returned for every later request on this instance.
+                // address is returned for every later request sharing this cache.
                 if (!m_names.TryGetValue(address.Address, out name))
                 {
                     name = m_groupAddressNamingStrategy.GetName(address);
