@@ -137,13 +137,13 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
         /// </summary>
         public async Task ConfigureAsync(bool withIndividualAddress, bool withParameters, CancellationToken cancel, IProgress<Tuple<ProgressStep, int>> progress)
         {
-            // These are stored before the state check, so a rejected call still overwrites the
-            // flag, token and progress sink of the current run.
-            m_downloadParameters = withParameters;
-            m_cancel = cancel;
-            m_progress = progress;
             if (m_configurationState == ConfigurationState.Waiting)
             {
+                // These are stored only once the state check passes, so a rejected call leaves the
+                // flag, token and progress sink of the current run untouched.
+                m_downloadParameters = withParameters;
+                m_cancel = cancel;
+                m_progress = progress;
                 m_etsDownloadWeight = 0;
                 if (withIndividualAddress)
                 {
@@ -198,10 +198,10 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
         /// </summary>
         public async Task ConfigureForTestingAsync(CancellationToken cancel, IProgress<Tuple<ProgressStep, int>> progress, bool generateGroupAddresses = true, bool clearProject = true)
         {
-            m_cancel = cancel;
-            m_progress = progress;
             if (m_configurationState == ConfigurationState.Waiting)
             {
+                m_cancel = cancel;
+                m_progress = progress;
                 m_maxProgress = m_fillWeight;
                 EnterConfiguringState();
                 try
@@ -232,6 +232,7 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                         m_deviceGenerator.GenerateGroupAddressesForTesting();
                     }
                     await m_deviceGenerator.LinkDatapointsAsync().ConfigureAwait(continueOnCapturedContext: false);
+                    DoConfigurationSucceeded();
                 }
                 catch (Exception)
                 {
@@ -285,10 +286,10 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
         /// </summary>
         public async Task UnloadAsync(bool withIndividualAddress, CancellationToken cancel, IProgress<Tuple<ProgressStep, int>> progress)
         {
-            m_cancel = cancel;
-            m_progress = progress;
             if (m_configurationState == ConfigurationState.Waiting)
             {
+                m_cancel = cancel;
+                m_progress = progress;
                 m_etsDownloadWeight = 0;
                 if (withIndividualAddress)
                 {
@@ -534,6 +535,7 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
         {
             m_isEtsDownloadRunning = true;
             m_isProgModeRequested = false;
+            m_etsDownloadProgress = 0;
             bool cancelling = false;
             int cancellingTries = 0;
             while (m_isEtsDownloadRunning)
@@ -554,8 +556,9 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                             cancellingTries++;
                             if (cancellingTries >= 5)
                             {
-                                // Here break only leaves the switch, so the loop keeps polling
-                                // until a final state comes back.
+                                // Stops the polling loop so that the cancellation is thrown
+                                // below.
+                                m_isEtsDownloadRunning = false;
                                 break;
                             }
                         }
@@ -604,8 +607,7 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
         private void OnEtsDownloadProgressUpdate(int progress)
         {
             int rawProgress = Math.Max(progress - m_etsDownloadProgress, 0);
-            // This is never reset between runs, so a second download counts only progress above
-            // the previous run's last value.
+            // This is reset when polling starts, so each download counts from 0.
             m_etsDownloadProgress = progress;
             UpdateConfigurationProgress((int)Math.Floor((float)rawProgress * (float)m_etsDownloadWeight / 100f));
         }
