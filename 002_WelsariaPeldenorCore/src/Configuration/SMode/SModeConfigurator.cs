@@ -139,15 +139,15 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
 			IProgress<Tuple<ProgressStep, int>> progress
 			)
 		{
-			m_downloadParameters = withParameters;
-
-			m_cancel = cancel;
-			m_progress = progress;
-
 			// A new operation starts only from Waiting; otherwise InvalidOperationException is
-			// thrown.
+			// thrown, and the running operation keeps its flag, token and progress sink.
 			if (m_configurationState == ConfigurationState.Waiting)
 			{
+				m_downloadParameters = withParameters;
+
+				m_cancel = cancel;
+				m_progress = progress;
+
                              // Compute ets download specific progress parts
 				m_etsDownloadWeight = 0;
 				if (withIndividualAddress) m_etsDownloadWeight += m_fillWeight;
@@ -226,11 +226,11 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
 			)
 		{
 
-			m_cancel = cancel;
-			m_progress = progress;
-
 			if (m_configurationState == ConfigurationState.Waiting)
 			{
+				m_cancel = cancel;
+				m_progress = progress;
+
 				// The max progress, ie what "100%" means
 				m_maxProgress = m_fillWeight;
 
@@ -274,6 +274,8 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
 					}
 
 					await m_deviceGenerator.LinkDatapointsAsync().ConfigureAwait(false);
+
+					DoConfigurationSucceeded();
 				}
 				catch (Exception)
 				{
@@ -339,11 +341,11 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
 		  IProgress<Tuple<ProgressStep, int>> progress
 		)
 		{
-			m_cancel = cancel;
-			m_progress = progress;
-
 			if (m_configurationState == ConfigurationState.Waiting)
 			{
+				m_cancel = cancel;
+				m_progress = progress;
+
 				// Compute ets download specific progress parts
 				m_etsDownloadWeight = 0;
 				// Unloading has no parameter part; only the individual address adds download
@@ -632,6 +634,7 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
 		{
 			m_isEtsDownloadRunning = true;
 			m_isProgModeRequested = false;
+			m_etsDownloadProgress = 0;
 
 			bool cancelling = false;
 			int cancellingTries = 0;
