@@ -108,7 +108,8 @@ namespace Welsaria.Peldenor.Core.Configuration
                 {
                     foreach (var provider in m_providers)
                     {
-                        provider.UsedValues = value;
+                        if (provider != null)
+                            provider.UsedValues = value;
                     }
                 }
             }
@@ -188,7 +189,7 @@ namespace Welsaria.Peldenor.Core.Configuration
                     var ga = wdpOffset + wdpSupvID;
                     var ga2 = ComposeAddress(Index + 1, block.MiddleAddress, ga);
 
-                    if (!m_providers[block.MiddleAddress].UsedValues.Contains(ga))
+                    if (!m_providers[block.MiddleAddress].UsedValues.Contains(ga2))
                     {
                         return ga2;
                     }
