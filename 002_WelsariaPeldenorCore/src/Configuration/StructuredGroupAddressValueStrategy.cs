@@ -464,7 +464,8 @@ namespace Welsaria.Peldenor.Core.Configuration
 				set
 				{
 					foreach (var provider in m_providers)
-						provider.UsedValues = value;
+						if (provider != null)
+							provider.UsedValues = value;
 				}
 			}
 
