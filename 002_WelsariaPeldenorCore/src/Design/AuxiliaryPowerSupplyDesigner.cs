@@ -6,6 +6,7 @@ using Welsaria.Peldenor.Core.Model;
 using static Welsaria.Peldenor.Core.Model.DB;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Welsaria.Peldenor.Core.Design
@@ -138,9 +139,9 @@ namespace Welsaria.Peldenor.Core.Design
             if (val == null)
                 return 0;
 
-            // double.Parse uses the current culture, so the decimal separator must match it.
+            // The value is parsed with the invariant culture, so the decimal separator is '.'.
             // Non-numeric text throws a FormatException.
-            return double.Parse(val);
+            return double.Parse(val, CultureInfo.InvariantCulture);
         }
 
         public static AuxiliaryPowerSupplyType GetRequiredAuxiliaryPowerSupplyType(this BusDevice dev)
