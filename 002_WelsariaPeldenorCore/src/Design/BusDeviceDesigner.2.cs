@@ -779,14 +779,14 @@ namespace Welsaria.Peldenor.Core.Design
                                     {
                                         foreach (BusParameter replacedParam in replacedFunc.GetAllParameters().Values)
                                         {
-                                            ProcessingParameter procParam = processor.GetProcessingParameter(replacedFunc.Channel.Id, replacedParam.DefinitionId);
+                                            ProcessingParameter procParam = processor.GetProcessingParameter(newFunc.Channel.Id, replacedParam.DefinitionId);
                                             procParam.Value = replacedParam.Value;
                                             processor.AddUpdatedParameter(procParam, false);
                                         }
                                     }
 
                                     // On applique le preset de la fonction cible.
-                                    BusFunctionDesigner.ApplyPreset(newFunc, replacedPreset, processor);
+                                    BusFunctionDesigner.ApplyPreset(newFunc, newPreset, processor);
 
                                     // On recrée les liens.
                                     // Le device peut ne pas comporter tous les membres des fonctions d'origine (exemple DALI vers machine à laver)
