@@ -661,13 +661,13 @@ namespace Welsaria.Peldenor.Core.Design
                                         // up.
                                         foreach (BusParameter param in replacedFunc.GetAllParameters().Values)
                                         {
-                                            var processingParam = processor.GetProcessingParameter(replacedFunc.Channel.Id, param.DefinitionId);
+                                            var processingParam = processor.GetProcessingParameter(newFunc.Channel.Id, param.DefinitionId);
                                             processingParam.Value = param.Value;
                                             processor.AddUpdatedParameter(processingParam, false);
                                         }
                                     }
                                     // apply preset
-                                    BusFunctionDesigner.ApplyPreset(newFunc, replacedPreset, processor);
+                                    BusFunctionDesigner.ApplyPreset(newFunc, newPreset, processor);
                                     // create links with the new function instead of the replaced function
                                     BusLinkMember bLinkMem = new BusLinkMember
                                     {
