@@ -425,8 +425,8 @@ namespace Welsaria.Peldenor.Core.Design
 
             // A line needs one repeater between each pair of used segments, so 3 used segments
             // expect exactly 2 repeaters; couplers are left out of the segment count.
-            if (repeaters != nbSegments - 1)
-               lst.Add(new LineCouplerAnalysis(line, (repeaters > nbSegments - 1) ? LineCouplerAnalysis.AnalysisStatus.TooManyRepeaters : LineCouplerAnalysis.AnalysisStatus.TooFewRepeaters,
+            if (repeaters != Math.Max(nbSegments - 1, 0))
+               lst.Add(new LineCouplerAnalysis(line, (repeaters > Math.Max(nbSegments - 1, 0)) ? LineCouplerAnalysis.AnalysisStatus.TooManyRepeaters : LineCouplerAnalysis.AnalysisStatus.TooFewRepeaters,
                   repeaters, nbSegments));
 
             // With several non-main lines each one must carry exactly one line coupler; a single
