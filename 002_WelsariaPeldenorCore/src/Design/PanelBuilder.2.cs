@@ -214,7 +214,7 @@ namespace Welsaria.Peldenor.Core.Design
 			
 			// creation of comparer put off to save computations when checking non-connected
 			// functions while powerDevices may have been modified after constructor call
-			m_powerDeviceComparer = m_powerDeviceComparer ?? new PowerDeviceComparer(Panel.Installation);
+			m_powerDeviceComparer = new PowerDeviceComparer(Panel.Installation);
 
 			Dictionary<string, int> currentPowerDeviceTypesCounts = new Dictionary<string, int>();
 
@@ -233,6 +233,7 @@ namespace Welsaria.Peldenor.Core.Design
 						string type = PowerDesigner.GetPowerDeviceType((PowerDevice)f.GetConnectedFunctions().First());
 						if(type != null)
 						{
+							type = type.Replace("shutter", "blind");
 							currentPowerDeviceTypesCounts.TryGetValue(type, out int count);
 							currentPowerDeviceTypesCounts[type] = count+1;
 						}
@@ -263,7 +264,7 @@ namespace Welsaria.Peldenor.Core.Design
 			foreach(var group in powerDevs.GroupBy(pow => pow.GroupingPowerDeviceType))
 			{
 				// Spares are appended after real devices so real loads get channels first.
-				var spares = GetSpares(group.Key, group.First().PowerDevice?.Preset.Semantic,
+				var spares = GetSpares(group.Key, group.First().Semantic,
 					currentPowerDeviceTypesCounts, group.Count());
 
 				List<ConnectablePowerDevice> powerDevsToConnect = group.OrderBy(pow => pow.PowerDevice, m_powerDeviceComparer)
