@@ -68,9 +68,8 @@ namespace Welsaria.Peldenor.Core.Design
             }
 
             m_createdDevices.Clear();
-            // Built once per builder. Domain order is read from the installation the first time
-            // and reused on later calls.
-            m_powerDeviceComparer = m_powerDeviceComparer ?? new PowerDeviceComparer(Panel.Installation);
+            // Built on each call, so domains added since an earlier call are numbered too.
+            m_powerDeviceComparer = new PowerDeviceComparer(Panel.Installation);
 
             var connectedPowerDeviceTypeCounts = new Dictionary<string, int>();
             var freeBusFunctions = new List<ConnectableBusFunction>();
@@ -96,7 +95,7 @@ namespace Welsaria.Peldenor.Core.Design
                     // The first connected function is taken to be the power device on this
                     // channel.
                     var connectedPowerDevice = (PowerDevice)func.GetConnectedFunctions().First();
-                    var powerDeviceType = PowerDesigner.GetPowerDeviceType(connectedPowerDevice);
+                    var powerDeviceType = new ConnectablePowerDevice(connectedPowerDevice).GroupingPowerDeviceType;
                     if (powerDeviceType != null)
                     {
                         connectedPowerDeviceTypeCounts.TryGetValue(powerDeviceType, out var count);
