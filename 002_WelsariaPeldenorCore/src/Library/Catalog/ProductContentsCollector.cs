@@ -107,9 +107,9 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
             }
             else
             {
-                // Only top-level copies are searched; a parent already copied as a subcategory
-                // deeper in the tree is not found here and is copied again.
-                var parent = Categories.FirstOrDefault(c => c.Id == sourceCategory.Parent.Id);
+                // The whole copy tree is searched, so a parent already copied at any depth is
+                // reused rather than copied again.
+                var parent = FindCopy(Categories, sourceCategory.Parent);
                 if (parent == null)
                 {
                     parent = CreateCategory(sourceCategory.Parent);
@@ -117,6 +117,23 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
                 parent.AddSubCategory(cat);
             }
             return cat;
+        }
+
+        ProductCategory FindCopy(IEnumerable<ProductCategory> copies, ProductCategory source)
+        {
+            foreach (var c in copies)
+            {
+                if (c.Id == source.Id)
+                {
+                    return c;
+                }
+                var found = FindCopy(c.SubCategories, source);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
         }
 
         public override void Visit(ProductReference reference)
