@@ -166,8 +166,8 @@ namespace Welsaria.Peldenor.Core.Library.Commons
 			Value = source.Value;
 			Operator = source.Operator;
 			SkipIfInactive = source.SkipIfInactive;
-			ParameterId = source.Parameter?.Id;
-			ChannelId = source.Channel?.Id;
+			ParameterId = source.ParameterId;
+			ChannelId = source.ChannelId;
 		}
 
 		/// <summary>
