@@ -505,7 +505,11 @@ namespace Welsaria.Peldenor.Core.Library.Commons
                                 Affectations.Add(b);
                                 continue;
                             case EL_COMMENT:
-                                Comment = reader.ReadElementContentAsString();
+                                using (var c = reader.ReadSubtree())
+                                {
+                                    c.MoveToContent();
+                                    Comment = c.ReadElementContentAsString();
+                                }
                                 continue;
                             case EL_LOCALIZED_STRING:
                                 ReadLocalizedItem(reader);
