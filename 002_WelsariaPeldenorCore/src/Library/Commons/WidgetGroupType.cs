@@ -127,7 +127,7 @@ namespace Welsaria.Peldenor.Core.Library.Commons
                         (!Type.IsSimulation && ((fdp.Flags == DatapointFlag.I || fdp.Flags == DatapointFlag.IX)  && widt.Flags == WidgetDatapointFlag.O)) ||
                         ((fdp.Flags == DatapointFlag.O || fdp.Flags == DatapointFlag.OV) && widt.Flags == WidgetDatapointFlag.I) ||
                         (Type.IsSimulation && ((fdp.Flags == DatapointFlag.I || fdp.Flags == DatapointFlag.IX) && widt.Flags == WidgetDatapointFlag.I)) ||
-                        ((fdp.Flags == DatapointFlag.O || fdp.Flags == DatapointFlag.OV) && widt.Flags == WidgetDatapointFlag.O)
+                        (Type.IsSimulation && ((fdp.Flags == DatapointFlag.O || fdp.Flags == DatapointFlag.OV) && widt.Flags == WidgetDatapointFlag.O))
                             )
                     {
                         if ((widt.CC != null) && (fdp.MainCC == widt.CC))
