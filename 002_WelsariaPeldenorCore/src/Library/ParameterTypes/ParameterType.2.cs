@@ -28,7 +28,8 @@ namespace Welsaria.Peldenor.Core.Library.ParameterTypes
                     package.ParameterTypeLib.Items.Remove(this);
 
                 package = value;
-                package.ParameterTypeLib.Items.Add(this);
+                if (package != null)
+                    package.ParameterTypeLib.Items.Add(this);
                 OnPropertyChanged("Package");
             }
         }
