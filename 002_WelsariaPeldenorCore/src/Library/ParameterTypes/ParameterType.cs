@@ -46,7 +46,7 @@ namespace Welsaria.Peldenor.Core.Library.ParameterTypes
                     }
 
                     package = value;
-                    package.ParameterTypeLib.Items.Add(this);
+                    package?.ParameterTypeLib.Items.Add(this);
                     OnPropertyChanged("Package");
                 }
             }
