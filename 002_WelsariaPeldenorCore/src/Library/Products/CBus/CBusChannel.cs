@@ -38,13 +38,10 @@ namespace Welsaria.Peldenor.Core.Library.Products.CBus
     {
       Channel = chan;
       oldTypeParameters = new Dictionary<ChannelType, List<CBusParameter>>();
-      // If the type is not known yet, the parameter list is built when Type is first set.
-      // Otherwise the type's parameter list is followed directly.
-      if (Channel.Type == null)
-      {
-        Channel.PropertyChanged += Channel_PropertyChanged;
-      }
-      else
+      // The parameter list is rebuilt whenever Type is set. If the type is already known (a clone,
+      // whose list Clone fills), the type's parameter list is followed directly.
+      Channel.PropertyChanged += Channel_PropertyChanged;
+      if (Channel.Type != null)
       {
         Channel.Type.Parameters.CollectionChanged += ChannelParameters_CollectionChanged;
       }
