@@ -167,7 +167,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
                 Extension.Clone(source.Extension);
             }
             foreach (KeyValuePair<string, AbstractL10N> loc in source.Localizations)
-                Localizations.Add(loc.Key, new ProductReferenceL10N(loc.Value));
+                Localizations.Add(loc.Key, new CatalogEntryL10N(loc.Value));
         }
 
         public void Accept(IProductVisitor visitor)
