@@ -55,13 +55,12 @@ namespace Welsaria.Peldenor.Core.Library.Products.Management
         /// <returns></returns>
         public override bool Visit(ProductPreset preset)
         {
-            // The loop variable shadows the field, hence this.param. The break ends the
-            // enumeration after Remove, so only the first match is removed.
-            foreach (ProductPresetParameter param in preset.Parameters)
+            // The loop variable shadows the field, hence this.param. The loop runs over a
+            // copy, so every match is removed.
+            foreach (ProductPresetParameter param in preset.Parameters.Cast<ProductPresetParameter>().ToList())
                 if (param.Parameter == this.param)
                 {
                     preset.Parameters.Remove(param);
-                    break;
                 }
             return false;
         }
