@@ -74,13 +74,12 @@ namespace Welsaria.Peldenor.Core.Library.Products.Modbus
             // extra
             oldTypeDatapoints = new Dictionary<ChannelType, List<ModbusDatapoint>>();
             oldTypeParameters = new Dictionary<ChannelType, List<ModbusParameter>>();
-            // Only one subscription is made. Without a type, the Type change handler later builds
-            // both lists and hooks the type's collections. With a type already set, the lists
-            // start empty and are not built from the type's current items.
-            if (Channel.Type == null)
-                // add property change listener
-                Channel.PropertyChanged += Channel_PropertyChanged;
-            else
+            // The Type change handler builds both lists and hooks the type's collections on each
+            // type change. With a type already set (a clone, whose lists Clone fills), the type's
+            // collections are hooked here.
+            // add property change listener
+            Channel.PropertyChanged += Channel_PropertyChanged;
+            if (Channel.Type != null)
             {   // add event listener
                 Channel.Type.Datapoints.CollectionChanged += ChannelDatapoints_CollectionChanged;
                 // add event listener
