@@ -169,6 +169,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
 						case BusType.SpaceLYnk:
 						case BusType.Unconfigurable:
 						case BusType.Extension:
+							this.Extension = null;
 							return;
 						case BusType.SMode:
 							this.Extension = new SModeProduct(this);
