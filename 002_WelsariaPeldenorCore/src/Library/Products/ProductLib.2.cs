@@ -198,7 +198,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
 
         public void PersistExport(IEnumerable<Product> items, Stream data)
         {
-            this.Persist(items, data);
+            this.Persist(items, data, false, true);
         }
 
         public void PersistExportL10N(string lang, IEnumerable<Product> items, Stream data)
