@@ -198,8 +198,8 @@ namespace Welsaria.Peldenor.Core.Library.Products
 
         public void PersistExport(IEnumerable<Product> items, Stream data)
         {
-            // Writes with the defaults of Persist and no indentation.
-            Persist(items, data);
+            // Writes in export form with no indentation.
+            Persist(items, data, false, true);
         }
 
         public void PersistExportL10N(string lang, IEnumerable<Product> items, Stream data)
