@@ -185,7 +185,7 @@ namespace Welsaria.Peldenor.Core.Library.Products.SMode
             if (splits.Length == 3)
             {
                 var appParts = splits[2].Split('-');
-                if (appParts.Length >= 3)
+                if (appParts.Length >= 3 && appParts[2].Length >= 2)
                 {
                     return new Tuple<string, string>(appParts[1], appParts[2][0] + "." + appParts[2][1]);
                 }
