@@ -52,13 +52,10 @@ namespace Welsaria.Peldenor.Core.Library.Products.Zigbee
             oldTypeDatapoints = new Dictionary<ChannelType, List<ZigbeeDatapoint>>();
             oldTypeParameters = new Dictionary<ChannelType, List<ZigbeeParameter>>();
 
-            // With no type yet, the lists are built when Type changes. With a type, its datapoint
-            // and parameter collections are followed directly.
-            if (Channel.Type == null)
-            {
-                Channel.PropertyChanged += Channel_PropertyChanged;
-            }
-            else
+            // The lists are built when Type changes. With a type already set (a clone, whose lists
+            // Clone fills), its datapoint and parameter collections are followed.
+            Channel.PropertyChanged += Channel_PropertyChanged;
+            if (Channel.Type != null)
             {
                 Channel.Type.Datapoints.CollectionChanged += ChannelDatapoints_CollectionChanged;
                 Channel.Type.Parameters.CollectionChanged += ChannelParameters_CollectionChanged;
