@@ -230,7 +230,7 @@ namespace Welsaria.Peldenor.Core.Library.Products.Zigbee
         {
             // ClusterId and EndPoint are always written, including 0. The flags are written only
             // when true, and a fresh instance reads them as false when missing.
-            writer.WriteAttributeString(AT_ID, Parameter.Id);
+            writer.WriteAttributeString(AT_ID, Parameter?.Id);
             if (!string.IsNullOrWhiteSpace(BusId))
             {
                 writer.WriteAttributeString(AT_BUS_ID, BusId);
