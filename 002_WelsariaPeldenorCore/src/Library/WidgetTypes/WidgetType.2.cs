@@ -30,7 +30,8 @@ namespace Welsaria.Peldenor.Core.Library.WidgetTypes
                     if (this.package != null)
                         this.package.WidgetTypeLib.Items.Remove(this);
                     this.package = value;
-                    this.package.WidgetTypeLib.Items.Add(this);
+                    if (this.package != null)
+                        this.package.WidgetTypeLib.Items.Add(this);
                     OnPropertyChanged("Package");
                 }
             }
