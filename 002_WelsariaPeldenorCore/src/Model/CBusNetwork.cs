@@ -160,7 +160,7 @@ namespace Welsaria.Peldenor.Core.Model
                 }
                 else
                 {
-                    query = cbusQuery;
+                    query = cbusQuery + " union " + powerQuery;
                 }
 
                 if (query != null)
