@@ -54,13 +54,13 @@ namespace Welsaria.Peldenor.Core.Model
         {
             // Clears nesting counts for all threads before closing their connections, so open
             // transactions are abandoned without commit.
-            m_transactionCounter.Values.Clear();
+            m_transactionCounter = new ThreadLocal<int>(true);
             foreach (var t in m_transaction.Values)
             {
                 if (t != null && t.Connection != null)
                     t.Connection.Close();
             }
-            m_transaction.Values.Clear();
+            m_transaction = new ThreadLocal<SQLiteTransaction>(true);
             // Clearing pools and forcing finalizers releases pooled connections that still hold
             // the file.
             SQLiteConnection.ClearAllPools();
@@ -75,8 +75,18 @@ namespace Welsaria.Peldenor.Core.Model
             m_transactionCounter.Value++;
             if (m_transactionCounter.Value == 1)
             {
-                var conn = NewConnection();
-                m_transaction.Value = conn.BeginTransaction();
+                SQLiteConnection conn = null;
+                try
+                {
+                    conn = NewConnection();
+                    m_transaction.Value = conn.BeginTransaction();
+                }
+                catch
+                {
+                    m_transactionCounter.Value--;
+                    if (conn != null) conn.Close();
+                    throw;
+                }
             }
         }
 
@@ -88,9 +98,15 @@ namespace Welsaria.Peldenor.Core.Model
             if (m_transactionCounter.Value == 0)
             {
                 var conn = m_transaction.Value.Connection;
-                action();
-                conn.Close();
-                m_transaction.Value = null;
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    conn.Close();
+                    m_transaction.Value = null;
+                }
             }
         }
 
@@ -194,12 +210,13 @@ namespace Welsaria.Peldenor.Core.Model
             return Update(sql);
         }
 
-        public void Exec(string sql)
+        public void Exec(string sql, params SQLiteParameter[] parameters)
         {
             TraceAccess();
             var cmd = CreateCommand(sql);
             try
             {
+                cmd.Parameters.AddRange(parameters);
                 cmd.ExecuteNonQuery();
             }
             finally
