@@ -71,7 +71,7 @@ namespace Welsaria.Peldenor.Core.Model
         {
             // Resets nesting for every thread. A thread still inside a transaction loses its count
             // and its connection.
-            m_transactionCounter.Values.Clear();
+            m_transactionCounter = new ThreadLocal<int>(trackAllValues: true);
 
             foreach (var trans in m_transaction.Values)
             {
@@ -80,7 +80,7 @@ namespace Welsaria.Peldenor.Core.Model
                     trans.Connection.Close();
                 }
             }
-            m_transaction.Values.Clear();
+            m_transaction = new ThreadLocal<SQLiteTransaction>(trackAllValues: true);
 
             // Clearing pools, then running finalizers, releases file handles held by pooled or
             // unreferenced connections.
@@ -97,8 +97,18 @@ namespace Welsaria.Peldenor.Core.Model
 
             if (m_transactionCounter.Value == 1)
             {
-                SQLiteConnection conn = NewConnection();
-                m_transaction.Value = conn.BeginTransaction();
+                SQLiteConnection conn = null;
+                try
+                {
+                    conn = NewConnection();
+                    m_transaction.Value = conn.BeginTransaction();
+                }
+                catch
+                {
+                    m_transactionCounter.Value--;
+                    if (conn != null) conn.Close();
+                    throw;
+                }
             }
         }
 
@@ -133,9 +143,15 @@ namespace Welsaria.Peldenor.Core.Model
                 // The connection is captured before the action, because a finished transaction may
                 // no longer expose it.
                 var conn = m_transaction.Value.Connection;
-                action();
-                conn.Close();
-                m_transaction.Value = null;
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    conn.Close();
+                    m_transaction.Value = null;
+                }
             }
         }
 
@@ -241,12 +257,13 @@ namespace Welsaria.Peldenor.Core.Model
             return Update(sql);
         }
 
-        public void Exec(string sql)
+        public void Exec(string sql, params SQLiteParameter[] parameters)
         {
             TraceAccess();
             var cmd = CreateCommand(sql);
             try
             {
+                cmd.Parameters.AddRange(parameters);
                 cmd.ExecuteNonQuery();
             }
             finally
