@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 
 namespace Welsaria.Peldenor.Core.Model
 {
@@ -33,7 +34,7 @@ namespace Welsaria.Peldenor.Core.Model
 			// Domain de premier niveau de l'installation
 			List<int> topDomainId = new List<int>();
 			// Only top-level domains are collected; DeleteDomain recurses into their children.
-			using (ForwardRecordset rs = DB.Db.Forward("select DOM_ID from DOMAINS where upper is null and INST_ID in (" + sListInstall + ")", false))
+			using (ForwardRecordset rs = DB.Db.Forward("select DOM_ID from DOMAINS where DOM_ID_UPPER is null and INST_ID in (" + sListInstall + ")", false))
 				while (!rs.EOF)
 				{
 					topDomainId.Add(rs.Int("DOM_ID"));
@@ -104,10 +105,11 @@ namespace Welsaria.Peldenor.Core.Model
 			using (DynaRecordset dynaRS = DB.Db.Update("select * from LINK where DOM_ID = " + domainId))
 				while (!dynaRS.EOF)
 				{
-					// Re-points each link of this domain to the domain of one of its remaining
-					// members, so no link is left referencing the deleted domain.
+					// Re-points each link of this domain that still has members to the domain of
+					// one of its remaining members.
 					using (ForwardRecordset forwardRS = DB.Db.Forward("select D.DOM_ID from BUS_DEVICE D, BUS_FUNCTION F, LINK_MEMBER_FUNCTION M where D.DEV_ID = F.DEV_ID and F.FN_ID = M.FN_ID and M.LINK_ID = " + dynaRS.Int("LINK_ID") + " union select D.DOM_ID from POWER_DEVICE D, LINK_MEMBER_POWER_DEVICE M where D.DEV_ID = M.FN_ID and M.LINK_ID = " + dynaRS.Int("LINK_ID"), true))
-						dynaRS["DOM_ID"] = forwardRS.Int("DOM_ID");					
+						if (!forwardRS.EOF)
+							dynaRS["DOM_ID"] = forwardRS.Int("DOM_ID");					
 					dynaRS.Update();
 					dynaRS.MoveNext();
 				}	
@@ -180,6 +182,8 @@ namespace Welsaria.Peldenor.Core.Model
 			DB.Db.Exec("delete from BUS_DEVICE_INSTRUCTION where DEV_ID in ( " + deviceIds + " )");
 			DB.Db.Exec("delete from SMODE_DEVICE where DEV_ID in ( " + deviceIds + " )");
 			DB.Db.Exec("delete from TP1POWERSUPPLY_DEVICE where DEV_ID in ( " + deviceIds + " )");
+			foreach (string deviceId in deviceIds.Split(','))
+				DB.Db.Exec("delete from CBUS_DEVICE where DEV_ID = @devId", new SQLiteParameter("@devId", int.Parse(deviceId)));
 			// Other devices that use these devices as auxiliary supply are detached before the
 			// delete.
 			DB.Db.Exec("update BUS_DEVICE set BDEV_AUXPOWERSUPPLY = null where BDEV_AUXPOWERSUPPLY in ( " + deviceIds + " )");
