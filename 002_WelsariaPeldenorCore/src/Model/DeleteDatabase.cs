@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 
 namespace Welsaria.Peldenor.Core.Model
 {
@@ -19,7 +20,7 @@ namespace Welsaria.Peldenor.Core.Model
             // sListInstall is a comma-separated list of installation IDs spliced into every IN
             // clause below, so it must hold at least one ID. Only root domains (with no upper
             // domain) are collected, because DeleteDomain removes each sub-domain itself.
-            using (ForwardRecordset rs = DB.Db.Forward("select DOM_ID from DOMAINS where upper is null and INST_ID in (" + sListInstall + ")"))
+            using (ForwardRecordset rs = DB.Db.Forward("select DOM_ID from DOMAINS where DOM_ID_UPPER is null and INST_ID in (" + sListInstall + ")"))
             {
                 // All IDs are gathered and the reader is disposed before any domain is deleted.
                 while (!rs.EOF)
@@ -104,7 +105,8 @@ namespace Welsaria.Peldenor.Core.Model
                             "select D.DOM_ID from BUS_DEVICE D, BUS_FUNCTION F, LINK_MEMBER_FUNCTION M where D.DEV_ID = F.DEV_ID and F.FN_ID = M.FN_ID and M.LINK_ID = " + rs.Int("LINK_ID") + " " +
                             "union " +
                             "select D.DOM_ID from POWER_DEVICE D, LINK_MEMBER_POWER_DEVICE M where D.DEV_ID = M.FN_ID and M.LINK_ID = " + rs.Int("LINK_ID"), true))
-                        rs["DOM_ID"] = rsMember.Int("DOM_ID");
+                        if (!rsMember.EOF)
+                            rs["DOM_ID"] = rsMember.Int("DOM_ID");
                     // The reassigned DOM_ID is written back before moving to the next link.
                     rs.Update();
                     rs.MoveNext();
@@ -232,6 +234,8 @@ namespace Welsaria.Peldenor.Core.Model
             DB.Db.Exec("delete from TP1POWERSUPPLY_DEVICE where DEV_ID in ( " + deviceIds + " )");
             DB.Db.Exec("delete from MODBUS_DEVICE where DEV_ID in ( " + deviceIds + " )");
             DB.Db.Exec("delete from EXTENSION_DEVICE where DEV_ID in ( " + deviceIds + " )");
+            foreach (string deviceId in deviceIds.Split(','))
+                DB.Db.Exec("delete from CBUS_DEVICE where DEV_ID = @devId", new SQLiteParameter("@devId", int.Parse(deviceId)));
 
             // Remise à zéro des référence d'alimenation
             DB.Db.Exec("update BUS_DEVICE set BDEV_AUXPOWERSUPPLY = null where BDEV_AUXPOWERSUPPLY in ( " + deviceIds + " )");
