@@ -702,9 +702,10 @@ namespace Welsaria.Peldenor.Core.Model
                 string query;
                 if (!m_parentId.HasValue)
                 {
-                    // Root siblings are the other domains with no parent. The current domain is
-                    // always excluded, so a domain with no siblings gets an empty list.
-                    query = @"select " + SIMPLE_FIELDS + @" from DOMAINS where DOM_ID_UPPER is null and DOM_ID <> " + this.Id + @" order by DOM_ORDER, DOM_NAME";
+                    // Root siblings are the other domains of the same installation with no parent.
+                    // The current domain is always excluded, so a domain with no siblings gets an
+                    // empty list.
+                    query = @"select " + SIMPLE_FIELDS + @" from DOMAINS where DOM_ID_UPPER is null and INST_ID = " + m_installationId + @" and DOM_ID <> " + this.Id + @" order by DOM_ORDER, DOM_NAME";
                 }
                 else
                 {
