@@ -187,6 +187,9 @@ namespace Welsaria.Peldenor.Core.Model
 				m_adapter.Update(m_table);
 				// Drops the deleted row from the table so later indexes match the remaining rows.
 				m_table.AcceptChanges();
+				// The next row now sits at the deleted row's index, so step back one and let
+				// MoveNext land on it.
+				m_currentRowIndex--;
 			}
 			catch (Exception)
 			{
