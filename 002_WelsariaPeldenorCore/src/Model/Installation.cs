@@ -93,9 +93,11 @@ namespace Welsaria.Peldenor.Core.Model
 				rs["INST_CUSTOMER"] = Customer;
 				rs["INST_ADDRESS"] = Address;
 				rs["INST_CONTRACT"] = Contract;
+				rs["INST_TOSAVE"] = IsToSave;
 
 				rs["INST_COMPANY"] = Company;
 				rs["INST_CONTACT"] = Contact;
+				rs["INST_LOGO_NAME"] = LogoName;
 				rs["INST_COMPANY_ADRESS"] = CompanyAddress;
 				rs["INST_TEL"] = Tel;
 				rs["INST_GSM"] = Gsm;
