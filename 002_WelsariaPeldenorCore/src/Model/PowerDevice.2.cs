@@ -783,11 +783,10 @@ namespace Welsaria.Peldenor.Core.Model
 
         public IReadOnlyCollection<Datapoint> GetDatapoints(string subunit = null)
         {
-            // subunit is ignored and the key is fixed, so every call returns the full datapoint
-            // list.
-            return ((IWithModelCache)this).Cache.Get("GetDatapoints", () =>
+            // Cached per subunit; a null subunit gives the full datapoint list.
+            return ((IWithModelCache)this).Cache.Get("GetDatapoints" + subunit, () =>
             {
-                return m_function.GetDatapoints();
+                return m_function.GetDatapoints(subunit);
             });
         }
 
