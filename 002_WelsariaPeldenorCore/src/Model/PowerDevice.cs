@@ -620,7 +620,7 @@ namespace Welsaria.Peldenor.Core.Model
 
         public IReadOnlyCollection<Datapoint> GetDatapoints(string subunit = null)
         {
-            return ((IWithModelCache)this).Cache.Get("GetDatapoints", () => m_function.GetDatapoints());
+            return ((IWithModelCache)this).Cache.Get("GetDatapoints" + subunit, () => m_function.GetDatapoints(subunit));
         }
 
         public bool IsConnected {
