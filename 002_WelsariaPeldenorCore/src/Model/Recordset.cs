@@ -109,7 +109,7 @@ namespace Welsaria.Peldenor.Core.Model
         public T? Nullable<T>(string columnName) where T : struct
         {
             if(typeof(T) == typeof(bool))
-                return (T?)Convert.ChangeType(Bool(columnName), typeof(bool?));
+                return (T?)(object)Bool(columnName);
 
             object val = DB.ConvertADOValue(GetColumnValue(columnName));
             // After conversion, a non-null value must already be of type T, because it is unboxed
