@@ -87,6 +87,7 @@ namespace Welsaria.Peldenor.Core.Model
 				if (m_widgetTypeId != value)
 				{
 					m_widgetTypeId = value;
+					m_cache?.Clear();
 				}
 			}
 		}
@@ -268,9 +269,15 @@ namespace Welsaria.Peldenor.Core.Model
 				// Parameters are then compared; any difference makes the result false.
 				var swgParams = selectedWidgetGroup.GetParameters();
 				var currentParams = GetParameters();
+				if (swgParams.Count != currentParams.Count)
+				{
+					return false;
+				}
+				List<WidgetGroupParameter> currentList = currentParams.ToList();
+				int index = 0;
 				foreach (WidgetGroupParameter updatedParam in swgParams)
 				{
-					foreach (WidgetGroupParameter currentParam in currentParams)
+					WidgetGroupParameter currentParam = currentList[index++];
 					{
 						if (currentParam.Value != updatedParam.Value)
 						{
