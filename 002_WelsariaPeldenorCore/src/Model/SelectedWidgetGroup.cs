@@ -100,7 +100,10 @@ namespace Welsaria.Peldenor.Core.Model
             set
             {
                 if(m_widgetTypeId != value)
+                {
                     m_widgetTypeId = value;
+                    m_cache?.Clear();
+                }
             }
         }
 
@@ -334,13 +337,12 @@ namespace Welsaria.Peldenor.Core.Model
                 swg.WidgetTypeId == WidgetTypeId)
                 {
                     res = true;
-                    foreach(WidgetGroupParameter parameter1 in swg.GetParameters())
+                    if(swg.GetParameters().Count != GetParameters().Count)
+                        return false;
+                    foreach(var pair in swg.GetParameters().Zip(GetParameters(), (parameter1, parameter2) => new { parameter1, parameter2 }))
                     {
-                        foreach(WidgetGroupParameter parameter2 in GetParameters())
-                        {
-                            if(parameter2.Value != parameter1.Value)
-                                return false;
-                        }
+                        if(pair.parameter2.Value != pair.parameter1.Value)
+                            return false;
                     }
                 }
             }
