@@ -67,7 +67,7 @@ namespace Peldenor.Core.Data.Entities
                 // Error is only set, never cleared here. A property that validates cleanly later
                 // does not erase an earlier message.
                 if (!string.IsNullOrEmpty(args.Message)) { _error = args.Message; }
-                return args.Message;
+                return string.IsNullOrEmpty(args.Message) ? null : args.Message;
             }
             return null;
         }
