@@ -191,6 +191,10 @@ namespace Peldenor.Core.Data.Entities
 
             foreach (var addedEntity in changes.AddedEntities)
             {
+                // An unsaved entity has no row in the store yet, so it cannot be loaded here.
+                if (addedEntity.EntityKey.IsTemporary)
+                    continue;
+
                 // Loading by key brings the new row into the target. The return value is not
                 // needed. After the source is saved, the key is the permanent one.
                 targetModel.GetObjectByKey(addedEntity.EntityKey);
