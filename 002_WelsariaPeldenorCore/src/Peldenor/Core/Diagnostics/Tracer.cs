@@ -419,6 +419,7 @@ namespace Peldenor.Core.Diagnostics
                             if (_fileInfo.Length > _maxFileLengthBytes) {
                                 _streamWriter.Flush();
                                 _streamWriter.Close();
+                                _appending = true;
                                 FileStream fromStream = File.Open(_file, FileMode.Open);
                                 // Keeps about the newest 90% of the limit. For example, a
                                 // 2,200,000-byte file with a 2,097,152-byte limit starts at
@@ -448,8 +449,8 @@ namespace Peldenor.Core.Diagnostics
                                 toStream.Close();
                                 fromStream.Close();
                                 // The original file is deleted only after the temp copy is
-                                // complete. The writer is then reopened on the trimmed file, using
-                                // the same append or create mode as Open.
+                                // complete. The writer is then reopened on the trimmed file in
+                                // append mode, so the kept content stays.
                                 _fileInfo.Delete();
                                 File.Move(tempFilePath, _fileInfo.FullName);
                                 _streamWriter = GetStreamWriter();
@@ -464,6 +465,10 @@ namespace Peldenor.Core.Diagnostics
                 }
             }
             finally {
+                if (_isOpen && _streamWriter.BaseStream == null) {
+                    try { _streamWriter = GetStreamWriter(); }
+                    catch (Exception) { }
+                }
                 _writerMutex.ReleaseMutex();
             }
         }
