@@ -31,7 +31,7 @@ namespace Peldenor.Core.IO
                     files.AddRange(Directory.GetFiles(dir, searchPattern));
             }
 
-            using (ZipOutputStream outputStream = new ZipOutputStream(File.Open(archiveFile, FileMode.Append, FileAccess.Write)))
+            using (ZipOutputStream outputStream = new ZipOutputStream(File.Open(archiveFile, FileMode.Create, FileAccess.Write)))
             {
                 outputStream.SetLevel(CompressionLevel);
 
@@ -116,7 +116,7 @@ namespace Peldenor.Core.IO
                     }
                     else
                     {
-                        if (!Directory.Exists(resultingDir))
+                        if (!string.IsNullOrEmpty(resultingDir) && !Directory.Exists(resultingDir))
                             Directory.CreateDirectory(resultingDir);
 
                         // FileMode.Create overwrites an existing file of the same name.
