@@ -33,7 +33,7 @@ namespace Peldenor.Core
 
             foreach (PropertyInfo prop in objType.GetProperties())
             {
-                if (prop.CanRead)
+                if (prop.CanRead && prop.GetIndexParameters().Length == 0)
                 {
                     // For a different target type, members are matched by name. The types must be
                     // assignable, or SetValue throws.
@@ -87,7 +87,7 @@ namespace Peldenor.Core
 
             foreach (PropertyInfo prop in objType.GetProperties())
             {
-                if (prop.CanRead && prop.CanWrite)
+                if (prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0)
                 {
                     PropertyInfo otherProp = otherType.GetProperty(prop.Name);
 
@@ -124,7 +124,7 @@ namespace Peldenor.Core
 
             foreach (PropertyInfo prop in objType.GetProperties())
             {
-                if (prop.CanRead && prop.CanWrite)
+                if (prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0)
                 {
                     PropertyInfo otherProp = otherType.GetProperty(prop.Name);
 
