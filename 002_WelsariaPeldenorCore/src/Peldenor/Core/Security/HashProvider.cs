@@ -22,7 +22,10 @@ namespace Peldenor.Core.Security
         /// <returns>The base-64 encoded hash.</returns>
         public string GetHash(string data)
         {
-            return Convert.ToBase64String(_cryptoProvider.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            lock (_cryptoProvider)
+            {
+                return Convert.ToBase64String(_cryptoProvider.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            }
         }
     }
 }
