@@ -57,9 +57,9 @@ namespace Peldenor.Core
         /// equal the maximum length.</returns>
         public static string Truncate(this string str, int maxLength)
         {
-            // The result is maxLength + 2 characters long. For example, "abcdef" with 4 gives
-            // "abc...". A maxLength of 0 throws.
-            return str.Length <= maxLength ? str : str.Substring(0, maxLength - 1) + "...";
+            // The result is at most maxLength characters long. For example, "abcdef" with 4 gives
+            // "a...". A maxLength below 3 cuts the string without an ellipsis.
+            return str.Length <= maxLength ? str : maxLength < 3 ? str.Substring(0, maxLength) : str.Substring(0, maxLength - 3) + "...";
         }
        
         public static string ReplaceInvalidFileNameChars(this string str)
