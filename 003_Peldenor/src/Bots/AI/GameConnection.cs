@@ -1206,7 +1206,11 @@ namespace Peldenor.Bots.AI
 						_running = false;
 					}
 				}
-				catch (HostConnectionException)
+				catch (RemotingException)
+				{
+					_running = false;
+				}
+				catch (SocketException)
 				{
 					_running = false;
 				}
