@@ -54,6 +54,7 @@ namespace Peldenor.Bots.AI
 				if (_projectile == null)
 				{
 					_projectile = CreateProjectile();
+					if (_projectile == null) return null;
 					_projectile.Game = Game;
 					_projectile.Load(Game.World.Device);
 				}
