@@ -763,8 +763,9 @@ namespace Peldenor.Bots.Controls
 
         private void UpdateGameSetup()
         {
-            // The world name is stored without an extension, as it appears in the list.
-            _gameSetup.WorldLayoutName = comboBoxWorld.SelectedItem.ToString();
+            // The world name is stored without an extension, as it appears in the list. With no
+            // world selected, the name is left unset and the default world is used.
+            _gameSetup.WorldLayoutName = comboBoxWorld.SelectedItem?.ToString();
 
             BotStartPosition botStartPosition = BotStartPositions.GetValue(cboStartPosition.Text);
             _gameSetup.BotStartPosition = botStartPosition;
@@ -1184,6 +1185,8 @@ namespace Peldenor.Bots.Controls
             {
                 // Proceed with the drag-and-drop, passing in the bot node.
                 DoDragDrop(_sourceNode, DragDropEffects.Move);
+                // The drag has ended, whether or not a drop took place.
+                _dragRect = Rectangle.Empty;
             }
         }
 
