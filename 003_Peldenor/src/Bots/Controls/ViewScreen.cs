@@ -681,7 +681,18 @@ namespace Peldenor.Bots.Controls
 		private void HandleMouseTimerCallback(object state)
 		{
 			// Runs on a thread-pool thread, so the hover work is posted to the UI thread.
-			BeginInvoke(_mouseHoverInvoker);
+			try
+			{
+				BeginInvoke(_mouseHoverInvoker);
+			}
+			catch (ObjectDisposedException)
+			{
+				// the control was closed before the hover delay elapsed
+			}
+			catch (InvalidOperationException)
+			{
+				// the window handle no longer exists
+			}
 		}
 
 		private void HandleMouseHover()
@@ -959,14 +970,17 @@ namespace Peldenor.Bots.Controls
 						StopTravel();
 					if (_objectToolTip != null)
 						_objectToolTip.Dispose();
-					// These sprites and the font are static, so disposing one screen also disposes
-					// them for every other screen.
-					if (_hudPositionSprite != null)
-						_hudPositionSprite.Dispose();
-					if (_hudHeadingSprite != null)
-						_hudHeadingSprite.Dispose();
-					if (_hudFont != null)
-						_hudFont.Dispose();
+					// These sprites and the font are static and shared by every screen, so only
+					// the main screen disposes them.
+					if (!_isSatellite)
+					{
+						if (_hudPositionSprite != null)
+							_hudPositionSprite.Dispose();
+						if (_hudHeadingSprite != null)
+							_hudHeadingSprite.Dispose();
+						if (_hudFont != null)
+							_hudFont.Dispose();
+					}
 				}
 				base.Dispose(disposing);
 			}
