@@ -224,12 +224,12 @@ namespace Peldenor.Bots.GameEngine
 			SetAIDebuggingState(_serviceAccessKey, false);
 			_serviceSuspended = false;
 
-			_connectionsLock.AcquireWriterLock(_writerLockTimeout);
-			_objCreationInfosLock.AcquireWriterLock(_writerLockTimeout);
-			_objStatesLock.AcquireWriterLock(_writerLockTimeout);
-
 			try
 			{
+				_connectionsLock.AcquireWriterLock(_writerLockTimeout);
+				_objCreationInfosLock.AcquireWriterLock(_writerLockTimeout);
+				_objStatesLock.AcquireWriterLock(_writerLockTimeout);
+
 				foreach (GameStateConnection connection in _connections.Values)
 				{
 					connection.InitForNewGame();
@@ -255,9 +255,12 @@ namespace Peldenor.Bots.GameEngine
 			}
 			finally
 			{
-				_objStatesLock.ReleaseWriterLock();
-				_connectionsLock.ReleaseWriterLock();
-				_objCreationInfosLock.ReleaseWriterLock();
+				if (_objStatesLock.IsWriterLockHeld)
+					_objStatesLock.ReleaseWriterLock();
+				if (_connectionsLock.IsWriterLockHeld)
+					_connectionsLock.ReleaseWriterLock();
+				if (_objCreationInfosLock.IsWriterLockHeld)
+					_objCreationInfosLock.ReleaseWriterLock();
 			}
 		}
 
@@ -417,8 +420,8 @@ namespace Peldenor.Bots.GameEngine
 
 			List<Guid> botsToDisconnect = new List<Guid>();
 
-			_objCreationInfosLock.AcquireReaderLock(_readerLockTimeout);
 			_connectionsLock.AcquireWriterLock(_writerLockTimeout);
+			_objCreationInfosLock.AcquireReaderLock(_readerLockTimeout);
 
 			try
 			{
