@@ -766,7 +766,7 @@ namespace Peldenor.Bots.GameEngine
             if (CollisionPointSides != ObjectMeshSides.NoSide && otherObj.CollisionPointSides != ObjectMeshSides.NoSide)
             {
                 Vector3 otherObjProposedLoc = otherObjProposedState.Position.Vector3 + otherObj.MeshInfo.Center;
-                float distance = (otherObjProposedLoc - State.Position.Vector3 + MeshInfo.Center).Length();
+                float distance = (otherObjProposedLoc - (State.Position.Vector3 + MeshInfo.Center)).Length();
 
                 // A cheap bounding-sphere test comes first. The pairwise point test costs one
                 // distance check per pair of points.
