@@ -96,6 +96,7 @@ namespace Peldenor.Bots.GameEngine
 				{
 					return loadedMeshInfo;
 				}
+				loadedMeshInfo = null;
 
 				// read mesh info file or build it
 				FileInfo meshInfoFileInfo = null;
@@ -788,11 +789,13 @@ namespace Peldenor.Bots.GameEngine
 			// MeshFlags.Use32Bit.
 			int[] indexDataAll = (int[])Mesh.LockIndexBuffer(typeof(int), 0, Mesh.NumberFaces * 3);
 			Vector3 vectorResult = Vector3.Empty;
+			bool vertexBufferLocked = false;
 			try
 			{
 				if (Mesh.VertexFormat == (VertexFormats.PositionNormal | VertexFormats.Texture1)) 
 				{
 					CustomVertex.PositionNormalTextured[] vertexDataAll = (CustomVertex.PositionNormalTextured[])Mesh.LockVertexBuffer(typeof(CustomVertex.PositionNormalTextured), 0, Mesh.NumberVertices);
+					vertexBufferLocked = true;
 					Array.Copy(indexDataAll, info.FaceIndex * 3, iAll, 0, 3);
 					// U and V from the hit are barycentric weights over the hit face, giving the
 					// exact point on the triangle.
@@ -801,6 +804,7 @@ namespace Peldenor.Bots.GameEngine
 				else if (Mesh.VertexFormat == (VertexFormats.PositionNormal)) 
 				{
 					CustomVertex.PositionNormal[] vertexDataAll = (CustomVertex.PositionNormal[])Mesh.LockVertexBuffer(typeof(CustomVertex.PositionNormal), 0, Mesh.NumberVertices);
+					vertexBufferLocked = true;
 					Array.Copy(indexDataAll, info.FaceIndex * 3, iAll, 0, 3);
 					vectorResult = Vector3.BaryCentric(vertexDataAll[iAll[0]].Position, vertexDataAll[iAll[1]].Position, vertexDataAll[iAll[2]].Position, info.U, info.V);
 				}
@@ -813,7 +817,7 @@ namespace Peldenor.Bots.GameEngine
 			{
 				// The vertex buffer was locked only when one of the known formats matched, so it
 				// is unlocked only then.
-				if (vectorResult != Vector3.Empty) 
+				if (vertexBufferLocked) 
 				{
 					Mesh.UnlockVertexBuffer();
 				}
