@@ -204,7 +204,7 @@ namespace Peldenor.Bots.GameEngine
                 {
                     Vector3 newStuckPoint = point;
                     // The point is projected onto the plane one full thickness inside the wall
-                    // center and then measured against it, so only points near that plane count.
+                    // center and then measured against it, so points near or beyond that plane count.
                     if (_isNorth)
                         newStuckPoint.Z = State.Position.Z - _wallThickness;
                     else if (_isSouth)
@@ -215,7 +215,9 @@ namespace Peldenor.Bots.GameEngine
                         newStuckPoint.X = State.Position.X - _wallThickness;
                     // The point is stuck in the wall if it's close enough to it.
                     float distToObj = (newStuckPoint - point).Length();
-                    if (distToObj < MinDistanceBeforeCollision)
+                    bool beyondPlane = _isNorth ? point.Z > newStuckPoint.Z : _isSouth ? point.Z < newStuckPoint.Z
+                        : _isWest ? point.X < newStuckPoint.X : point.X > newStuckPoint.X;
+                    if (beyondPlane || distToObj < MinDistanceBeforeCollision)
                     {
                         handled = RespondToCollision(otherObj, newStuckPoint, point, false);
                         return true;
