@@ -36,6 +36,7 @@ namespace Peldenor.Bots.GameEngine
     Microsoft.DirectX.Direct3D.VertexBuffer _backFaceVertexBuffer;
     readonly Camera _camera;
     Microsoft.DirectX.Matrix _worldMatrix;
+    bool _worldMatrixSet;
 
     public SkyBox(Microsoft.DirectX.Direct3D.Device device) {
       _device= device;
@@ -53,7 +54,8 @@ namespace Peldenor.Bots.GameEngine
       Vector oldPosition= _camera.Position;
       // The view and world matrices are rebuilt only when height or pitch change; the cached
       // values are reused on other frames.
-      if(oldPosition.Y!=camera.Position.Y || _camera.Pitch!=camera.Pitch) {
+      if(!_worldMatrixSet || oldPosition.Y!=camera.Position.Y || _camera.Pitch!=camera.Pitch) {
+        _worldMatrixSet= true;
         // X and Z stay at their starting values, so moving around the world never brings the
         // viewer nearer to any face.
         _camera.Position= new Vector(_camera.Position.X, camera.Position.Y, _camera.Position.Z);
@@ -75,13 +77,12 @@ namespace Peldenor.Bots.GameEngine
       // The front face (+Z) is always drawn; the back face is never drawn, as the private camera's
       // yaw stays at zero.
       RenderFace(_frontFaceVertexBuffer, _frontFaceTexture);
-      // Only the half of the box the pitch faces is drawn; at a pitch of exactly zero neither the
-      // top nor the bottom face is drawn.
+      // The top face is drawn only when the pitch is above zero; the bottom face is always drawn,
+      // as its edge lies just below the horizon.
       if(camera.Pitch>0f) {
         RenderFace(_topFaceVertexBuffer, _topFaceTexture);
-      } else if(camera.Pitch<0f) {
-        RenderFace(_bottomFaceVertexBuffer, _bottomFaceTexture);
       }
+      RenderFace(_bottomFaceVertexBuffer, _bottomFaceTexture);
       // The side faces are drawn only on views wider than 2:1; at narrower ratios the front face
       // is taken to fill the view.
       if(camera.AspectRatio>2f) {
@@ -320,16 +321,22 @@ namespace Peldenor.Bots.GameEngine
       // copy the vertex arrays in again whenever a buffer is created.
       _leftFaceVertexBuffer= new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured), 4, _device, Microsoft.DirectX.Direct3D.Usage.WriteOnly, Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured.Format, Microsoft.DirectX.Direct3D.Pool.Default);
       _leftFaceVertexBuffer.Created+= new EventHandler(CopyLeftFaceVertexBuffer);
+      CopyLeftFaceVertexBuffer(_leftFaceVertexBuffer, EventArgs.Empty);
       _rightFaceVertexBuffer= new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured), 4, _device, Microsoft.DirectX.Direct3D.Usage.WriteOnly, Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured.Format, Microsoft.DirectX.Direct3D.Pool.Default);
       _rightFaceVertexBuffer.Created+= new EventHandler(CopyRightFaceVertexBuffer);
+      CopyRightFaceVertexBuffer(_rightFaceVertexBuffer, EventArgs.Empty);
       _topFaceVertexBuffer= new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured), 4, _device, Microsoft.DirectX.Direct3D.Usage.WriteOnly, Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured.Format, Microsoft.DirectX.Direct3D.Pool.Default);
       _topFaceVertexBuffer.Created+= new EventHandler(CopyTopFaceVertexBuffer);
+      CopyTopFaceVertexBuffer(_topFaceVertexBuffer, EventArgs.Empty);
       _bottomFaceVertexBuffer= new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured), 4, _device, Microsoft.DirectX.Direct3D.Usage.WriteOnly, Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured.Format, Microsoft.DirectX.Direct3D.Pool.Default);
       _bottomFaceVertexBuffer.Created+= new EventHandler(CopyBottomFaceVertexBuffer);
+      CopyBottomFaceVertexBuffer(_bottomFaceVertexBuffer, EventArgs.Empty);
       _frontFaceVertexBuffer= new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured), 4, _device, Microsoft.DirectX.Direct3D.Usage.WriteOnly, Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured.Format, Microsoft.DirectX.Direct3D.Pool.Default);
       _frontFaceVertexBuffer.Created+= new EventHandler(CopyFrontFaceVertexBuffer);
+      CopyFrontFaceVertexBuffer(_frontFaceVertexBuffer, EventArgs.Empty);
       _backFaceVertexBuffer= new Microsoft.DirectX.Direct3D.VertexBuffer(typeof(Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured), 4, _device, Microsoft.DirectX.Direct3D.Usage.WriteOnly, Microsoft.DirectX.Direct3D.CustomVertex.PositionNormalTextured.Format, Microsoft.DirectX.Direct3D.Pool.Default);
       _backFaceVertexBuffer.Created+= new EventHandler(CopyBackFaceVertexBuffer);
+      CopyBackFaceVertexBuffer(_backFaceVertexBuffer, EventArgs.Empty);
     }
 
     /// <summary>
