@@ -59,9 +59,12 @@ namespace Peldenor.Bots.GameEngine
                     _pauseStartTime = _startTime;
 
                 // The remaining time is Duration minus the time run before the pause. Example:
-                // 1000 ms duration, paused at 400 ms, gives 600 ms left. Only the latest pause is
-                // counted.
-                _stopTimer.Change(Duration - (long)(_pauseStartTime - _startTime).TotalMilliseconds, System.Threading.Timeout.Infinite);
+                // 1000 ms duration, paused at 400 ms, gives 600 ms left. The start time is moved
+                // forward by each pause, so all pauses are excluded.
+                DateTime now = DateTime.Now;
+                _startTime += now - _pauseStartTime;
+                _pauseStartTime = DateTime.MaxValue;
+                _stopTimer.Change(Math.Max(0L, Duration - (long)(now - _startTime).TotalMilliseconds), System.Threading.Timeout.Infinite);
             }
         }
 
