@@ -33,6 +33,9 @@ namespace Peldenor.Bots.GameEngine
         // Has the current instance been loaded into video memory?
         [NonSerialized]
         private volatile bool _loaded;
+        // Device that this instance last loaded its resources into
+        [NonSerialized]
+        private Device _loadedDevice;
 
         internal static Device Device
         {
@@ -99,9 +102,10 @@ namespace Peldenor.Bots.GameEngine
 
             // Reload resources into video memory if this device is different from
             // the one we had previously, or if they have not been loaded yet
-            if (_device != device || !_loaded)
+            if (_loadedDevice != device || !_loaded)
             {
                 _device = device;
+                _loadedDevice = device;
                 Load();
                 _loaded = true;
             }
