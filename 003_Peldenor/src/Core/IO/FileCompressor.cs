@@ -44,9 +44,8 @@ namespace Peldenor.Core.IO
 					list.AddRange(Directory.GetFiles(dir, searchPattern));
 				}
 			}
-			// FileMode.Append writes a new zip stream after any bytes already in the file rather
-			// than replacing them.
-			using (ZipOutputStream zipOutputStream = new ZipOutputStream(File.Open(archiveFile, FileMode.Append, FileAccess.Write)))
+			// FileMode.Create replaces any bytes already in the file with the new zip stream.
+			using (ZipOutputStream zipOutputStream = new ZipOutputStream(File.Open(archiveFile, FileMode.Create, FileAccess.Write)))
 			{
 				zipOutputStream.SetLevel(this.CompressionLevel);
 
