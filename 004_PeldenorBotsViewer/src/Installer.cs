@@ -265,9 +265,9 @@ namespace Peldenor.Bots.Viewer
         process.StartInfo = psi;
         process.Start();
 
-        // Returns the exit code only when a finite timeout is given and the process exits within
-        // it. Every other case yields -1, including Timeout.Infinite, where no wait happens.
-        if (timeout != Timeout.Infinite && timeout != -1 && process.WaitForExit(timeout)) {
+        // Returns the exit code when the process exits within the timeout; Timeout.Infinite waits
+        // until it exits. A timed-out wait yields -1.
+        if (process.WaitForExit(timeout)) {
           return process.ExitCode;
         }
         else {
