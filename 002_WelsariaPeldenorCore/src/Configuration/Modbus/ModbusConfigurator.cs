@@ -59,7 +59,7 @@ namespace Welsaria.Peldenor.Core.Configuration.Modbus
 				// A missing address is shown as the default value of its type.
 				description = description.Replace("%address%", ModbusDeviceDesigner.GetAddress(m_device).GetValueOrDefault().ToString());
 			}
-			else if (m_parameterInstructions.TryGetValue(instruction.Id, out BusParameter param))
+			else if (description != null && m_parameterInstructions.TryGetValue(instruction.Id, out BusParameter param))
 			{
 				// List parameters show their localized item label; other parameters show the raw
 				// value.
