@@ -360,11 +360,15 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                     {
                         // should only throw of the parameters are not found because of dependency errors (if group objects are not linked yet)
                         iterationWithError = true;
+                        // On the last pass, each parameter still not found is reported
+                        if (nbIterations + 1 >= 20)
+                            AddWarning("Parameter not found: " + GetParameterDescription(param));
                     }
                 }
             } while (iterationWithError && ++nbIterations < 20);
 
-            // If the 20th pass still failed, no final pass runs and no warnings are recorded.
+            // If the 20th pass still failed, no final pass runs; that pass has already warned about
+            // each parameter not found.
             if (iterationWithError == false)
             {
                 // the last iteration was successful
