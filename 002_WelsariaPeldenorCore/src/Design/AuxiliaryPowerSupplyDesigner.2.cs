@@ -158,12 +158,12 @@ namespace Welsaria.Peldenor.Core.Design
         public static double GetAuxiliaryConsumption(this BusDevice dev)
         {
             // A missing attribute means no auxiliary consumption. A value present but not numeric
-            // makes Double.Parse throw, and parsing uses the current culture.
+            // makes Double.Parse throw, and parsing uses the invariant culture.
             string str = GetAttributeValue(dev, "consumption-aux");
             if (str == null)
                 return 0.0;
             else
-                return Double.Parse(str);
+                return Double.Parse(str, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
