@@ -110,8 +110,8 @@ namespace Welsaria.Peldenor.Core.Library.Products.CBus
 
     internal void Write(XmlWriter writer, bool export)
     {
-      // Parameter must be set. The index is always written, even 0.
-      writer.WriteAttributeString(AT_ID, Parameter.Id);
+      // The index is always written, even 0.
+      writer.WriteAttributeString(AT_ID, Parameter?.Id);
       if (!string.IsNullOrWhiteSpace(PropertyName))
       {
         writer.WriteAttributeString(AT_PROPERTY_NAME, PropertyName);

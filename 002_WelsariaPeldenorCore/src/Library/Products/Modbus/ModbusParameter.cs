@@ -175,7 +175,7 @@ namespace Welsaria.Peldenor.Core.Library.Products.Modbus
         internal void Write(XmlWriter writer, bool export)
         {
             // id
-            writer.WriteAttributeString(AT_ID, Parameter.Id);
+            writer.WriteAttributeString(AT_ID, Parameter?.Id);
             // A blank bus ID is left out, so it reads back as null.
             if (!string.IsNullOrWhiteSpace(BusId))
                 writer.WriteAttributeString(AT_BUS_ID, BusId);
