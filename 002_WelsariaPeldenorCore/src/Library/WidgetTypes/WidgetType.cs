@@ -39,8 +39,7 @@ namespace Welsaria.Peldenor.Core.Library.WidgetTypes
                 return package;
             }
             // Moving to another package removes the type from the old package's list and adds it
-            // to the new one's. The new value must not be null. The list removal matches by
-            // Equals, that is by Id.
+            // to the new one's, if any. The list removal matches by Equals, that is by Id.
             set
             {
                 if (!ReferenceEquals(value, package))
@@ -48,7 +47,8 @@ namespace Welsaria.Peldenor.Core.Library.WidgetTypes
                     if (package != null)
                         package.WidgetTypeLib.Items.Remove(this);
                     package = value;
-                    package.WidgetTypeLib.Items.Add(this);
+                    if (package != null)
+                        package.WidgetTypeLib.Items.Add(this);
                     OnPropertyChanged("Package");
                 }
             }
