@@ -133,14 +133,15 @@ namespace Welsaria.Peldenor.Core.Model
                     string sqlPowerDevices = "select B.* from BUS_DEVICE B, CBUSPOWERSUPPLY_DEVICE PS where B.DEV_ID = PS.DEV_ID and PS.CNET_ID = " + Id + power;
 
                     string sql = null;
-                    // Every bus type currently selects the CBus device query.
+                    // CBus selects the CBus devices; any other bus type selects them together with
+                    // the power supplies.
                     switch (busType)
                     {
                         case BusType.CBus:
                             sql = sqlCBusDevices;
                             break;
                         default:
-                            sql = sqlCBusDevices;
+                            sql = sqlCBusDevices + " union " + sqlPowerDevices;
                             break;
                     }
 
