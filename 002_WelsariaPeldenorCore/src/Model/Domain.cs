@@ -486,9 +486,9 @@ namespace Welsaria.Peldenor.Core.Model
         public IReadOnlyCollection<Domain> GetSiblings()
         {
             return ((IWithModelCache)this).Cache.Get(nameof(GetSiblings), () => {
-                // A root domain's siblings are the other root domains.
+                // A root domain's siblings are the other root domains of its installation.
                 var sql = m_parentId == null
-                    ? "select " + SIMPLE_FIELDS + " from DOMAINS where DOM_ID_UPPER is null and DOM_ID <> " + Id.ToString() +
+                    ? "select " + SIMPLE_FIELDS + " from DOMAINS where DOM_ID_UPPER is null and INST_ID = " + InstallationId.ToString() + " and DOM_ID <> " + Id.ToString() +
                       " order by DOM_ORDER, DOM_NAME"
                     : "select " + SIMPLE_FIELDS + " from DOMAINS where DOM_ID_UPPER = " + m_parentId.Value.ToString() +
                       " and DOM_ID <> " + Id.ToString() + " order by DOM_ORDER, DOM_NAME";
