@@ -190,6 +190,9 @@ namespace Welsaria.Peldenor.Core.Model
                 // AcceptChanges removes the deleted row from the table, so the indexes of the rows
                 // after it shift down by one.
                 m_table.AcceptChanges();
+                // The next row now sits at the deleted row's index, so step back one and let
+                // MoveNext land on it.
+                m_currentRowIndex--;
             }
             catch(Exception)
             {
