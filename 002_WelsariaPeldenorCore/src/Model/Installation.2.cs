@@ -102,7 +102,7 @@ namespace Welsaria.Peldenor.Core.Model
 
         /// <summary>
         /// Updates the row for Id, or inserts it when none exists, then reads back the generated
-        /// INST_ID. IsToSave and LogoName are not written.
+        /// INST_ID.
         /// </summary>
         public void Save()
         {
@@ -115,9 +115,11 @@ namespace Welsaria.Peldenor.Core.Model
                 rs["INST_CUSTOMER"] = this.Customer;
                 rs["INST_ADDRESS"] = this.Address;
                 rs["INST_CONTRACT"] = this.Contract;
+                rs["INST_TOSAVE"] = this.IsToSave;
 
                 rs["INST_COMPANY"] = this.Company;
                 rs["INST_CONTACT"] = this.Contact;
+                rs["INST_LOGO_NAME"] = this.LogoName;
                 rs["INST_COMPANY_ADRESS"] = this.CompanyAddress;
                 rs["INST_TEL"] = this.Tel;
                 rs["INST_GSM"] = this.Gsm;
