@@ -97,7 +97,7 @@ namespace Welsaria.Peldenor.Core.Model
 			// Bool goes through Bool(), so a NULL column gives false rather than null.
 			if (typeof(T) == typeof(bool))
 			{
-				return (T?)Convert.ChangeType(Bool(columnName, false), typeof(bool?));
+				return (T?)(object)Bool(columnName, false);
 			}
 			object value = DB.ConvertADOValue(GetColumnValue(columnName));
 			if (value == null)
