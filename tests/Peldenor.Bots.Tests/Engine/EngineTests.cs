@@ -89,6 +89,23 @@ namespace Peldenor.Bots.Tests.Engine
             Assert.False(foe.Received.WaitOne(1000));
         }
 
+        [Fact]
+        public void TimedEffectPausedAndResumedTwiceStillEnds()
+        {
+            var effect = new ShortEffect();
+            effect.Init(_game.Host, null);
+            effect.Run();
+
+            // The first pause lasts longer than the whole effect
+            effect.Pause();
+            Thread.Sleep(400);
+            effect.Resume();
+            effect.Pause();
+            effect.Resume();
+
+            Assert.True(WaitFor(() => effect.Stopped, 5000));
+        }
+
         private static Vector TargetCenter(BotBase shooter, string targetName)
         {
             ObjectBase target = shooter.Game.World.Objects.Values.Single(o => o.Name == targetName);
@@ -107,6 +124,19 @@ namespace Peldenor.Bots.Tests.Engine
                 Thread.Sleep(100);
             }
             return true;
+        }
+
+        private sealed class ShortEffect : TimedEffect
+        {
+            internal ShortEffect()
+                : base(null, Vector.Origin)
+            {
+            }
+
+            internal override int Duration
+            {
+                get { return 300; }
+            }
         }
 
         /// <summary>

@@ -3,13 +3,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Welsaria.Peldenor.Core.Library;
 using Welsaria.Peldenor.Core.Library.Catalog;
+using Welsaria.Peldenor.Core.Library.ChannelTypes;
 using Welsaria.Peldenor.Core.Library.ConnectionCodes;
 using Welsaria.Peldenor.Core.Library.ParameterTypes;
 using Welsaria.Peldenor.Core.Library.ProductCategories;
 using Welsaria.Peldenor.Core.Library.Products;
+using Welsaria.Peldenor.Core.Library.WidgetTypes;
 using Xunit;
 
 namespace Welsaria.Peldenor.Core.Tests.Catalog
@@ -247,6 +250,49 @@ namespace Welsaria.Peldenor.Core.Tests.Catalog
             Assert.All(sw4.Channels, c => Assert.Equal(new[] { "lamp230V", "blind230V" }, LibraryManager.GetConnectablePowerDevices(c)));
             LocalizationManager.Locale.Current = "fr-FR";
             Assert.Equal("Actionneur 4 voies", LocalizationManager.Label(sw4));
+        }
+
+        /// <summary>
+        /// Persist writes without indentation by default, so the elements of a channel type
+        /// follow each other with no whitespace in between.
+        /// </summary>
+        [Fact]
+        public void KeepsBothScriptsAndTheParameterStringOfACompactChannelTypeFile()
+        {
+            string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><library xmlns=\"http://welsaria.com/peldenor/channelType\">"
+                + "<channelType id=\"scripted\" direction=\"actuator\">"
+                + "<parameter id=\"delay\" defaultValue=\"0\" order=\"1\"><comment><![CDATA[note]]></comment><localizedString id=\"label\" ref=\"delay.label\"/></parameter>"
+                + "<powerToChannelScript><![CDATA[p2c]]></powerToChannelScript><channelToPowerScript><![CDATA[c2p]]></channelToPowerScript>"
+                + "</channelType></library>";
+            var lib = new ChannelTypeLib();
+            lib.Parse(new MemoryStream(Encoding.UTF8.GetBytes(xml)), new List<ParameterType>(), new List<ConnectionCode>(), new List<WidgetType>(), null);
+
+            var saved = new MemoryStream();
+            lib.Persist(lib.Items, saved);
+            string text = Encoding.UTF8.GetString(saved.ToArray());
+
+            Assert.Contains("<powerToChannelScript><![CDATA[p2c]]>", text);
+            Assert.Contains("<channelToPowerScript><![CDATA[c2p]]>", text);
+            Assert.Contains("ref=\"delay.label\"", text);
+        }
+
+        [Fact]
+        public void ReloadsAProductMovedToABusTypeWithoutExtension()
+        {
+            LibraryManager.LoadDirectory(CopyTestLibrary());
+            Package core = LibraryManager.Packages[0];
+            Product sw4 = core.ProductLib.Items.First(p => p.Id == "SW-4");
+            sw4.BusType = BusType.SpaceLYnk;
+
+            var saved = new MemoryStream();
+            core.ProductLib.Persist(new[] { sw4 }, saved);
+            saved.Position = 0;
+            var lib = new ProductLib();
+            lib.Parse(saved, LibraryManager.Packages, core.ChannelTypeLib.Items, core.ParameterTypeLib.Items, core.WidgetTypeLib.Items, null);
+
+            Product reloaded = Assert.Single(lib.Items);
+            Assert.Equal(BusType.SpaceLYnk, reloaded.BusType);
+            Assert.Null(reloaded.Extension);
         }
 
         [Fact]

@@ -45,5 +45,19 @@ namespace Welsaria.Peldenor.Core.Tests.Configuration
                     cgateNetwork.Units.Last().UnitProperties.OrderBy(p => p.UnitPropertyTemplateId).Select(p => p.Value));
             }
         }
+
+        [Fact]
+        public void ADeletedCBusDeviceFreesItsAddress()
+        {
+            using (var design = new ConfigurationDesign(false))
+            {
+                CBusNetwork network = design.Installation.CreateCBusNetwork(254);
+                BusDevice key = design.Room.CreateCBusDevice(TestInstallation.CatalogProduct("CB-KEY"), "Key", network, 0);
+
+                design.Room.DeleteDevice(key);
+
+                Assert.Equal(0, CBusDesigner.GetFreeDeviceAddress());
+            }
+        }
     }
 }

@@ -1,5 +1,8 @@
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Welsaria.Peldenor.Core.Design;
+using Welsaria.Peldenor.Core.Library.Catalog;
 using Welsaria.Peldenor.Core.Model;
 using Welsaria.Peldenor.Core.Tests.Catalog;
 using Xunit;
@@ -63,6 +66,61 @@ namespace Welsaria.Peldenor.Core.Tests.Installation
 
                 Link link = Assert.Single(copy.GetLinks());
                 Assert.Equal((10d, 20d), (link.Map.X, link.Map.Y));
+            }
+        }
+
+        [Fact]
+        public void ARoomWithALinkThatHasNoMembersCanBeDeleted()
+        {
+            using (var fixture = new TestInstallation())
+            {
+                Domain floor = fixture.Installation.CreateBuilding("House").CreateChild("Ground floor");
+                Domain room = floor.CreateChild("Room");
+                room.CreateLink("Unused");
+
+                floor.DeleteChild(room);
+
+                Assert.Empty(floor.GetChildren());
+            }
+        }
+
+        [Fact]
+        public void APanelBuilderComposesAgainAfterARoomIsAdded()
+        {
+            using (var fixture = new TestInstallation().Design())
+            {
+                fixture.Panel.CreateKnxDevice(TestInstallation.CatalogProduct("ACT-2"), "Actuator 2", fixture.Line, 1);
+                var lampProduct = LibraryManager.GetProduct("LAMP-230");
+                var builder = new PanelBuilder(fixture.Panel, new PanelBuilderPreferences());
+                builder.Compose(new[] { fixture.LivingRoom.CreatePowerDevice(lampProduct, "Wall light") }, CancellationToken.None);
+
+                Domain bedroom = fixture.LivingRoom.Parent.CreateChild("Bedroom");
+                PowerDevice bedside = bedroom.CreatePowerDevice(lampProduct, "Bedside light");
+                PowerDevice kitchen = fixture.Kitchen.CreatePowerDevice(lampProduct, "Kitchen light");
+                builder.Compose(new[] { bedside, kitchen }, CancellationToken.None);
+
+                var lamps = InstallationDesigner.GetInstallation().GetDevices(DeviceType.Power).Cast<PowerDevice>().ToDictionary(p => p.Name);
+                Assert.Single(lamps["Wall light"].GetConnectedFunctions());
+                Assert.Single(lamps["Bedside light"].GetConnectedFunctions());
+                Assert.Single(lamps["Kitchen light"].GetConnectedFunctions());
+            }
+        }
+
+        [Fact]
+        public void TheAuxiliaryConsumptionOfADeviceIsReadWithADecimalPointUnderAnyCulture()
+        {
+            using (var fixture = new TestInstallation().Design())
+            {
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+                try
+                {
+                    Assert.Equal(0.5, fixture.PushButton.GetAuxiliaryConsumption());
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
             }
         }
     }

@@ -55,6 +55,21 @@ namespace Welsaria.Peldenor.Core.Tests.Installation
             }
         }
 
+        [Fact]
+        public void TheLogoNameAndToSaveFlagOfTheInstallationAreSavedAndReadBack()
+        {
+            using (var fixture = new TestInstallation())
+            {
+                fixture.Installation.LogoName = "logo.png";
+                fixture.Installation.IsToSave = true;
+                fixture.Installation.Save();
+
+                var inst = InstallationDesigner.GetInstallation();
+                Assert.Equal("logo.png", inst.LogoName);
+                Assert.True(inst.IsToSave);
+            }
+        }
+
         private static void Execute(string file, string sql)
         {
             using (var conn = new SQLiteConnection("Data Source=" + file))
