@@ -825,20 +825,20 @@ namespace Welsaria.Peldenor.Core.Design
 			return CreateBusDevice(domain, prod, name,
 				delegate (BusDevice dev)
 				{
-					var mbDev = new CBusDevice();
+					var cbusDev = new CBusDevice();
 					if (address != null)
 					{
-						mbDev.Address = address;
+						cbusDev.Address = address;
 					}
 					else
 					{
 						var addr = CBusDesigner.GetFreeDeviceAddress();
 						// A free-address result of 255 is stored as no address (null).
-						mbDev.Address = addr == 255 ? (int?)null : addr;
+						cbusDev.Address = addr == 255 ? (int?)null : addr;
 					}
-					mbDev.Network = network;
-					mbDev.DeviceId = dev.Id;
-					mbDev.Save();
+					cbusDev.Network = network;
+					cbusDev.DeviceId = dev.Id;
+					cbusDev.Save();
 				});
 		}
 

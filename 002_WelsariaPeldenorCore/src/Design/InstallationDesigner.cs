@@ -316,13 +316,13 @@ namespace Welsaria.Peldenor.Core.Design
          {
             if (device.BusType == BusType.SMode || device.BusType == BusType.Tp1PowerSupply)
             {
-               var busDevice = (IKnxPhysicalDevice)device.PhysicalDevice;
-               var key = SegmentConsumptionAnalysis.GetKey(busDevice.LineId, busDevice.Segment);
+               var physDevice = (IKnxPhysicalDevice)device.PhysicalDevice;
+               var key = SegmentConsumptionAnalysis.GetKey(physDevice.LineId, physDevice.Segment);
                consumptionDic.TryGetValue(key, out var cons);
                if (cons == null)
                {
                   // Throws if the device's LineId is not one of the installation's lines.
-                  cons = new SegmentConsumptionAnalysis(lines[busDevice.LineId], busDevice.Segment);
+                  cons = new SegmentConsumptionAnalysis(lines[physDevice.LineId], physDevice.Segment);
                   consumptionDic[key] = cons;
                }
                if (device.BusType == BusType.SMode)

@@ -865,9 +865,7 @@ namespace Welsaria.Peldenor.Core.Design
     /// <returns>True if function has auto presets.</returns>
     public static bool HasAutoPresets(IFunction function)
     {
-      bool returnValue = function.Channel.Type.Presets.Any(a => a.AutoPresetDatapoint != null);
-
-      return returnValue;
+      return function.Channel.Type.Presets.Any(a => a.AutoPresetDatapoint != null);
     }
 
     /// <summary>

@@ -134,9 +134,9 @@ namespace Welsaria.Peldenor.Core.Design
             // Check that the two function do not belong to the same link function
             if (sameFunctionCheck)
             {
-                foreach (IFunction ify in link.GetFunctions(FunctionType.Undefined))
+                foreach (IFunction linkFunc in link.GetFunctions(FunctionType.Undefined))
                 {
-                    if (ify.Equals(func))
+                    if (linkFunc.Equals(func))
                     {
                         throw new SameFunctionException();
                     }

@@ -161,9 +161,9 @@ namespace Welsaria.Peldenor.Core.Design {
         public static void DeleteConnection(this PanelConnector connector, IFunction func, bool deleteConnectorIfNoFunction = true) {
             // Read before the removal below so the same power devices are notified and updated
             // after the bus function leaves. Every entry is cast to PowerDevice.
-            IEnumerable<IFunction> busFuncs = null;
+            IEnumerable<IFunction> connectedFuncs = null;
             if (func.FunctionType == FunctionType.Bus) {
-                busFuncs = func.GetConnectedFunctions();
+                connectedFuncs = func.GetConnectedFunctions();
             }
 
             DB.Db.BeginTrans();
@@ -175,7 +175,7 @@ namespace Welsaria.Peldenor.Core.Design {
                         LinkDesigner.PowerDeviceDisconnected(link, (PowerDevice)func);
                     }
                 } else if (func.FunctionType == FunctionType.Bus) {
-                    foreach (var f in busFuncs) {
+                    foreach (var f in connectedFuncs) {
                         foreach (var link in f.GetLinks()) {
                             LinkDesigner.PowerDeviceDisconnected(link, (PowerDevice)f);
                         }
@@ -208,7 +208,7 @@ namespace Welsaria.Peldenor.Core.Design {
                         LinkDesigner.LinkUpdated(link);
                     }
                 } else if (func.FunctionType == FunctionType.Bus) {
-                    foreach (var f in busFuncs) {
+                    foreach (var f in connectedFuncs) {
                         foreach (var link in f.GetLinks()) {
                             LinkDesigner.LinkUpdated(link);
                         }

@@ -420,7 +420,7 @@ namespace Welsaria.Peldenor.Core.Design
                         if (paramDict.TryGetValue(powParam.DefinitionId, out BusParameter funcParam))
                         {
                             processor = processor ?? new ActivationProcessor((BusDevice)func.Device);
-                            var param = processor.GetProcessingParameter((BusParameter)funcParam);
+                            var param = processor.GetProcessingParameter(funcParam);
                             param.Value = powParam.Value;
                             processor.AddUpdatedParameter(param);
                         }
@@ -526,16 +526,16 @@ namespace Welsaria.Peldenor.Core.Design
                 }
                 else
                 {
-                    // powDict holds the function's parameters. Each device parameter with the same
+                    // paramDict holds the function's parameters. Each device parameter with the same
                     // definition id takes the function's value.
-                    var powDict = func.GetParameters().ToDictionary(a => a.DefinitionId, a => a);
-                    foreach (var funcParam in pow.GetParameters())
+                    var paramDict = func.GetParameters().ToDictionary(a => a.DefinitionId, a => a);
+                    foreach (var powParam in pow.GetParameters())
                     {
-                        if (powDict.TryGetValue(funcParam.DefinitionId, out var powParam))
+                        if (paramDict.TryGetValue(powParam.DefinitionId, out var funcParam))
                         {
                             processor = processor ?? new ActivationProcessor(pow);
-                            var param = processor.GetProcessingParameter(funcParam);
-                            param.Value = powParam.Value;
+                            var param = processor.GetProcessingParameter(powParam);
+                            param.Value = funcParam.Value;
                             processor.AddUpdatedParameter(param);
                         }
                     }

@@ -200,16 +200,16 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                 {
                     // Group addresses whose datapoint is not part of the channel type are skipped
                     // without warning.
-                    var flags = func.Channel.Type.Datapoints.FirstOrDefault(d => d.Id == ga.DatapointId);
-                    if (flags != null)
+                    var datapoint = func.Channel.Type.Datapoints.FirstOrDefault(d => d.Id == ga.DatapointId);
+                    if (datapoint != null)
                     {
                         // One channel datapoint can map to several Sids; each one gets its own
                         // link.
-                        foreach (var dp in parameterData.Datapoints.Where(d => d.Datapoint.Id == flags.Id))
+                        foreach (var dp in parameterData.Datapoints.Where(d => d.Datapoint.Id == datapoint.Id))
                         {
                             // ensure there are no duplicates
                             if (!configurableDataPoints.Any(d => d.Sid == dp.Sid && d.GroupAddress.Address == ga.Address))
-                                configurableDataPoints.Add(new ConfigurableDatapoint(dp.Sid, ga, flags, func));
+                                configurableDataPoints.Add(new ConfigurableDatapoint(dp.Sid, ga, datapoint, func));
                         }
                     }
                 }
@@ -412,14 +412,14 @@ namespace Welsaria.Peldenor.Core.Configuration.SMode
                 var channelData = func.Channel.Extension as SModeChannel;
                 foreach (var ga in groupAddresses.Concat(newAddresses))
                 {
-                    var flags = func.Channel.Type.Datapoints.FirstOrDefault(d => d.Id == ga.DatapointId);
-                    if (flags != null)
+                    var datapoint = func.Channel.Type.Datapoints.FirstOrDefault(d => d.Id == ga.DatapointId);
+                    if (datapoint != null)
                     {
-                        foreach (var dp in channelData.Datapoints.Where(d => d.Datapoint.Id == flags.Id))
+                        foreach (var dp in channelData.Datapoints.Where(d => d.Datapoint.Id == datapoint.Id))
                         {
                             // ensure there are no duplicates
                             if (!configurableDataPoints.Any(d => d.Sid == dp.Sid && d.GroupAddress.Address == ga.Address))
-                                configurableDataPoints.Add(new ConfigurableDatapoint(dp.Sid, ga, flags, func));
+                                configurableDataPoints.Add(new ConfigurableDatapoint(dp.Sid, ga, datapoint, func));
                         }
                     }
                 }
