@@ -61,9 +61,9 @@ namespace Welsaria.Peldenor.Core.Library.Catalog
                     {
                         // Each parameter named in the channel's condition records the channel as
                         // something it activates.
-                        foreach (ActivationCriterion critim in channel.Activation.Condition.GetMergedCriterions().Values)
+                        foreach (ActivationCriterion criterion in channel.Activation.Condition.GetMergedCriterions().Values)
                         {
-                            ProductParameter currProdParam = FindProductParameter(prod, critim.Parameter, critim.Channel);
+                            ProductParameter currProdParam = FindProductParameter(prod, criterion.Parameter, criterion.Channel);
                             currProdParam.AddActivated(channel);
                         }
                         // Every parameter, attribute and datapoint of the channel type inherits

@@ -49,9 +49,9 @@ namespace Welsaria.Peldenor.Core.Library.Products
             }
         }
 
-        public ParameterSpecialization(Channel attr)
+        public ParameterSpecialization(Channel channel)
         {
-            this.Channel = attr;
+            this.Channel = channel;
             // Starts empty so Clone, Read and validation can add to it or count it without a null
             // check.
             Affectations = new ObservableCollection<Affectation>();

@@ -79,7 +79,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
         public ProductParameter()
         {
             // Default order for parameters that never get an explicit order.
-            Order = 10000;
+            Order = Catalog.Activations.START_ORDER;
         }
 
         /// <summary>

@@ -167,8 +167,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
         {
             // Disposing the subtree reader at the end moves the parent reader past this preset
             // element.
-            var stream = reader;
-            using (stream)
+            using (reader)
             {
                 reader.MoveToContent();
 

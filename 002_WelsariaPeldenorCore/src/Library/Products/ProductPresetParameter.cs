@@ -150,8 +150,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
         internal void Read(XmlReader reader, ICollection<Parameter> parameters, ICollection<Channel> channels)
         {
             // Disposing the subtree reader at the end moves the parent reader past this element.
-            var stream = reader;
-            using (stream)
+            using (reader)
             {
                 reader.MoveToContent();
 

@@ -182,8 +182,7 @@ namespace Welsaria.Peldenor.Core.Library.Products
 
         internal void Read(XmlReader reader)
         {
-            var input = reader;
-            using (input)
+            using (reader)
             {
                 reader.MoveToContent();
 

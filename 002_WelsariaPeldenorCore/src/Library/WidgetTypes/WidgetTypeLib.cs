@@ -55,9 +55,9 @@ namespace Welsaria.Peldenor.Core.Library.WidgetTypes
                                 switch (reader.LocalName)
                                 {
                                     case EL_WIDGET:
-                                        var lib = new WidgetType();
-                                        lib.Read(reader.ReadSubtree(), types, connectionCodes);
-                                        lib.Package = package;
+                                        var item = new WidgetType();
+                                        item.Read(reader.ReadSubtree(), types, connectionCodes);
+                                        item.Package = package;
                                         break;
                                 }
                             }
