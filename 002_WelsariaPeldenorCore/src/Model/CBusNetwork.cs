@@ -144,13 +144,13 @@ namespace Welsaria.Peldenor.Core.Model
                 var list = new List<BusDevice>(200);
 
                 var cbusFilter = "";
-                var groupsFilter = "";
+                var powerFilter = "";
 
                 var cbusQuery = "select B.* from BUS_DEVICE B, CBUS_DEVICE C where B.DEV_ID = C.DEV_ID and C.CNET_ID = "
                                                     + Id + cbusFilter;
 
                 var powerQuery = @"select B.* from BUS_DEVICE B, CBUSPOWERSUPPLY_DEVICE PS where B.DEV_ID = PS.DEV_ID and PS.CNET_ID = "
-                                                + Id + groupsFilter;
+                                                + Id + powerFilter;
 
                 string query = null;
 

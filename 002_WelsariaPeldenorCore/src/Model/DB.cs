@@ -332,22 +332,22 @@ namespace Welsaria.Peldenor.Core.Model
                 var appMode = true;
                 // Skipping one frame drops TraceAccess itself. Frames declared in DB are skipped
                 // too, so the first listed frame is the caller.
-                foreach (var trace in (new StackTrace(1)).GetFrames())
+                foreach (var frame in (new StackTrace(1)).GetFrames())
                 {
-                    if (trace.GetMethod().DeclaringType != typeof(DB))
+                    if (frame.GetMethod().DeclaringType != typeof(DB))
                     {
-                        msg.Append("\t").Append(trace.GetMethod().DeclaringType.ToString()).Append(".").Append(trace.GetMethod().Name);
-                        msg.Append("() line: ").AppendLine(trace.GetFileLineNumber().ToString());
+                        msg.Append("\t").Append(frame.GetMethod().DeclaringType.ToString()).Append(".").Append(frame.GetMethod().Name);
+                        msg.Append("() line: ").AppendLine(frame.GetFileLineNumber().ToString());
 
                         // Light version
-                        var fullName = trace.GetMethod().DeclaringType.FullName;
+                        var fullName = frame.GetMethod().DeclaringType.FullName;
                         // The light log keeps frames only from the listed namespace prefixes. A
                         // run of other frames collapses into a single "..." line.
                         if (fullName.StartsWith("Welsaria") || fullName.StartsWith("Zallanex"))
                         {
                             appMode = true;
-                            msgLight.Append("\t").Append(trace.GetMethod().DeclaringType.ToString()).Append(".").Append(trace.GetMethod().Name);
-                            msgLight.Append("() line: ").AppendLine(trace.GetFileLineNumber().ToString());
+                            msgLight.Append("\t").Append(frame.GetMethod().DeclaringType.ToString()).Append(".").Append(frame.GetMethod().Name);
+                            msgLight.Append("() line: ").AppendLine(frame.GetFileLineNumber().ToString());
                         }
                         else
                         {

@@ -123,7 +123,7 @@ namespace Welsaria.Peldenor.Core.Model
       }
       if (version < 10)
       {
-        db.Exec("alter table LINE add column LINE_MAIN_MEDIUM_TYPE int not null default " + 1);
+        db.Exec("alter table LINE add column LINE_MAIN_MEDIUM_TYPE int not null default " + (int)KnxMediumType.TP);
         return 10;
       }
       if (version < 11)

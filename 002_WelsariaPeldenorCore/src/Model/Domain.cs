@@ -583,16 +583,16 @@ namespace Welsaria.Peldenor.Core.Model
         public IReadOnlyCollection<Link> GetLinks()
         {
             return ((IWithModelCache)this).Cache.Get(nameof(GetLinks), () => {
-                var groupList = new List<Link>();
+                var linkList = new List<Link>();
                 using (var rs = DB.Db.Forward("select * from LINK where DOM_ID = " + Id.ToString() + " order by LINK_NAME, LINK_ID", false)) {
                     while (!rs.EOF) {
-                        Link gr = new Link { Domain = this };
-                        gr.Load(rs);
-                        groupList.Add(gr);
+                        Link link = new Link { Domain = this };
+                        link.Load(rs);
+                        linkList.Add(link);
                         rs.MoveNext();
                     }
                 }
-                return groupList;
+                return linkList;
             });
         }
         #endregion

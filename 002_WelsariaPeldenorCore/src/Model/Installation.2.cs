@@ -196,18 +196,18 @@ namespace Welsaria.Peldenor.Core.Model
         {
             return ((IWithModelCache)this).Cache.Get("GetLines", () =>
             {
-                var net = new List<Line>(2);
+                var lines = new List<Line>(2);
                 using (var rs = DB.Db.Forward("select * from LINE where INST_ID = " + this.Id + " order by LINE_ADDRESS"))
                 {
                     while (!rs.EOF)
                     {
                         var line = new Line() { Installation = this };
                         line.Load(rs);
-                        net.Add(line);
+                        lines.Add(line);
                         rs.MoveNext();
                     }
                 }
-                return net;
+                return lines;
             });
         }
 

@@ -142,9 +142,9 @@ namespace Welsaria.Peldenor.Core.Model
 			using (ForwardRecordset rs = DB.Db.Forward(sql, false))
 				while (!rs.EOF)
 				{
-					Domain command = new Domain {Installation = this};
-					command.Load(rs);
-					res.Add(command);
+					Domain domain = new Domain {Installation = this};
+					domain.Load(rs);
+					res.Add(domain);
 					rs.MoveNext();
 				}
 			return res;
@@ -231,9 +231,9 @@ namespace Welsaria.Peldenor.Core.Model
 				using (ForwardRecordset rs = DB.Db.Forward($"select * from CBUS_NETWORK where INST_ID = {Id} order by CNET_ADDRESS", false))
 					while (!rs.EOF)
 					{
-						CBusNetwork line = new CBusNetwork {Installation = this};
-						line.Load(rs);
-						res.Add(line);
+						CBusNetwork network = new CBusNetwork {Installation = this};
+						network.Load(rs);
+						res.Add(network);
 						rs.MoveNext();
 					}
 				return res;

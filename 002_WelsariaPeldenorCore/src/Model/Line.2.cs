@@ -216,7 +216,7 @@ namespace Welsaria.Peldenor.Core.Model
                 "GetDevices" + segment + busType,
                 () =>
                     {
-                        var people = new List<BusDevice>(200);
+                        var devices = new List<BusDevice>(200);
                         string smodeSegmentSql = string.Empty;
                         string powerSupplySegmentSql = string.Empty;
 
@@ -261,13 +261,13 @@ namespace Welsaria.Peldenor.Core.Model
                                 {
                                     var obj = new BusDevice();
                                     obj.Load(rs);
-                                    people.Add(obj);
+                                    devices.Add(obj);
                                     rs.MoveNext();
                                 }
                             }
                         }
 
-                        return people;
+                        return devices;
                     });
         }
     }

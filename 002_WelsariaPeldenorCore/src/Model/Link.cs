@@ -255,33 +255,33 @@ namespace Welsaria.Peldenor.Core.Model
         }
         public bool HasMember(AbstractLinkMember member)
         {
-            string sql = "";
+            string table = "";
             // The member table is chosen from the member's runtime type.
             if (member is BusLinkMember)
-                sql = "LINK_MEMBER_FUNCTION";
+                table = "LINK_MEMBER_FUNCTION";
             else if (member is PowerLinkMember)
-                sql = "LINK_MEMBER_POWER_DEVICE";
+                table = "LINK_MEMBER_POWER_DEVICE";
 
-            return DB.Db.HasAny("select LINK_ID from " + sql + " where LINK_ID = " + Id + " and FN_ID = " + member.FunctionId);
+            return DB.Db.HasAny("select LINK_ID from " + table + " where LINK_ID = " + Id + " and FN_ID = " + member.FunctionId);
         }
         /// <summary>
         /// Functions that are neither Bus nor Power return false without a query.
         /// </summary>
         public bool HasFunction(IFunction func)
         {
-            string sql = "";
+            string table = "";
             switch (func.FunctionType)
             {
                 case FunctionType.Bus:
-                    sql = "LINK_MEMBER_FUNCTION";
+                    table = "LINK_MEMBER_FUNCTION";
                     break;
                 case FunctionType.Power:
-                    sql = "LINK_MEMBER_POWER_DEVICE";
+                    table = "LINK_MEMBER_POWER_DEVICE";
                     break;
                 default:
                     return false;
             }
-            return DB.Db.HasAny("select LINK_ID from " + sql + " where LINK_ID = " + Id + " and FN_ID = " + func.Id);
+            return DB.Db.HasAny("select LINK_ID from " + table + " where LINK_ID = " + Id + " and FN_ID = " + func.Id);
         }
         /// <summary>
         /// Cached per function InstKey. Returns null both for unsupported function types and when
@@ -294,16 +294,15 @@ namespace Welsaria.Peldenor.Core.Model
                     () =>
                     {
                         AbstractLinkMember member = null;
-                        string sql = "";
-                        FunctionType ft = func.FunctionType;
+                        string table = "";
                         switch (func.FunctionType)
                         {
                             case FunctionType.Bus:
-                                sql = "LINK_MEMBER_FUNCTION";
+                                table = "LINK_MEMBER_FUNCTION";
                                 member = new BusLinkMember();
                                 break;
                             case FunctionType.Power:
-                                sql = "LINK_MEMBER_POWER_DEVICE";
+                                table = "LINK_MEMBER_POWER_DEVICE";
                                 member = new PowerLinkMember();
                                 break;
                             default:
@@ -311,7 +310,7 @@ namespace Welsaria.Peldenor.Core.Model
                         }
 
 
-                        using (ForwardRecordset rs = DB.Db.Forward("select * from " + sql + " where LINK_ID = " + Id + " and FN_ID = " + func.Id, true))
+                        using (ForwardRecordset rs = DB.Db.Forward("select * from " + table + " where LINK_ID = " + Id + " and FN_ID = " + func.Id, true))
                         {
                             if (!rs.EOF)
                             {
@@ -477,9 +476,9 @@ namespace Welsaria.Peldenor.Core.Model
                         {
                             while (!rsFn.EOF)
                             {
-                                BusDevice func = new BusDevice();
-                                func.Load(rsFn);
-                                res.Add(func);
+                                BusDevice device = new BusDevice();
+                                device.Load(rsFn);
+                                res.Add(device);
                                 rsFn.MoveNext();
                             }
                         }
@@ -688,8 +687,8 @@ namespace Welsaria.Peldenor.Core.Model
         }
         public override bool Equals(object link)
         {
-            var proj = link as Link;
-            return (proj != null) && (Id == proj.Id);
+            var other = link as Link;
+            return (other != null) && (Id == other.Id);
         }
         public override int GetHashCode()
         {

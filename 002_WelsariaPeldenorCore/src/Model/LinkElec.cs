@@ -98,15 +98,15 @@ namespace Welsaria.Peldenor.Core.Model
         /// </summary>
         public bool HasMember(IFunction func)
         {
-            string sql = "";
+            string table = "";
             if (func.FunctionType == FunctionType.Bus)
-                sql = "LINK_ELEC_MEMBER_FUNCTION";
+                table = "LINK_ELEC_MEMBER_FUNCTION";
             else if (func.FunctionType == FunctionType.Power)
-                sql = "LINK_ELEC_MEMBER_POWER_DEVICE";
+                table = "LINK_ELEC_MEMBER_POWER_DEVICE";
             else
                 return false;
 
-            return DB.Db.HasAny("select LE_ID from " + sql + " where LE_ID = " + Id + " and FN_ID = " + func.Id);
+            return DB.Db.HasAny("select LE_ID from " + table + " where LE_ID = " + Id + " and FN_ID = " + func.Id);
         }
         /// <summary>
         /// Unlike Link.GetFunctions, bus functions here are limited to FN_ACTIVE other than None.

@@ -78,8 +78,7 @@ namespace Welsaria.Peldenor.Core.Model
         /// </summary>
         internal ModbusDevice Copy()
         {
-            ModbusDevice result = new ModbusDevice();
-            return result;
+            return new ModbusDevice();
         }
     }
 }

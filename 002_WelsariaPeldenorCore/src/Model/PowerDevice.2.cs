@@ -1047,7 +1047,7 @@ namespace Welsaria.Peldenor.Core.Model
             /// <returns></returns>
             internal override IReadOnlyCollection<BusAttribute> GetAttributes(bool activeOnly = true)
             {
-                var conns = new List<BusAttribute>(5);
+                var attributes = new List<BusAttribute>(5);
 
                 string sql = "select * from POWER_DEVICE_ATTRIBUTE where FN_ID = " + Id;
 
@@ -1065,12 +1065,12 @@ namespace Welsaria.Peldenor.Core.Model
                             Parent = Device
                         };
                         attr.Load(rs);
-                        conns.Add(attr);
+                        attributes.Add(attr);
                         rs.MoveNext();
                     }
                 }
 
-                return conns;
+                return attributes;
             }
 
 

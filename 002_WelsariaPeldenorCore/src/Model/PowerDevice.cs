@@ -302,9 +302,9 @@ namespace Welsaria.Peldenor.Core.Model
                 {
                     while (!rs.EOF)
                     {
-                        var func = new PanelConnector();
-                        func.Load(rs);
-                        result.Add(func);
+                        var connector = new PanelConnector();
+                        connector.Load(rs);
+                        result.Add(connector);
                         rs.MoveNext();
                     }
                 }

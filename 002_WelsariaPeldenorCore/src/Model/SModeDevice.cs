@@ -134,8 +134,7 @@ namespace Welsaria.Peldenor.Core.Model
         /// </summary>
         internal SModeDevice Copy()
         {
-            SModeDevice result = new SModeDevice() { LineId = this.LineId, Segment = this.Segment };
-            return result;
+            return new SModeDevice() { LineId = this.LineId, Segment = this.Segment };
 
         }
     }

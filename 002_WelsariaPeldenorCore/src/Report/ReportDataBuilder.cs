@@ -89,12 +89,12 @@ namespace Welsaria.Peldenor.Core.Report
 		{
 			XmlElement inventory = xml.CreateElement("inventory", report);
 
-			var geDevices = m_report.Installation.GetDevices(DeviceType.Bus).Cast<BusDevice>();
+			var busDevices = m_report.Installation.GetDevices(DeviceType.Bus).Cast<BusDevice>();
 
 			// The grouping rules are checked in order. A controller is never counted as a power
 			// supply or coupler, and only devices matching none of the rules are split by
 			// mounting, ambient versus panel.
-			var groups = geDevices.GroupBy(dev =>
+			var groups = busDevices.GroupBy(dev =>
 				{
 					if (dev.BusType == BusType.SpaceLYnk)
 						return "controllers";

@@ -31,7 +31,7 @@ namespace Welsaria.Peldenor.Core.Validation
             var links = new Dictionary<Link, IEnumerable<AbstractLinkMember>>();
             foreach (var link in installation.GetLinks())
             {
-                links[link] = link.GetMembers() as IEnumerable<AbstractLinkMember>;
+                links[link] = link.GetMembers();
             }
             m_domains = new List<ValidableDomain>();
             foreach (var building in installation.GetBuildings())

@@ -17,19 +17,19 @@ namespace Peldenor.Core
         /// <returns>String with the old values replaced with the new one.</returns>
         public static string ReplaceAll(this string str, string newValue, StringComparison comparison, params string[] oldValues)
         {
-            int len;
+            int index;
             string replacement = newValue ?? string.Empty;
             foreach (string ss in oldValues)
             {
                 int start = 0;
                 // The search resumes after the inserted text, so a replacement that contains the
                 // old value is not replaced again. An empty old value would loop forever.
-                while ((len = str.IndexOf(ss, start, comparison)) != -1)
+                while ((index = str.IndexOf(ss, start, comparison)) != -1)
                 {
-                    str = str.Substring(0, len) + replacement + str.Substring(len + ss.Length);
+                    str = str.Substring(0, index) + replacement + str.Substring(index + ss.Length);
                     // Each old value is applied to the result of the ones before it, so the order
                     // of oldValues matters.
-                    start = len + replacement.Length;
+                    start = index + replacement.Length;
                 }
             }
             return str;

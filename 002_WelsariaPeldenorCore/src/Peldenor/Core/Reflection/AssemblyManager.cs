@@ -20,9 +20,7 @@ namespace Peldenor.Core.Reflection
         {
             var name = assembly.GetName();
             var blob = new StrongNamePublicKeyBlob(name.GetPublicKey());
-            var result = new StrongName(blob, name.Name, name.Version);
-
-            return result;
+            return new StrongName(blob, name.Name, name.Version);
         }
 
         /// <summary>

@@ -55,8 +55,7 @@ namespace Peldenor.Core.Threading
         /// <returns>Synchronized wrapper for the logical object.</returns>
         public static SynchronizedWrapper Wrap(object obj, bool write)
         {
-           SynchronizedWrapper wrapper = new SynchronizedWrapper(obj, write);
-           return wrapper;
+           return new SynchronizedWrapper(obj, write);
         }
 
         private static int _readLockAcquireTimeout = 5000;

@@ -351,10 +351,10 @@ namespace Peldenor.Core.Security.Cryptography
                         // Decrypt the data using the crypto services and writer it to a string.
                         var transformDec = aesProvider.CreateDecryptor();
 
-                        using (var encrypter = new CryptoStream(stream, transformDec, CryptoStreamMode.Read))
-                            using (var decrypter = new StreamReader(encrypter))
+                        using (var decryptor = new CryptoStream(stream, transformDec, CryptoStreamMode.Read))
+                            using (var decryptReader = new StreamReader(decryptor))
                             {
-                                return decrypter.ReadToEnd();
+                                return decryptReader.ReadToEnd();
                             }
                     }
             }
