@@ -779,29 +779,29 @@ namespace Peldenor.Bots.AI
 								WatchAI();
 								Thread.CurrentThread.Priority = oldPri;
 
-								Exception ai = null;
+								Exception aiException = null;
 								try
 								{
 									// RaiseTransmissionReceived may have left an exception in the
 									// bot state. It is taken out and cleared here so it does not
 									// travel with the state.
 									botState = _bot.LockState<BotState>();
-									ai = botState.Exception;
+									aiException = botState.Exception;
 									//
 									// Don't pass exceptions into state...
 									//
 									botState.Exception = null;
-									_bot.UnlockState(ai != null);
+									_bot.UnlockState(aiException != null);
 								}
 								catch (HostConnectionException ex)
 								{
 									Tracer.WriteInfo(ex.Message);
 								}
 								aiStarted = true;
-								if (ai != null)
+								if (aiException != null)
 								{
-									if (!HandleAIGeneralException(ai))
-										throw ai;
+									if (!HandleAIGeneralException(aiException))
+										throw aiException;
 								}
 							}
 							else
@@ -1480,9 +1480,7 @@ namespace Peldenor.Bots.AI
 			// time in percent:
 			// http://support.microsoft.com/default.aspx?scid=kb;en-us;308422
 			//
-			var processCounter = new PerformanceCounter("Process", "% User Time", instanceName);
-
-			return processCounter;
+			return new PerformanceCounter("Process", "% User Time", instanceName);
 		}
 
 		void HandleGameStatus(GameStatus status)

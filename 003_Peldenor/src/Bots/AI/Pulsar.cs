@@ -21,8 +21,7 @@ namespace Peldenor.Bots.AI
 		internal override ProjectileBase CreateProjectile()
 		{
 			// The projectile is built for the bot that owns this weapon.
-			PulsarProjectile bot = new PulsarProjectile(Bot);
-			return bot;
+			return new PulsarProjectile(Bot);
 		}
 	}
 }

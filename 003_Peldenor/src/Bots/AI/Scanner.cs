@@ -36,8 +36,8 @@ namespace Peldenor.Bots.AI
 			public int Compare(ScannedObject obj1, ScannedObject obj2)
 			{
 				return 
-					((float)(obj1.Position.Vector3 - _scanner.Position.Vector3).Length()).CompareTo(
-					(float)(obj2.Position.Vector3 - _scanner.Position.Vector3).Length());
+					((obj1.Position.Vector3 - _scanner.Position.Vector3).Length()).CompareTo(
+					(obj2.Position.Vector3 - _scanner.Position.Vector3).Length());
 			}
 		}
 

@@ -794,9 +794,9 @@ namespace Peldenor.Bots.Controls
         {
             BotStartPosition startPosition = _gameSetup.BotStartPosition;
 
-            Random windDirection = new Random();
+            Random random = new Random();
             // One generator serves all teams and bots, so every placement differs on each confirm.
-            float centralWindDirection = (float)windDirection.NextDouble() * 360f;
+            float centralWindDirection = (float)random.NextDouble() * 360f;
 
             // Determine locations for each team.
             for (int teamIndex = 0; teamIndex < treeViewBots.Nodes.Count; teamIndex++)
@@ -815,7 +815,7 @@ namespace Peldenor.Bots.Controls
                 float teamDirection = (centralWindDirection + teamIndex * (360 / treeViewBots.Nodes.Count)) % 360f;
                 // Team centres lie between 10 and 45 units from the world origin, at a random
                 // distance in that range.
-                float teamDistance = teamMinWorldCenterDistance + ((float)windDirection.NextDouble() * teamWorldCenterRangeDistance);
+                float teamDistance = teamMinWorldCenterDistance + ((float)random.NextDouble() * teamWorldCenterRangeDistance);
 
                 // Sine gives X and cosine gives Z, so an angle of 0 degrees points along +Z and 90
                 // degrees along +X. For example, 90 degrees at distance 20 gives (20, 0, 0).
@@ -843,9 +843,9 @@ namespace Peldenor.Bots.Controls
                         do
                         {
                             // Create a random bot location near the team location.
-                            float botDirection = (float)windDirection.NextDouble() * 360f;
+                            float botDirection = (float)random.NextDouble() * 360f;
                             float botDistance = botMinTeamCenterDistance +
-                                ((float)windDirection.NextDouble() * botTeamCenterRangeDistance);
+                                ((float)random.NextDouble() * botTeamCenterRangeDistance);
 
                             botPositionX = teamPosition.X + (float)Math.Sin(Geometry.DegreeToRadian(botDirection)) * botDistance;
                             botPositionZ = teamPosition.Z + (float)Math.Cos(Geometry.DegreeToRadian(botDirection)) * botDistance;
@@ -902,7 +902,7 @@ namespace Peldenor.Bots.Controls
                         } while (positionUnacceptable);
 
                         // Assign the bot a heading and position.
-                        bot.State.Heading = (float)windDirection.NextDouble() * 360f;
+                        bot.State.Heading = (float)random.NextDouble() * 360f;
                         bot.State.Position = new Vector(botPositionX, 0f, botPositionZ);
                     }
                 }

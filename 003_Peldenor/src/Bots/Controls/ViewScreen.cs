@@ -854,15 +854,14 @@ namespace Peldenor.Bots.Controls
 						// With Ctrl held, horizontal motion strafes at right angles to the
 						// heading, 0.1 units per pixel. Without Ctrl it turns 0.25 degrees per
 						// pixel, so dx = 20 turns 5 degrees.
-						float rad = (Camera.Heading + 90) % 360;
+						float strafeHeading = (Camera.Heading + 90) % 360;
 						float r = dx * 0.1f;
-						px += (float)Math.Sin(Geometry.DegreeToRadian(rad)) * r;
-						pz += (float)Math.Cos(Geometry.DegreeToRadian(rad)) * r;
+						px += (float)Math.Sin(Geometry.DegreeToRadian(strafeHeading)) * r;
+						pz += (float)Math.Cos(Geometry.DegreeToRadian(strafeHeading)) * r;
 					}
 					else
 					{
-						float heading = (Camera.Heading + dx * 0.25f) % 360;
-						Camera.Heading = heading;
+						Camera.Heading = (Camera.Heading + dx * 0.25f) % 360;
 					}
 					// Moving the mouse up (negative dy) moves forward 0.1 units per pixel along
 					// the heading.

@@ -405,8 +405,7 @@ namespace Peldenor.Bots.GameEngine
 
 				//Refresh local state (to make sure that the 'World' property has been refreshed before use)
 				RefreshLocalState();
-				BotBase bot = this.World.Objects[botCreationInfo.ObjectID] as BotBase;
-				return bot;
+				return this.World.Objects[botCreationInfo.ObjectID] as BotBase;
 			}
 			finally
 			{
@@ -427,8 +426,7 @@ namespace Peldenor.Bots.GameEngine
 				{
 					if (throwExceptionOnError)
 					{
-						HostConnectionException hostConnException = new HostConnectionException("Disconnect failed, host connection unavailable.", exc);
-						throw hostConnException;
+						throw new HostConnectionException("Disconnect failed, host connection unavailable.", exc);
 					}
 				}
 			}

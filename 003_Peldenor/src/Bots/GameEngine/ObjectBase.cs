@@ -815,23 +815,23 @@ namespace Peldenor.Bots.GameEngine
 
             IObjectState otherObjState = otherObj.State;
             Vector v1 = otherObjState.Position;
-            float randomHeading;
+            float pushHeading;
             if (respondAtOtherPoint)
             {
                 // Converts the push direction into a heading where sin gives X and cos gives Z.
                 // Moving along +X gives atan2(0,1)=0, so the heading is 90, and the step becomes
                 // x=step, z=0.
-                randomHeading = 90 - D.Geometry.RadianToDegree((float)Math.Atan2(otherPoint.Z - thisPoint.Z, otherPoint.X - thisPoint.X)); 
+                pushHeading = 90 - D.Geometry.RadianToDegree((float)Math.Atan2(otherPoint.Z - thisPoint.Z, otherPoint.X - thisPoint.X)); 
             }
             else
             {
-                randomHeading = 90 - D.Geometry.RadianToDegree((float)Math.Atan2(v1.Z - thisPoint.Z, v1.X - thisPoint.X)); 
+                pushHeading = 90 - D.Geometry.RadianToDegree((float)Math.Atan2(v1.Z - thisPoint.Z, v1.X - thisPoint.X)); 
             }
             
             // With the default minimum of 0.15 each push step is 0.18.
             float maxMove = MinDistanceBeforeCollision * 1.2f;
-            float x = (float)Math.Sin(D.Geometry.DegreeToRadian(randomHeading)) * maxMove;
-            float z = (float)Math.Cos(D.Geometry.DegreeToRadian(randomHeading)) * maxMove;
+            float x = (float)Math.Sin(D.Geometry.DegreeToRadian(pushHeading)) * maxMove;
+            float z = (float)Math.Cos(D.Geometry.DegreeToRadian(pushHeading)) * maxMove;
             _respondingToCollision = true;
             bool handled;
             // Repeats until this object no longer reports a collision with the pushed state.

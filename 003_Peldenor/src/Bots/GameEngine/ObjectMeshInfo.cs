@@ -631,17 +631,17 @@ namespace Peldenor.Bots.GameEngine
 						{
 							for (sbyte rs = -1; rs <= 1; rs += 2)
 							{
-								float bergin1x = _center.X + fx;
-								float bergin1y = _center.Y + fy * rs;
-								float bergin1z = _center.Z + r * s;
+								float start1x = _center.X + fx;
+								float start1y = _center.Y + fy * rs;
+								float start1z = _center.Z + r * s;
 
 								if ((s == -1 && (frame.Obj.SurfacePointSides & ObjectMeshSides.Front) != 0) || (s == +1 && (frame.Obj.SurfacePointSides & ObjectMeshSides.Back) != 0))
 								{
-									AddSurfacePoints(frame, bergin1x, bergin1y, _center.Z, bergin1x, bergin1y, bergin1z, _surfacePointList);
+									AddSurfacePoints(frame, start1x, start1y, _center.Z, start1x, start1y, start1z, _surfacePointList);
 								}
 								if ((s == -1 && (frame.Obj.CollisionPointSides & ObjectMeshSides.Front) != 0) || (s == +1 && (frame.Obj.CollisionPointSides & ObjectMeshSides.Back) != 0))
 								{
-									AddSurfacePoints(frame, bergin1x, bergin1y, _center.Z, bergin1x, bergin1y, bergin1z, _collisionPointList);
+									AddSurfacePoints(frame, start1x, start1y, _center.Z, start1x, start1y, start1z, _collisionPointList);
 								}
 							}
 						}

@@ -18,8 +18,7 @@ namespace Peldenor.Bots.GameEngine
         {
             get
             {
-                ProjectileState returnValue = (ProjectileState)Projectile.State;
-                return returnValue;
+                return (ProjectileState)Projectile.State;
             }
         }
 

@@ -19,7 +19,7 @@ namespace Peldenor.Core.Diagnostics
 
         private int _maxCpuUsage = 100;
 
-        private long _maxMemoryUsage = 9223372036854775807L;
+        private long _maxMemoryUsage = long.MaxValue;
 
         private float _memoryUsageAdjustmentFactor = 0.8f;
 
@@ -267,7 +267,7 @@ namespace Peldenor.Core.Diagnostics
                 _active = true;
                 // The period is -1, so each tick fires once and the callback re-arms it. Ticks
                 // therefore never overlap, even when a check runs longer than the interval.
-                MonitorTimer.Change(_monitorFrequency, -1);
+                MonitorTimer.Change(_monitorFrequency, Timeout.Infinite);
             }
         }
 
@@ -275,7 +275,7 @@ namespace Peldenor.Core.Diagnostics
         {
             if (_active)
             {
-                MonitorTimer.Change(-1, -1);
+                MonitorTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _active = false;
             }
         }
@@ -289,27 +289,27 @@ namespace Peldenor.Core.Diagnostics
                 process.Refresh();
                 CheckCpuUsage();
                 CheckMemoryUsage();
-                MonitorTimer.Change(_monitorFrequency, -1);
+                MonitorTimer.Change(_monitorFrequency, Timeout.Infinite);
             }
         }
 
         private void CheckCpuUsage()
         {
-            int num = (int)PerformanceCounter.NextValue();
+            int cpuUsage = (int)PerformanceCounter.NextValue();
             // Fires only when crossing the bound, which the previous sample tracks. A reading that
             // stays below the bound raises the event once, not every tick.
-            if (_minCpuUsageExceededHandler != null && num < _minCpuUsage && _cpuUsage >= _minCpuUsage)
+            if (_minCpuUsageExceededHandler != null && cpuUsage < _minCpuUsage && _cpuUsage >= _minCpuUsage)
             {
-                _cpuUsage = num;
+                _cpuUsage = cpuUsage;
                 _minCpuUsageExceededHandler(this, new ProcessMonitorEventArgs(ProcessMonitorEventType.MinCpuUsageExceeded, _cpuUsage));
             }
-            if (_maxCpuUsageExceededHandler != null && num > _maxCpuUsage && _cpuUsage <= _maxCpuUsage)
+            if (_maxCpuUsageExceededHandler != null && cpuUsage > _maxCpuUsage && _cpuUsage <= _maxCpuUsage)
             {
-                _cpuUsage = num;
+                _cpuUsage = cpuUsage;
                 _maxCpuUsageExceededHandler(this, new ProcessMonitorEventArgs(ProcessMonitorEventType.MaxCpuUsageExceeded, _cpuUsage));
             }
             // Records the sample even when no event fired, so the next crossing can be detected.
-            _cpuUsage = num;
+            _cpuUsage = cpuUsage;
         }
 
         private void CheckMemoryUsage()

@@ -73,7 +73,7 @@ namespace Peldenor.Core.Diagnostics
                 {
                     try
                     {
-                        if (System.Diagnostics.Process.GetCurrentProcess().Id != -2147483648)
+                        if (System.Diagnostics.Process.GetCurrentProcess().Id != int.MinValue)
                         {
                             Tracer._cantGetProcessMsg = null;
                         }
@@ -235,32 +235,32 @@ namespace Peldenor.Core.Diagnostics
                 // Skips this frame, then walks out past every Tracer frame so the stamp names the
                 // first caller outside the tracer.
                 StackFrame[] frames = new StackTrace(1, false).GetFrames();
-                string text2 = null;
-                string text3 = null;
+                string typeName = null;
+                string methodName = null;
                 for (int i = 0; i < frames.Length; i++)
                 {
                     System.Reflection.MethodBase method = frames[i].GetMethod();
                     if (method.ReflectedType != typeof(Tracer))
                     {
-                        text2 = method.ReflectedType.Name;
-                        text3 = method.Name;
+                        typeName = method.ReflectedType.Name;
+                        methodName = method.Name;
                         break;
                     }
                 }
                 // When every frame belongs to Tracer, placeholders are used instead of nulls.
-                if (text2 == null)
+                if (typeName == null)
                 {
-                    text2 = "[Unknown Type]";
-                    text3 = "[Unknown Method]";
+                    typeName = "[Unknown Type]";
+                    methodName = "[Unknown Method]";
                 }
-                text += string.Format(" {0}.{1}", text2, text3);
+                text += string.Format(" {0}.{1}", typeName, methodName);
             }
             // Only the leading space of the first stamp is trimmed, giving "stamp stamp: message".
-            string text4 = string.Format("{0}: {1}", text.TrimStart(new char[]
+            string line = string.Format("{0}: {1}", text.TrimStart(new char[]
 			{
 				' '
 			}), string.Format(format, args));
-            Tracer.WriteUnstamped(text4);
+            Tracer.WriteUnstamped(line);
         }
 
         public static void WriteLineUnstamped(string text)

@@ -49,25 +49,25 @@ namespace Peldenor.Core.IO
 			{
 				zipOutputStream.SetLevel(this.CompressionLevel);
 
-				byte[] array2 = new byte[16384];
-				foreach (string path2 in list)
+				byte[] buffer = new byte[_streamBufferSize];
+				foreach (string path in list)
 				{
-					FileInfo fileInfo = new FileInfo(path2);
+					FileInfo fileInfo = new FileInfo(path);
 					// Entry name is the path relative to dir. Example: dir "C:\a\", file
 					// "C:\a\b\c.txt" gives 5 + 1 = 6, name "b/c.txt".
-					int num = path2.IndexOf(dir) + dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1;
-					string name = path2.Substring(num).Replace(Path.DirectorySeparatorChar, '/');
+					int nameStart = path.IndexOf(dir) + dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1;
+					string name = path.Substring(nameStart).Replace(Path.DirectorySeparatorChar, '/');
 					ZipEntry entry = new ZipEntry(name);
 					entry.DateTime = fileInfo.LastWriteTime;
 					zipOutputStream.PutNextEntry(entry);
 					if (!entry.IsDirectory)
 					{
-						using (FileStream fileStream = new FileStream(path2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+						using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 						{
 							int count;
-							while ((count = fileStream.Read(array2, 0, 16384)) != 0)
+							while ((count = fileStream.Read(buffer, 0, _streamBufferSize)) != 0)
 							{
-								zipOutputStream.Write(array2, 0, count);
+								zipOutputStream.Write(buffer, 0, count);
 							}
 						}
 					}
@@ -78,7 +78,7 @@ namespace Peldenor.Core.IO
 
 		public void Decompress(string archiveFile, string targetDir)
 		{
-			byte[] array = new byte[16384];
+			byte[] buffer = new byte[_streamBufferSize];
 			using (ZipInputStream zipInputStream = new ZipInputStream(File.OpenRead(archiveFile)))
 			{
 				ZipEntry nextEntry;
@@ -100,9 +100,9 @@ namespace Peldenor.Core.IO
 						}
 						FileStream fileStream = new FileStream(text, FileMode.Create, FileAccess.Write, FileShare.None);
 						int count;
-						while ((count = zipInputStream.Read(array, 0, 16384)) != 0)
+						while ((count = zipInputStream.Read(buffer, 0, _streamBufferSize)) != 0)
 						{
-							fileStream.Write(array, 0, count);
+							fileStream.Write(buffer, 0, count);
 						}
 						fileStream.Close();
 						// The timestamp is set after the stream is closed, otherwise the final

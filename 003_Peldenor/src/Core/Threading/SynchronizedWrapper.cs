@@ -57,8 +57,7 @@ namespace Peldenor.Core.Threading
 
         public static SynchronizedWrapper Wrap(object obj, bool write)
         {
-            SynchronizedWrapper result = new SynchronizedWrapper(obj, write);
-            return result;
+            return new SynchronizedWrapper(obj, write);
         }
 
         private SynchronizedWrapper(object obj, bool write)

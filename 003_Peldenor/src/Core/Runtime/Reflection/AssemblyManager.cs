@@ -14,13 +14,11 @@ namespace Peldenor.Core.Runtime.Reflection
             // A GetPublicKey result that is null or empty (unsigned assembly) makes the blob
             // constructor throw.
             StrongNamePublicKeyBlob blob = new StrongNamePublicKeyBlob(name.GetPublicKey());
-            StrongName result = new StrongName(blob, name.Name, name.Version);
-            return result;
+            return new StrongName(blob, name.Name, name.Version);
         }
 
         public static List<StrongName> GetStrongNames(List<Assembly> assemblies)
         {
-            List<StrongName> list2;
             checked
             {
                 var list = new List<StrongName>(assemblies.Count);
@@ -32,9 +30,8 @@ namespace Peldenor.Core.Runtime.Reflection
                         list.Add(GetStrongName(assembly));
                     }
                 }
-                list2 = list;
+                return list;
             }
-            return list2;
         }
 
         public static List<Assembly> GetReferencedAssemblies(Assembly assembly, bool recursive)
@@ -67,26 +64,26 @@ namespace Peldenor.Core.Runtime.Reflection
             var referencedAssemblies = assembly.GetReferencedAssemblies();
             foreach (var assemblyName in referencedAssemblies)
             {
-                var flag = false;
+                var isListed = false;
                 // Loads each reference from its CodeBase when one is given, otherwise by full
                 // name. Loading can throw for a reference that cannot be resolved, and it loads
                 // assemblies into the current domain.
-                var assembly2 = string.IsNullOrEmpty(assemblyName.CodeBase) ? Assembly.Load(assemblyName.FullName) : Assembly.LoadFrom(assemblyName.CodeBase);
+                var referencedAssembly = string.IsNullOrEmpty(assemblyName.CodeBase) ? Assembly.Load(assemblyName.FullName) : Assembly.LoadFrom(assemblyName.CodeBase);
                 // Linear search, so building the list is quadratic in the number of references.
-                foreach (var assembly3 in assemblies)
+                foreach (var listedAssembly in assemblies)
                 {
-                    if (assembly3.FullName == assembly2.FullName)
+                    if (listedAssembly.FullName == referencedAssembly.FullName)
                     {
-                        flag = true;
+                        isListed = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!isListed)
                 {
-                    assemblies.Add(assembly2);
+                    assemblies.Add(referencedAssembly);
                     if (recursive)
                     {
-                        BuildReferencedAssemblies(assemblies, assembly2, recursive);
+                        BuildReferencedAssemblies(assemblies, referencedAssembly, recursive);
                     }
                 }
             }
