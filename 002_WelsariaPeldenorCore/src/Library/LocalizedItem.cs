@@ -60,6 +60,19 @@ namespace Welsaria.Peldenor.Core.Library
         }
 
         /// <summary>
+        /// Reads the text of the element the reader is on through a subtree reader, so the reader
+        /// itself stays on that element and the read loop moves on to the next sibling.
+        /// </summary>
+        protected static string ReadElementText(XmlReader reader)
+        {
+            using (XmlReader elementReader = reader.ReadSubtree())
+            {
+                elementReader.MoveToContent();
+                return elementReader.ReadElementContentAsString();
+            }
+        }
+
+        /// <summary>
         /// This writes one localizedString element with id and ref attributes per entry, the form
         /// ReadLocalizedItem reads back.
         /// </summary>

@@ -798,10 +798,10 @@ namespace Welsaria.Peldenor.Core.Library.ChannelTypes
                             case EL_POWER_TO_CHANNEL_SCRIPT:
                                 // CDATA content, as written by Write, comes back here as plain
                                 // text.
-                                PowerDeviceToChannelScript = ReadScript(reader);
+                                PowerDeviceToChannelScript = ReadElementText(reader);
                                 break;
                             case EL_CHANNEL_TO_POWER_SCRIPT:
-                                ChannelToPowerDeviceScript = ReadScript(reader);
+                                ChannelToPowerDeviceScript = ReadElementText(reader);
                                 break;
                             // EL_LOCALIZED_STRING comes from the base class. Elements with any
                             // other name are ignored.
@@ -846,15 +846,6 @@ namespace Welsaria.Peldenor.Core.Library.ChannelTypes
                 }
             }
             LibraryActivity.Trace("  Loaded channel type {0}", Id);
-        }
-
-        private static string ReadScript(XmlReader reader)
-        {
-            using (XmlReader scriptReader = reader.ReadSubtree())
-            {
-                scriptReader.MoveToContent();
-                return scriptReader.ReadElementContentAsString();
-            }
         }
 
         internal void ReadL10N(string lang, XmlReader reader)

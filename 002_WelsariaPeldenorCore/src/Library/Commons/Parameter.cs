@@ -505,11 +505,7 @@ namespace Welsaria.Peldenor.Core.Library.Commons
                                 Affectations.Add(b);
                                 continue;
                             case EL_COMMENT:
-                                using (var c = reader.ReadSubtree())
-                                {
-                                    c.MoveToContent();
-                                    Comment = c.ReadElementContentAsString();
-                                }
+                                Comment = ReadElementText(reader);
                                 continue;
                             case EL_LOCALIZED_STRING:
                                 ReadLocalizedItem(reader);
