@@ -230,10 +230,9 @@ namespace Welsaria.Peldenor.Core.Design
 					// is skipped when no spare percentages are set.
 					if (Preferences.Spares.Count > 0)
 					{
-						string type = PowerDesigner.GetPowerDeviceType((PowerDevice)f.GetConnectedFunctions().First());
+						string type = new ConnectablePowerDevice((PowerDevice)f.GetConnectedFunctions().First()).GroupingPowerDeviceType;
 						if(type != null)
 						{
-							type = type.Replace("shutter", "blind");
 							currentPowerDeviceTypesCounts.TryGetValue(type, out int count);
 							currentPowerDeviceTypesCounts[type] = count+1;
 						}
