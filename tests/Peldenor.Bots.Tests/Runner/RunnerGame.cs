@@ -189,11 +189,7 @@ namespace Peldenor.Bots.Tests.Runner
             // The AI taken over in this domain ends on its own thread once it sees the stop.
             // Unloading the domain first aborts that thread, whose error dialog then holds the
             // unload for good.
-            DateTime giveUp = DateTime.Now.AddSeconds(20);
-            while (ConnectedBots().Length > 0 && DateTime.Now < giveUp)
-            {
-                Thread.Sleep(100);
-            }
+            RunnerTests.WaitFor(() => ConnectedBots().Length == 0, 20000);
             // Ends any runner of this game that StopGame left. Mono names other processes
             // "mono-sgen", so they are found by their command line.
             foreach (string dir in Directory.GetDirectories("/proc"))

@@ -53,7 +53,7 @@ namespace Peldenor.Bots.Tests.Runner
             Assert.True(WaitFor(() => _host.StateOf("Decoy").Heading != 90, 40000), "decoy turned");
         }
 
-        private static bool WaitFor(Func<bool> condition, int timeoutMs)
+        internal static bool WaitFor(Func<bool> condition, int timeoutMs)
         {
             DateTime giveUp = DateTime.Now.AddMilliseconds(timeoutMs);
             while (!condition())
