@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using Peldenor.Core.Diagnostics;
 using Peldenor.Core.Environment;
 using Peldenor.Core.IO;
@@ -79,6 +80,12 @@ namespace Welsaria.Peldenor.Core.Tests.Core
             string signature = crypto.SignData("Product=Bots");
             Assert.True(crypto.VerifyData("Product=Bots", signature));
             Assert.False(crypto.VerifyData("Product=Bots2", signature));
+            // The signature is made over SHA-256, not over the collision-prone SHA-1
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(keyXml);
+                Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes("Product=Bots"), "SHA256", Convert.FromBase64String(signature)));
+            }
 
             byte[] tampered = Convert.FromBase64String(signature);
             tampered[0] ^= 0xFF;

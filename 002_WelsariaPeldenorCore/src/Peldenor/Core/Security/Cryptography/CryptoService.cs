@@ -200,12 +200,12 @@ namespace Peldenor.Core.Security.Cryptography
 
             try
             {
-                using (var sha1 = new SHA1CryptoServiceProvider())
+                using (var sha256 = new SHA256CryptoServiceProvider())
                     using (var provider = new RSACryptoServiceProvider())
                     {
                         provider.FromXmlString(_keyXml);
                         byte[] originalData = Encoding.UTF8.GetBytes(text);
-                        return Convert.ToBase64String(provider.SignData(originalData, sha1));
+                        return Convert.ToBase64String(provider.SignData(originalData, sha256));
                     }
             }
             catch (Exception ex)
@@ -244,7 +244,7 @@ namespace Peldenor.Core.Security.Cryptography
                     byte[] originalData = Encoding.UTF8.GetBytes(text);
                     byte[] signedData = Convert.FromBase64String(signature);
 
-                    return provider.VerifyData(originalData, new SHA1CryptoServiceProvider(), signedData);
+                    return provider.VerifyData(originalData, new SHA256CryptoServiceProvider(), signedData);
                 }
             }
             catch (FormatException)
