@@ -10,14 +10,14 @@ namespace Welsaria.Peldenor.Core.Model
         private Link m_link;
 
         /// <summary>
-        /// m_oldLinkId always takes the value before the latest assignment, even when unchanged.
-        /// Save uses it to find the stored row, because LINK_ID is part of the key.
+        /// m_oldLinkId keeps the link of the stored row, which Load and Save set, however often
+        /// LinkId is assigned in between. Save uses it to find that row, because LINK_ID is part
+        /// of the key.
         /// </summary>
         public int LinkId      { get { return m_linkId; } set {
             if (value != m_linkId) {
                 m_link = null;
             }
-            m_oldLinkId = m_linkId;
             m_linkId = value;
         }}
 
@@ -88,8 +88,7 @@ namespace Welsaria.Peldenor.Core.Model
         public void Load (Recordset rs)
         {
             LinkId      = rs.Int   ("LINK_ID",        0);
-            // The LinkId setter stored the previous value as the old key. Resetting it makes Save
-            // match the row just loaded.
+            // Save finds the row just loaded by its link.
             m_oldLinkId = LinkId;
             DeviceId    = rs.Int   ("DEV_ID",         0);
             FunctionId  = rs.Int   ("FN_ID",          0);

@@ -38,6 +38,14 @@ namespace Welsaria.Peldenor.Core.Tests.Installation
                 // Nothing changed since: a second computation leaves the addresses as they are
                 new LinkComputer(fixture.Installation).ComputeLinks(CancellationToken.None, null);
                 Assert.Equal(gas.Select(ga => ga.Address), ReadGroupAddresses().Select(ga => ga.Address));
+
+                // An address whose link is set twice before Save is still found by its stored link
+                var lamp = gas[0];
+                lamp.LinkId = 0;
+                lamp.LinkId = fixture.Link.Id;
+                lamp.Name = "Lamp";
+                lamp.Save();
+                Assert.Equal("Lamp", ReadGroupAddresses().Single(ga => ga.FunctionId == lamp.FunctionId).Name);
             }
         }
 
