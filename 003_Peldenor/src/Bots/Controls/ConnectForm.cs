@@ -47,8 +47,8 @@ namespace Peldenor.Bots.Controls
             Cursor = Cursors.WaitCursor;
 
             // The teardown order matters: viewing, then the server connection, then hosting, then
-            // shared state. The host key used to dispose the game state must still be valid, so
-            // hosting is checked again before it is cleared.
+            // shared state. Whether we were hosting is read before hosting stops, so the host
+            // still disposes the game state it shared.
             try
             {
                 // Close local view screen connection.
@@ -58,7 +58,8 @@ namespace Peldenor.Bots.Controls
                 Game.Disconnect(false);
 
                 // Close hosting connection, if any.
-                if (Game.GameHost.Hosting)
+                bool hosting = Game.GameHost.Hosting;
+                if (hosting)
                 {
                     Game.GameHost.StopHosting();
                 }
@@ -67,7 +68,7 @@ namespace Peldenor.Bots.Controls
                 if (Game.HasGameState)
                 {
                     // If we're the host, do some cleanup of our own.
-                    if (Game.GameHost.Hosting)
+                    if (hosting)
                     {
                         Game.GameState.Dispose(Game.GameHost.HostKey);
                     }
