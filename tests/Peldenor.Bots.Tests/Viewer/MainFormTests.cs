@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Peldenor.Bots.AI;
@@ -37,6 +38,7 @@ namespace Peldenor.Bots.Tests.Viewer
                     "Red 1 hit Blue 1.",
                     "Game Paused; Start: True, Pause: False",
                     "Game Stopped; Start: False, Stop: False",
+                    "Hosting: False, hosted state disposed: True",
                 }, seen);
             }
             finally
@@ -97,6 +99,21 @@ namespace Peldenor.Bots.Tests.Viewer
                 _form.StopGame();
                 WaitFor(() => Status().EndsWith("Stopped"));
                 seen.Add(string.Format("{0}; Start: {1}, Stop: {2}", Status(), MenuItem("startToolStripMenuItem").Enabled, MenuItem("stopToolStripMenuItem").Enabled));
+
+                // Connecting to another server (none listens on the port) first stops hosting and
+                // disposes the game state the host shared
+                GameState hostedState = game.GameState;
+                using (var connect = new ConnectForm())
+                {
+                    connect.Show(_form);
+                    connect.Controls.Find("textBoxHost", true)[0].Text = "localhost";
+                    connect.Controls.Find("textBoxPort", true)[0].Text = Engine.HostedGame.FreePort().ToString();
+                    connect.Controls.Find("textBoxObserverName", true)[0].Text = "Observer";
+                    connect.DialogResult = DialogResult.OK;
+                    connect.Close();
+                }
+                seen.Add(string.Format("Hosting: {0}, hosted state disposed: {1}", game.GameHost.Hosting,
+                    typeof(GameState).GetField("_isDisposed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hostedState)));
             }
             finally
             {
