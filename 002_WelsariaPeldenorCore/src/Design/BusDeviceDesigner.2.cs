@@ -693,7 +693,7 @@ namespace Welsaria.Peldenor.Core.Design
                 {
                     // The new device takes the old device's X and Y in every domain where the old
                     // one was placed.
-                    DeviceDesigner.SetMap(newDev, domain, device.GetMap(domain).Y, device.GetMap(domain).X);
+                    DeviceDesigner.SetMap(newDev, domain, device.GetMap(domain).X, device.GetMap(domain).Y);
                 }
 
                 #region ALIMENTATION AUXILIAIRE / ALIMENTATION

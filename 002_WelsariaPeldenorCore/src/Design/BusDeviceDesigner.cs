@@ -588,9 +588,8 @@ namespace Welsaria.Peldenor.Core.Design
                 // copy maps
                 foreach (Domain domain in DeviceDesigner.GetMappedDomains(device))
                 {
-                    // Map positions are copied for each domain the old device is mapped in; SetMap
-                    // receives Y before X.
-                    DeviceDesigner.SetMap(newDev, domain, device.GetMap(domain).Y, device.GetMap(domain).X);
+                    // Map positions are copied for each domain the old device is mapped in.
+                    DeviceDesigner.SetMap(newDev, domain, device.GetMap(domain).X, device.GetMap(domain).Y);
                 }
                 // reassign auxiliary power supply device
                 if (newDev.BusType == device.BusType)

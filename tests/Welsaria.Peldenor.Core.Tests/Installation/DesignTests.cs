@@ -70,6 +70,20 @@ namespace Welsaria.Peldenor.Core.Tests.Installation
         }
 
         [Fact]
+        public void ADeviceWhoseProductIsReplacedKeepsItsPlaceOnTheMap()
+        {
+            using (var fixture = new TestInstallation().Design())
+            {
+                fixture.PushButton.SetMap(10, 20);
+
+                BusDevice replaced = fixture.PushButton.ReplaceProduct(TestInstallation.CatalogProduct("PB-2"));
+
+                DeviceMap map = replaced.GetMap(fixture.LivingRoom);
+                Assert.Equal((10d, 20d), (map.X, map.Y));
+            }
+        }
+
+        [Fact]
         public void ARoomWithALinkThatHasNoMembersCanBeDeleted()
         {
             using (var fixture = new TestInstallation())
