@@ -27,9 +27,7 @@ namespace Welsaria.Peldenor.Core.Model
             set
             {
                 if (value != m_linkId) m_link = null;
-                // The old value is recorded on every assignment, even an unchanged one. Load then
-                // resets it, so a freshly loaded object has both IDs equal.
-                m_oldLinkId = m_linkId;
+                // m_oldLinkId is left as Load and Save set it.
                 m_linkId = value;
             }
         }
@@ -50,7 +48,7 @@ namespace Welsaria.Peldenor.Core.Model
             }
             internal set
             {
-                // Unlike the LinkId setter, this one leaves m_oldLinkId unchanged. That keeps the
+                // Like the LinkId setter, this one leaves m_oldLinkId unchanged. That keeps the
                 // stored link key that Save searches by.
                 m_link = value;
                 m_linkId = m_link.Id;
@@ -156,8 +154,7 @@ namespace Welsaria.Peldenor.Core.Model
         public void Load(Recordset rs)
         {
             this.LinkId = rs.Int("LINK_ID", 0);
-            // Aligns the stored key with the loaded value, because the LinkId setter recorded the
-            // previous value (0 on a fresh object).
+            // Save finds the row just loaded by its link.
             this.m_oldLinkId = this.LinkId;
             this.DeviceId = rs.Int("DEV_ID", 0);
             this.FunctionId = rs.Int("FN_ID", 0);
